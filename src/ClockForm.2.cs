@@ -41,7 +41,7 @@ namespace RallaVan
                     : view == "settings" ? Panel.Settings
                     : view == "help" ? Panel.Help
                     : view == "about" ? Panel.About
-                    : Panel.Clock;
+                    : Panel.None;
             }
             // The desk shows its sample data; a "+api" suffix loads it from the server instead.
             bool useApi = view.EndsWith("+api");

@@ -435,7 +435,7 @@ namespace RallaVan
             int year, month;
             NeighborPeriod(delta, out year, out month);
             bool cached = calView == CalView.Month ? monthRequests.ContainsKey(year + "-" + month) : yearRequests.ContainsKey(year);
-            if (!cached) RequestPeriod(calView, year, month);
+            if (!cached) Preload(calView, year, month);
         }
 
         private void StopSwipeAnim()

@@ -45,7 +45,7 @@ namespace RallaVan
         private void OpenCalendar()
         {
             ResetCalendar();
-            StartLoad();
+            BeginViewLoad();
         }
 
         private void Navigate(int delta)
@@ -58,7 +58,7 @@ namespace RallaVan
                 viewYear = target.Year;
                 viewMonth = target.Month;
             }
-            StartLoad();
+            BeginViewLoad();
             LayoutCalendarButtons();
         }
 
@@ -67,7 +67,7 @@ namespace RallaVan
             if (calView == view) return;
             calView = view;
             Telemetry.Track("calendar_view", "view", view == CalView.Year ? "year" : "month");
-            StartLoad();
+            BeginViewLoad();
             PlaceNearTray();
         }
 
@@ -86,36 +86,6 @@ namespace RallaVan
             if (!yearRequests.TryGetValue(year, out task) || task.IsFaulted)
                 yearRequests[year] = task = Fichajes.FetchYearAsync(year);
             return task;
-        }
-
-        private async void RequestPeriod(CalView view, int year, int month)
-        {
-            StartLoad();
-            Task<MonthData> monthTask = failure != null && view == CalView.Month
-                && year == viewYear && month == viewMonth
-                    ? MonthRequest(year, month) : null;
-            Task<YearData> yearTask = failure != null && view == CalView.Year && year == viewYear
-                ? YearRequest(year) : null;
-            if (monthTask == null && yearTask == null) return;
-            int request = loadRequest;
-            try
-            {
-                if (monthTask != null) await monthTask; else await yearTask;
-            }
-            catch
-            {
-            }
-            finally
-            {
-                if (request != loadRequest
-                    && monthRequests.ContainsKey(year + "-" + month)
-                    && monthRequests[year + "-" + month].IsFaulted)
-                    monthRequests.Remove(year + "-" + month);
-                else if (request != loadRequest && yearTask != null
-                    && yearRequests.ContainsKey(year) && yearRequests[year].IsFaulted)
-                    yearRequests.Remove(year);
-                else if (request != loadRequest) ForgetOtherRequests();
-            }
         }
 
         private MonthData ReadyMonth(int year, int month)
@@ -139,48 +109,6 @@ namespace RallaVan
                 if (calView != CalView.Month || stale != key) monthRequests.Remove(stale);
             foreach (int staleYear in new List<int>(yearRequests.Keys))
                 if (calView != CalView.Year || staleYear != viewYear) yearRequests.Remove(staleYear);
-        }
-
-        private async void StartLoad()
-        {
-            loadRequest++;
-            int request = loadRequest;
-            failure = null;
-            if (monthData != null) loading = false;
-            else if (yearData != null && calView == CalView.Month) loading = false;
-            else if (calView == CalView.Month && ReadyMonth(viewYear, viewMonth) != null) loading = false;
-            else if (calView == CalView.Year && ReadyYear(viewYear) != null) loading = false;
-            else
-            {
-                loading = true;
-                if (animTimer != null) { animTimer.Start(); animStart = Environment.TickCount; }
-            }
-            Invalidate();
-            try
-            {
-                if (calView == CalView.Year)
-                {
-                    await YearRequest(viewYear);
-                    if (request != loadRequest) return;
-                }
-                else
-                {
-                    await MonthRequest(viewYear, viewMonth);
-                    if (request != loadRequest) return;
-                }
-            }
-            catch
-            {
-                if (request != loadRequest) return;
-                loading = false;
-                if (DetailsOpen) ShowSessionError();
-                return;
-            }
-            finally { if (request != loadRequest) ForgetOtherRequests(); }
-            loading = false;
-            if (monthData == null || calView == CalView.Month || yearData != null)
-                SyncData();
-            Invalidate();
         }
 
         private void RefreshCalendarData()
@@ -218,9 +146,9 @@ namespace RallaVan
 
             string period = PdfPeriod();
             pdf.Text(50, 108, L10n.F("pdf.title", char.ToUpperInvariant(period[0]) + period.Substring(1)), 18, true);
-            pdf.Text(50, 128, Session.DisplayName + " (" + Session.User + ")", 11, grey: 0.35f);
+            pdf.Text(50, 128, Session.DisplayName + " (" + Session.User + ")", 11, gray: 0.35f);
             DateTime now = DateTime.Now;
-            pdf.Text(50, 144, L10n.F("pdf.generated", Dates.Full(now).ToLower(L10n.Culture), now.ToString("HH:mm")), 9, grey: 0.5f);
+            pdf.Text(50, 144, L10n.F("pdf.generated", Dates.Full(now).ToLower(L10n.Culture), now.ToString("HH:mm")), 9, gray: 0.5f);
             pdf.Rect(50, MiniH, 495, 3, 0.9843137f, 0.6901961f, 0.23137255f);
 
             bool year = DetailsOpen && calView == CalView.Year;
@@ -253,7 +181,7 @@ namespace RallaVan
             float[] tileX = { 50, 173.75f, 297.5f, 421.25f };
             for (int i = 0; i < 4; i++)
             {
-                pdf.Text(tileX[i], 182, labels[i], 9, grey: 0.45f);
+                pdf.Text(tileX[i], 182, labels[i], 9, gray: 0.45f);
                 pdf.Text(tileX[i], AdVisualHeight, values[i], RowIconLeft, true);
             }
 
@@ -271,7 +199,7 @@ namespace RallaVan
                 for (int i = 0; i < row.Length; i++) pdf.Text(cols[i], y, row[i], 9, i == 0, 0.1f);
                 pdf.Line(50, y + 6, 545, y + 6, 0.88f, 0.5f);
             }
-            pdf.Text(50, 812, L10n.T("pdf.footer"), 8, grey: 0.55f);
+            pdf.Text(50, 812, L10n.T("pdf.footer"), 8, gray: 0.55f);
             return pdf;
         }
 
@@ -349,7 +277,7 @@ namespace RallaVan
             if (!HoverIsClickable()) return;
             viewMonth = hoverDay != null ? hoverDay.Date.Month : hoverMonthTitle;
             calView = CalView.Month;
-            StartLoad();
+            BeginViewLoad();
             PlaceNearTray();
         }
 
@@ -362,14 +290,7 @@ namespace RallaVan
             foreach (PanelButton b in calendarButtons) DrawButton(g, b);
             DrawSwipePages(g);
             DrawFooter(g);
-            if (hoverDay != null && hoverDay.Kind != DayKind.None) DrawPopover(g, hoverDay, hoverCell);
-        }
-
-        private IEnumerable<RectangleF> StatTiles()
-        {
-            const float o = 24, t = 545, tile = (t - o - 10) / 4;
-            for (int i = 0; i < 4; i++)
-                yield return new RectangleF(o + i * (tile + StatTileGap), StatsTop, tile, StatTileH);
+            if (hoverDay != null && hoverDay.Kind != DayKind.Future) DrawPopover(g, hoverDay, hoverCell);
         }
 
         private void DrawStats(Graphics g, PeriodStats s, string daysLabel)
@@ -377,7 +298,7 @@ namespace RallaVan
             string[] values = { FormatDuration(s.Total), s.WorkedDays.ToString(), FormatDuration(s.Average), s.Incidents.ToString() };
             string[] labels = { L10n.T("stats.hours"), daysLabel, L10n.T("stats.average"), L10n.T("stats.incidents") };
             Color[] colors = { AccentText, TimeColor, TimeColor, s.Incidents > 0 ? Error : Success };
-            List<RectangleF> tiles = new List<RectangleF>(StatTiles());
+            List<RectangleF> tiles = new List<RectangleF>(StatsCells());
             string[][] lines = new string[4][];
             bool twoLines = false;
             for (int i = 0; i < 4; i++)
@@ -416,12 +337,12 @@ namespace RallaVan
             foreach (DayRecord d in data.Days)
             {
                 RectangleF cell = MonthCell(d.Date);
-                bool dim = d.Kind == DayKind.None || d.Kind == DayKind.Weekend;
+                bool dim = d.Kind == DayKind.Future || d.Kind == DayKind.Weekend;
                 bool hovered = d == hoverDay && d.Kind != DayKind.Future;
                 FillRounded(g, cell, hovered ? SecondaryHover : dim ? CellFillDim : CellFill, 6);
                 if (d.Date == today) StrokeRounded(g, cell, AccentOrange, ShotScale, 6);
                 float x = cell.Left + cell.Width / 2;
-                Color center = d.Kind == DayKind.None ? Disabled : d.Kind == DayKind.Weekend || d.Kind == DayKind.Holiday ? Muted
+                Color center = d.Kind == DayKind.Future ? Disabled : d.Kind == DayKind.Weekend || d.Kind == DayKind.Holiday ? Muted
                     : d.Date == today ? TimeColor : CellText;
                 DrawText(g, d.Date.Day.ToString(), RowIconLeft, center, x, cell.Top + 12);
                 string line = null;
@@ -470,7 +391,7 @@ namespace RallaVan
                 }
                 bool bright = heat.GetBrightness() > 0.35f;
                 DrawText(g, d.Date.Day.ToString(), CardRadius,
-                    bright ? Color.FromArgb(25, 25, 25) : d.Kind == DayKind.None ? Disabled : Muted,
+                    bright ? Color.FromArgb(25, 25, 25) : d.Kind == DayKind.Future ? Disabled : Muted,
                     rect.Left + rect.Width / 2, rect.Top + rect.Height / 2, Align.Center, "0");
             }
         }
@@ -493,7 +414,7 @@ namespace RallaVan
         {
             using (GraphicsPath bars = new GraphicsPath())
             {
-                foreach (RectangleF rect in StatTiles())
+                foreach (RectangleF rect in StatsCells())
                 {
                     FillRounded(g, rect, TileFill, 8);
                     float cx = rect.Left + rect.Width / 2;

@@ -7,8 +7,14 @@ namespace RallaVan
 {
   internal static class NativeMethods
   {
-    [DllImport("user32.dll")]
-    public static extern bool SetForegroundWindow(IntPtr hWnd);
+    [DllImport("user32.dll", EntryPoint = "SetForegroundWindow")]
+    static extern bool SetForegroundWindowNative(IntPtr hWnd);
+
+    public static void SetForegroundWindow(IntPtr hWnd)
+    {
+      try { SetForegroundWindowNative(hWnd); }
+      catch (Exception) {} // not supported: treat as default
+    }
 
     [StructLayout(LayoutKind.Sequential)]
     struct POINT
@@ -27,7 +33,8 @@ namespace RallaVan
 
     public static void SetCueBanner(IntPtr textBox, string text)
     {
-      SendMessage(textBox, EM_SETCUEBANNER, (IntPtr)1, text);
+      try { SendMessage(textBox, EM_SETCUEBANNER, (IntPtr)1, text); }
+      catch (Exception) {} // not supported: treat as default
     }
 
     const uint MONITOR_DEFAULTTONEAREST = 2;

@@ -144,6 +144,14 @@ internal sealed partial class ClockForm : Form
     static Color CellText { get { return P.CellText; } }
     static Color Error { get { return P.Error; } }
     static Color InputFill { get { return P.InputFill; } }
+    static Color TileFill { get { return P.TileFill; } }
+    static Color CellFill { get { return P.CellFill; } }
+    static Color CellFillDim { get { return P.CellFillDim; } }
+    static Color SkeletonBase { get { return P.SkeletonBase; } }
+    static Color SkeletonShine { get { return P.SkeletonShine; } }
+    static Color PopoverFill { get { return P.PopoverFill; } }
+    static Color PopoverBorder { get { return P.PopoverBorder; } }
+    static Color HolidayColor { get { return P.Holiday; } }
 
     private readonly List<Ad> ads = new List<Ad>();
     private readonly Dictionary<string, Task<MonthData>> monthRequests = new Dictionary<string, Task<MonthData>>();
@@ -195,15 +203,15 @@ internal sealed partial class ClockForm : Form
         logoColor = Assets.LoadImage("logo_color.png");
         logisoso = Assets.Logisoso;
 
-        punchButton = new PanelButton { Primary = true, Click = OnPunch };
+        punchButton = new PanelButton { Primary = true, Click = PunchAsync };
         detailsButton = new PanelButton { Click = OnToggleDetails, GlyphRight = true };
-        pdfButton = new PanelButton { Text = "PDF", Click = OnPdf, Glyph = '\uE415' };
+        pdfButton = new PanelButton { Text = "PDF", Click = DownloadPdfAsync, Glyph = '\uE415' };
         profileButton = new PanelButton { Text = "", Ghost = true, Click = delegate { TogglePanel(Panel.Profile); } };
         minimizeButton = new PanelButton { Text = "", Ghost = true, Click = HideClock, Glyph = '\uE15B' };
         settingsButton = new PanelButton { Text = "", Ghost = true, Click = OnSettings, Glyph = '\uE8B8' };
         helpButton = new PanelButton { Text = "", Ghost = true, Click = delegate { TogglePanel(Panel.Help); }, Glyph = '\uE8FD' };
         sessionButtons = new List<PanelButton> { punchButton, detailsButton, pdfButton, helpButton, settingsButton, profileButton, minimizeButton };
-        loginButton = new PanelButton { Primary = true, Click = OnLogin, Glyph = '\uE5C8', GlyphRight = true };
+        loginButton = new PanelButton { Primary = true, Click = SubmitLoginAsync, Glyph = '\uE5C8', GlyphRight = true };
         loginButtons = new List<PanelButton> { loginButton, settingsButton, minimizeButton };
 
         InitAd();
@@ -431,72 +439,9 @@ internal sealed partial class ClockForm : Form
         Invalidate();
     }
 
-    async void OnPunch()
-    {
-        if (!ApiClient.Configured)
-        {
-            ShowStatus(L10n.T("status.noconnection"), Error);
-            return;
-        }
-        Telemetry.Track("punch");
-        punchButton.Enabled = false;
-        string previous = punchButton.Text;
-        punchButton.Text = L10n.T("punch.sending");
-        Invalidate();
-        Punch result = await Task.Run(() => Session.Punch());
-        punchButton.Enabled = true;
-        punchButton.Text = previous;
-        if (result == null)
-        {
-            ShowStatus(L10n.T("status.punchrecorded"), Error);
-            return;
-        }
-        string seen = L10n.F(result.In == DateTime.MinValue ? "status.entrySeen" : "status.exitSeen", result.At.ToString("HH:mm"));
-        ShowStatus(seen + L10n.T(Session.Offline ? "status.queued" : "status.onserver"), Success);
-    }
-
     private void OnFichajesChanged(object sender, EventArgs e)
     {
         RefreshCalendarData();
-        Invalidate();
-    }
-
-    async void OnLogin()
-    {
-        string user = userBox.Text.Trim();
-        string pass = passBox.Text;
-        if (user.Length == 0 || pass.Length == 0)
-        {
-            loginError = L10n.T("login.fill");
-            Invalidate();
-            return;
-        }
-        loginError = null;
-        loggingIn = true;
-        loginButton.Enabled = userBox.Enabled = passBox.Enabled = false;
-        loginButton.Text = L10n.T("login.connecting");
-        Invalidate();
-        string error = await Task.Run(() => Session.TryLogin(user, pass));
-        loggingIn = false;
-        loginButton.Enabled = userBox.Enabled = passBox.Enabled = true;
-        loginButton.Text = L10n.T("login");
-        if (error == null)
-        {
-            FocusLogin();
-            Invalidate();
-            return;
-        }
-        if (error.StartsWith("CONNECTION:"))
-        {
-            loginError = L10n.F("login.connecerror", error.Substring(11));
-            passBox.Focus();
-        }
-        else
-        {
-            loginError = error;
-            passBox.Clear();
-            passBox.Focus();
-        }
         Invalidate();
     }
 
@@ -534,49 +479,6 @@ internal sealed partial class ClockForm : Form
         else ResetCalendar();
         hovered = pressed = null;
         PlaceNearTray();
-    }
-
-    async void OnPdf()
-    {
-        if (!ApiClient.Configured) { ShowStatus(L10n.T("status.nopdfconnection"), Error); return; }
-        string kind = PdfKind();
-        Telemetry.Track("pdf_open", "tipo", kind);
-        if (!AskEmailAddress(kind, L10n.T("pdf.question"))) return;
-        string kindLabel = PdfMenuItems[1 - calIndex];
-        pdfPending = true;
-        EnableCalendar(calMonth);
-        ShowStatus(L10n.F("pdf.sending", kindLabel), Accent);
-        PdfResult result = await Task.Run(delegate { return ApiClient.SendPdf(Username, year, month, emailDelivery, kind); });
-        pdfPending = false;
-        bool done = result.Ok && result.Sent;
-        EnableCalendar(calMonth);
-        string error;
-        if (done) error = null;
-        else if (result.Step == "pdf" || result.Step == "rpa-ejecutar") error = "couldn't make the PDF";
-        else if (result.Step == "email") error = "the mail server didn't accept it";
-        else if (result.Step == "codigo") error = "the expense report couldn't be created (" + (result.Message ?? "") + ")";
-        else if (result.Step == "expense-import") error = "the expense report import didn't go through";
-        else if (result.Step == "notfound") error = "the PDF wasn't available after forcing generation";
-        else if (result.Step == "error") error = result.Started ? null : (result.Message ?? "error");
-        else if (result.Duplicate) error = "it's already being processed for this period";
-        else if (result.Step == "internal") error = "internal error";
-        else error = null;
-
-        string message;
-        Color color;
-        if (error == null)
-        {
-            message = result.Started
-                ? L10n.F("pdf.startedmail", kindLabel, emailDelivery)
-                : L10n.F("pdf.alreadymail", kindLabel, emailDelivery);
-            color = kind == "year" ? AccentYellow : AccentOrange;
-        }
-        else
-        {
-            message = L10n.F("pdf.failed", kindLabel, error);
-            color = Error;
-        }
-        ShowStatus(message, color);
     }
 
     string PdfKind()

@@ -107,13 +107,13 @@ namespace RallaVan {
             catch (ApiException ex) { if (ex.Status != 401) throw; return SupportApi.Send(method, path, Token(true), body); }
         }
 
-        public async static Task<int> CreateAsync(string subject, int category, string text) {
+        public async static Task<int> CreateAsync(string subject, int category, string text, Attachment attachment) {
             CheckOwner();
             int id = 0; var cat = Categories[category].Substring(4);
             await Call(() => {
                 var r = Send("POST", "v1/client/tickets", new Dictionary<string, object> {
                     { "subject", subject }, { "body", text }, { "lang", L10n.Code }, { "category", cat },
-                    { "device", "windows " + typeof(SupportDesk).Assembly.GetName().Version }
+                    { "device", attachment != null ? attachment.Device : null }
                 }) as Dictionary<string, object>;
                 id = Api.Int(r, "id"); if (id == 0) id = Api.Int(SupportApi.Obj(r, "ticket"), "id");
             });
@@ -155,6 +155,24 @@ namespace RallaVan {
             Telemetry.Track("support_ticket", "action", "rate", "score", score.ToString(CultureInfo.InvariantCulture));
         }
 
+        // The views' forms: each awaits null, or the error to show.
+        public static Task<string> Create(int category, string subject, string message, Attachment attachment) {
+            return Try(() => CreateAsync(subject, category, message, attachment));
+        }
+        public static Task<string> Reply(int ticketId, string text) { return Try(() => ReplyAsync(Get(ticketId), text)); }
+        public static Task<string> Resolve(int ticketId) { return Try(() => CloseAsync(Get(ticketId))); }
+        public static Task<string> Rate(int ticketId, int score, string comment) { return Try(() => RateAsync(Get(ticketId), score, comment)); }
+
+        static async Task<string> Try(Func<Task> call) {
+            try { await call(); return null; } catch (Exception ex) { return Api.Message(ex); }
+        }
+
+        // The account's tickets in the order they were opened: the newest is the last.
+        public static List<Ticket> Tickets { get { CheckOwner(); return tickets.OrderBy(t => t.Id).ToList(); } }
+
+        // What goes with a new ticket besides its text: the device data, when the user lets it.
+        public sealed class Attachment { public string Device; }
+
         // Runs the action off the UI thread, then reloads the account's tickets.
         static async Task Call(System.Action action) {
             var user = owner; var snapshot = cache;
@@ -176,6 +194,7 @@ namespace RallaVan {
             public string Target = "ambos";
             public bool AllowsComment { get { return CommentMode != "no"; } }
             public bool CommentRequired(int score) { return CommentMode == "obligatorio_bajo" && CommentBelow > 0 && score < CommentBelow; }
+            public bool SubmitInvalid(int score, string comment) { return CommentRequired(score) && string.IsNullOrWhiteSpace(comment); }
             public bool Wanted(bool byBot) { return Enabled && (Target == "ambos" || (Target == "bot") == byBot); }
         }
         public static RatingRules Rules { get; private set; }

@@ -198,6 +198,9 @@ namespace RallaVan
             Add("rate.later", "Ahora no", "Ara no", "Orain ez");
             Add("rate.star", "{0} de {1}", "{0} de {1}", "{1}-tik {0}");
             Add("rate.pick", "Elige de 1 a {0} estrellas", "Tria d'1 a {0} estrelles", "Aukeratu 1etik {0}era izar");
+            Add("rate.comment.error", "Cuéntanos qué ha fallado para enviar esta valoración", "Explica'ns què ha fallat per enviar aquesta valoració", "Kontatu zer ez den ondo joan balorazio hau bidaltzeko");
+            Add("rate.error", "No se pudo enviar la valoración. Inténtalo de nuevo.", "No s'ha pogut enviar la valoració. Torna-ho a provar.", "Ezin izan da balorazioa bidali. Saiatu berriro.");
+            Add("previous", "Anterior", "Anterior", "Aurrekoa");
             Add("rate.thanks", "Gracias por tu valoración", "Gràcies per la teva valoració", "Eskerrik asko zure balorazioagatik");
             Add("ticket.category", "Tema", "Tema", "Arloa");
             Add("ticket.subject", "Asunto", "Assumpte", "Gaia");

@@ -143,7 +143,10 @@ namespace RallaVan {
 
         public static string DownloadsFolder() {
             IntPtr p;
-            if (SHGetKnownFolderPath(FolderDownloads, 0, IntPtr.Zero, out p) != 0)
+            int hr;
+            try { hr = SHGetKnownFolderPath(FolderDownloads, 0, IntPtr.Zero, out p); }
+            catch (Exception) { hr = -1; p = IntPtr.Zero; } // not supported: treat as default
+            if (hr != 0)
                 return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
             try { return Interop.Marshal.PtrToStringUni(p); }
             finally { Interop.Marshal.FreeCoTaskMem(p); }

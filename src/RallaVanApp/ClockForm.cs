@@ -14,7 +14,6 @@ namespace RallaVan
     // Ventana flotante sin bordes que muestra fecha, hora y estado del marcaje.
     internal sealed partial class ClockForm : Form
     {
-        private sealed class Ad { public double Length; public Action<Graphics, double> Draw; }
 
         const double IntroWipeMs = 750;
         const double IntroShineAt = 600;

@@ -243,10 +243,10 @@ namespace RallaVan
                 }
             }
             if (date > now.Date) r.Kind = DayKind.Future;
-            else if (r.Punches.Count > 0) r.Kind = open ? (date == now.Date ? DayKind.InProgress : DayKind.Unfinished) : (r.Worked >= r.Expected - TimeSpan.FromMinutes(15) ? DayKind.Complete : DayKind.Incomplete);
+            else if (r.Punches.Count > 0) r.Kind = open ? (date == now.Date ? DayKind.Working : DayKind.Incident) : (r.Worked >= r.Expected - TimeSpan.FromMinutes(15) ? DayKind.Complete : DayKind.Partial);
             else if (r.Holiday != null) r.Kind = DayKind.Holiday;
             else if (weekend || r.Expected == TimeSpan.Zero) r.Kind = DayKind.Weekend;
-            else r.Kind = date == now.Date ? DayKind.Today : DayKind.Missing;
+            else r.Kind = date == now.Date ? DayKind.Pending : DayKind.Missing;
             return r;
         }
 
