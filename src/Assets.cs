@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.IO;
-using System.Windows.Forms;
 
 namespace RallaVan
 {
@@ -14,7 +13,7 @@ namespace RallaVan
     {
         static string Dir
         {
-            get { return Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "Assets"); }
+            get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Assets"); }
         }
 
         public static FontFamily Logisoso

@@ -94,9 +94,10 @@ namespace RallaVan
                 float finalX = v.Left + BoxFinalSize / 2f + 4f;
                 var box = Scale(Around(new PointF(Lerp(centre.X, finalX, k), centre.Y), Lerp(BoxSpinSize, BoxFinalSize, k)));
                 var sq = new SizeF(BoxImageSize, BoxImageSize);
+                var q = BoxScreenFit;
                 if (boxImage != null) g.DrawImage(boxImage, box);
                 PaintBoxScreen(t >= BoxFobArrive && t < BoxOkUntil);
-                MapScreen(g, boxScreen, AdAt(box, sq, BoxScreenTL), AdAt(box, sq, BoxScreenTR), AdAt(box, sq, BoxScreenBL));
+                MapScreen(g, boxScreen, AdAt(box, sq, q[0]), AdAt(box, sq, q[1]), AdAt(box, sq, q[2]));
                 if (boxFob != null)
                     DrawFob(g, t, AdAt(box, sq, BoxReader), BoxFobHeight * scale, BoxFobIn, BoxFobArrive, BoxFobOut, BoxFobGone);
             }
@@ -109,7 +110,8 @@ namespace RallaVan
         // Rehace la pantalla de la caja solo cuando cambia su estado o la escala.
         void PaintBoxScreen(bool ok)
         {
-            var size = QuadSize(BoxScreenTL, BoxScreenTR, BoxScreenBL);
+            var q = BoxScreenFit;
+            var size = QuadSize(q[0], q[1], q[2]);
             float k = BoxSpinSize * scale / BoxImageSize;
             if (boxScreen != null && ok == boxScreenOk && boxScreen.Width == Math.Max(1, (int)Math.Ceiling(size.Width * k))) return;
             boxScreenOk = ok;
@@ -118,8 +120,7 @@ namespace RallaVan
 
         void PaintBoxLcd(Graphics g, SizeF s, bool ok)
         {
-            using (var fill = new SolidBrush(ok ? BoxLcdOk : BoxLcd))
-                g.FillRectangle(fill, Scale(new RectangleF(PointF.Empty, s)));
+            FillScreen(g, s, ok ? BoxLcdOk : BoxLcd);
             if (!ok)
             {
                 DrawText(g, BoxTime, s.Height * 0.36f, LcdText, s.Width / 2f, s.Height / 2f, Align.Center, "0");
@@ -128,7 +129,7 @@ namespace RallaVan
             float em = s.Height * 0.22f;
             DrawGlyph(g, MaterialIcon.CheckCircle, s.Width / 2f - em / 2f, s.Height * 0.26f, em, Success);
             DrawText(g, BoxTime, s.Height * 0.2f, LcdText, s.Width / 2f, s.Height * 0.56f, Align.Center, "0");
-            DrawText(g, L10n.T("ad.box.screen"), s.Height * 0.085f, Success, s.Width / 2f, s.Height * 0.8f, Align.Center, "D", s.Width * 0.9f);
+            DrawText(g, L10n.T("ad.box.screen"), s.Height * 0.1f, Success, s.Width / 2f, s.Height * 0.8f, Align.Center, "D", s.Width * 0.9f);
         }
 
         // Aviso del fichaje en el móvil: cae desde arriba a la derecha de la caja y se desvanece.
@@ -195,7 +196,7 @@ namespace RallaVan
             DrawScreen(g, ref adScreenR, pic, canvas, TabletScreenR, (bg, s) => PaintKiosk(bg, s, t));
             if (boxFob != null)
             {
-                var q = TabletScreenR;
+                var q = ScreenFit(TabletScreenR);
                 float fobW = TabletFobScreens * QuadSize(q[0], q[1], q[2]).Width * pic.Width / canvas.Width;
                 DrawFob(g, t, AdAt(pic, canvas, AdUv(q, TabletReaderUv)), fobW * boxFob.Height / boxFob.Width,
                         TabletFobIn, TabletFobArrive, TabletFobOut, TabletFobGone);
@@ -205,11 +206,11 @@ namespace RallaVan
                        TabletTextIn, TabletTextOut);
         }
 
-        // Panel de la jornada: el contador arranca con el fichaje del quiosco y la barra de hoy crece.
+        // Panel de la jornada, a la izquierda (el quiosco tapa la derecha): el contador arranca con
+        // el fichaje del quiosco y la barra de hoy crece.
         void PaintDashboard(Graphics g, SizeF s, double t)
         {
-            using (var fill = new SolidBrush(BoxLcd))
-                g.FillRectangle(fill, Scale(new RectangleF(PointF.Empty, s)));
+            FillScreen(g, s, BoxLcd);
             var logo = logoWhite;
             if (logo != null)
             {
@@ -217,12 +218,12 @@ namespace RallaVan
                 g.DrawImage(logo, Scale(new RectangleF(s.Width * 0.05f, s.Height * 0.06f, h * logo.Width / logo.Height, h)));
             }
             bool on = t >= TabletFobArrive;
-            DrawText(g, WorkedText(on ? t - TabletFobArrive : 0), s.Height * 0.2f, on ? AccentOrange : LcdDim,
-                     s.Width / 2f, s.Height * 0.38f, Align.Center, "0");
+            DrawText(g, WorkedText(on ? t - TabletFobArrive : 0), s.Height * 0.15f, on ? AccentOrange : LcdDim,
+                     s.Width * 0.05f, s.Height * 0.36f, Align.Left, "0", s.Width * 0.42f);
             // La semana: cuatro días completos y hoy.
             float[] days = { 0.92f, 1f, 0.85f, 0.97f, 0.06f + 0.2f * Phase(t, TabletFobArrive, 4000) };
-            float bw = s.Width * 0.09f, gap = s.Width * 0.06f, max = s.Height * 0.3f, bottom = s.Height * 0.88f;
-            float left = (s.Width - 5 * bw - 4 * gap) / 2f;
+            float bw = s.Width * 0.05f, gap = s.Width * 0.03f, max = s.Height * 0.3f, bottom = s.Height * 0.88f;
+            float left = s.Width * 0.05f;
             for (int i = 0; i < days.Length; i++)
                 FillRounded(g, new RectangleF(left + i * (bw + gap), bottom - max * days[i], bw, max * days[i]),
                             i == days.Length - 1 ? AccentOrange : Success, bw * 0.25f);
@@ -232,8 +233,7 @@ namespace RallaVan
         void PaintKiosk(Graphics g, SizeF s, double t)
         {
             bool ok = t >= TabletFobArrive && t < TabletOkUntil;
-            using (var fill = new SolidBrush(ok ? BoxLcdOk : BoxLcd))
-                g.FillRectangle(fill, Scale(new RectangleF(PointF.Empty, s)));
+            FillScreen(g, s, ok ? BoxLcdOk : BoxLcd);
             var c = new PointF(TabletReaderUv.X * s.Width, TabletReaderUv.Y * s.Height);
             float cx = s.Width * 0.3f;
             if (ok)
@@ -291,6 +291,22 @@ namespace RallaVan
             return new PointF(pic.Left + p.X * pic.Width / canvas.Width, pic.Top + p.Y * pic.Height / canvas.Height);
         }
 
+        static PointF[] BoxScreenFit
+        {
+            get { return ScreenFit(new[] { BoxScreenTL, BoxScreenTR, BoxScreenBL, BoxScreenBR }); }
+        }
+
+        // Paralelogramo (TL, TR, BL) que mejor se ajusta a las cuatro esquinas TL, TR, BL, BR:
+        // el error de la perspectiva se reparte entre ellas en vez de caer todo en BR.
+        static PointF[] ScreenFit(PointF[] q)
+        {
+            var a = new PointF((q[1].X - q[0].X + q[3].X - q[2].X) / 2f, (q[1].Y - q[0].Y + q[3].Y - q[2].Y) / 2f);
+            var b = new PointF((q[2].X - q[0].X + q[3].X - q[1].X) / 2f, (q[2].Y - q[0].Y + q[3].Y - q[1].Y) / 2f);
+            var o = new PointF((q[0].X + q[1].X + q[2].X + q[3].X) / 4f - (a.X + b.X) / 2f,
+                               (q[0].Y + q[1].Y + q[2].Y + q[3].Y) / 4f - (a.Y + b.Y) / 2f);
+            return new[] { o, new PointF(o.X + a.X, o.Y + a.Y), new PointF(o.X + b.X, o.Y + b.Y) };
+        }
+
         // Punto uv dentro del paralelogramo TL, TR, BL de una pantalla.
         static PointF AdUv(PointF[] q, PointF uv)
         {
@@ -312,6 +328,11 @@ namespace RallaVan
         static RectangleF Circle(PointF c, float r)
         {
             return new RectangleF(c.X - r, c.Y - r, 2f * r, 2f * r);
+        }
+
+        void FillScreen(Graphics g, SizeF s, Color c)
+        {
+            using (var fill = new SolidBrush(c)) g.FillRectangle(fill, Scale(new RectangleF(PointF.Empty, s)));
         }
 
         static Color Alpha(Color c, float a)
@@ -359,8 +380,9 @@ namespace RallaVan
             if (screen != null) g.DrawImage(screen, new[] { tl, tr, bl });
         }
 
-        void DrawScreen(Graphics g, ref Bitmap bmp, RectangleF pic, SizeF canvas, PointF[] quad, Action<Graphics, SizeF> paint)
+        void DrawScreen(Graphics g, ref Bitmap bmp, RectangleF pic, SizeF canvas, PointF[] corners, Action<Graphics, SizeF> paint)
         {
+            var quad = ScreenFit(corners);
             bmp = PaintScreen(bmp, QuadSize(quad[0], quad[1], quad[2]), pic.Width / canvas.Width, paint);
             MapScreen(g, bmp, AdAt(pic, canvas, quad[0]), AdAt(pic, canvas, quad[1]), AdAt(pic, canvas, quad[2]));
         }
