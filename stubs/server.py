@@ -395,8 +395,6 @@ class Handler(BaseHTTPRequestHandler):
 
     # request helpers
     def body(self):
-        if not hasattr(self, "_body"):
-            self._body = self.rfile.read(int(self.headers.get("Content-Length") or 0))
         return self._body
 
     def form(self):
@@ -427,7 +425,8 @@ class Handler(BaseHTTPRequestHandler):
 
     def dispatch(self, method):
         path = urlsplit(self.path).path.lstrip("/")
-        self.body()                     # always consume the body (keep-alive)
+        # Always consume this request's body (keep-alive: the handler serves several requests).
+        self._body = self.rfile.read(int(self.headers.get("Content-Length") or 0))
         try:
             with LOCK:
                 for verb, pattern, fn in ROUTES:

@@ -77,6 +77,29 @@ namespace RallaVan.Tests
 
         public void Logout() { Ui(() => Session.Logout("test")); }
 
+        // A click where a person would click: the middle of one of the form's buttons, through its mouse events.
+        public void Click(string button)
+        {
+            Ui(() =>
+            {
+                var r = (System.Drawing.RectangleF)Get(Get(Clock, button), "Bounds");
+                float scale = (float)Get(Clock, "scale");
+                var e = new MouseEventArgs(MouseButtons.Left, 1, (int)((r.Left + r.Width / 2) * scale), (int)((r.Top + r.Height / 2) * scale), 0);
+                Call(Clock, "OnMouseMove", e);
+                Call(Clock, "OnMouseDown", e);
+                Call(Clock, "OnMouseUp", e);
+            });
+        }
+
+        // The built program, run as a person runs it; its exit code.
+        public int Run(string args, int ms = 60000)
+        {
+            var p = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RallaVan.exe") + "\" " + args)
+                { UseShellExecute = false });
+            if (!p.WaitForExit(ms)) { p.Kill(); throw new TimeoutException(args); }
+            return p.ExitCode;
+        }
+
         // The stub's own inspection and agent calls.
         public Dictionary<string, object> Stub(string method, string path, string body = null)
         {
