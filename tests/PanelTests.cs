@@ -1,0 +1,86 @@
+using System;
+using System.Linq;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Xunit;
+
+namespace RallaVan.Tests
+{
+    // The panels' rows and the settings menus, through ClockForm's and SettingsMenu's own controls.
+    [Collection("app")]
+    public sealed class PanelTests
+    {
+        readonly Harness app;
+        public PanelTests(Harness app) { this.app = app; }
+
+        object Field(string name) { return Harness.Get(app.Clock, name); }
+
+        // The row of a panel's cards with the given label.
+        object Row(string cards, string label)
+        {
+            foreach (object card in (Array)Field(cards))
+                foreach (object row in (Array)Harness.Get(card, "Rows"))
+                    if ((string)Harness.Get(row, "Label") == label) return row;
+            throw new ArgumentException(label);
+        }
+
+        void Press(object button) { app.Ui(() => ((Action)Harness.Get(button, "Click"))()); }
+
+        [Fact]
+        public void ALanguageChosenInTheMenuRelabelsTheWindowAndIsKept()
+        {
+            var menu = (SettingsMenu)Field("settingsMenu");
+            app.Ui(() => ((ToolStripMenuItem)menu.LanguageStrip.Items[1]).PerformClick());
+            Assert.Equal("ca", L10n.Code);
+            Assert.Equal("Detalls", Harness.Get(Field("detailsButton"), "Text"));
+            Assert.Equal("ca", AppSettings.Read(AppSettings.LanguageValue));
+            app.Ui(() => menu.Update());
+            Assert.True(menu.LanguageItem.MenuItems[1].Checked);
+            Assert.Equal("Idioma", menu.LanguageItem.Text);
+            app.Ui(() => menu.LanguageItem.MenuItems[2].PerformClick());
+            Assert.Equal("eu", L10n.Code);
+            app.Ui(() => L10n.Set("es"));
+        }
+
+        [Fact]
+        public void AThemeSegmentSetsAndKeepsTheMode()
+        {
+            var segments = (Array)Field("themeButtons");
+            Press(segments.GetValue(2));
+            Assert.Equal(ThemeMode.Dark, Palette.Mode);
+            Assert.Same(Palette.Dark, Palette.Current);
+            Assert.Equal("dark", AppSettings.Read(AppSettings.ThemeValue));
+            Press(segments.GetValue(0));
+            Assert.Equal(ThemeMode.System, Palette.Mode);
+            Assert.Null(AppSettings.Read(AppSettings.ThemeValue));
+        }
+
+        [Fact]
+        public void TheAutostartRowWritesAndRemovesTheRunValue()
+        {
+            object row = Row("settingsCards", "tray.autostart");
+            Func<object> run = () =>
+            {
+                using (var key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+                    return key == null ? null : key.GetValue("RallaVan");
+            };
+            bool before = Autostart.IsEnabled();
+            Press(Harness.Get(row, "Button"));
+            Assert.Equal(!before, run() != null);
+            Assert.Equal(!before, ((Func<bool>)Harness.Get(row, "Toggle"))());
+            Press(Harness.Get(row, "Button"));
+            Assert.Equal(before, run() != null);
+        }
+
+        [Fact]
+        public void TheProfileRowsShowTheServersProfile()
+        {
+            app.Login("ana@rallavan.example", "rallavan");
+            string[] labels = { "profile.company", "profile.center", "profile.box" };
+            string[] values = labels.Select(l => ((Func<string>)Harness.Get(Row("profileCards", l), "Value"))()).ToArray();
+            Assert.Equal(new[] { "RallaVan Demo S.L.", "Oficina Barcelona", "Caja 01 · Recepción" }, values);
+            Press(Field("logoutButton"));
+            Assert.False(Session.IsLoggedIn);
+        }
+    }
+}

@@ -1,0 +1,98 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+using Xunit;
+
+namespace RallaVan.Tests
+{
+    // The clock window driven through its own mouse and keyboard handlers.
+    [Collection("app")]
+    public sealed class WindowTests
+    {
+        readonly Harness app;
+        public WindowTests(Harness app) { this.app = app; }
+
+        object Field(string name) { return Harness.Get(app.Clock, name); }
+
+        bool Key(Keys key)
+        {
+            return app.Ui(() =>
+            {
+                var msg = new Message();
+                return (bool)Harness.Call(app.Clock, "ProcessCmdKey", msg, key);
+            });
+        }
+
+        [Fact]
+        public void AClickOnThePunchButtonReachesTheServer()
+        {
+            app.Login("jon@rallavan.example", "rallavan");
+            app.Ui(() => Harness.Call(app.Clock, "LayoutButtons"));
+            bool was = Fichajes.IsWorking;
+            app.Click("punchButton");
+            app.Until(() => Fichajes.IsWorking != was);
+            app.Until(() => ((string)Field("statusText") ?? "").Contains(DateTime.Now.ToString("HH:")));
+        }
+
+        [Fact]
+        public void EnterInTheLoginFieldsSignsInAndEscapeHides()
+        {
+            app.Logout();
+            app.Ui(() =>
+            {
+                app.Clock.ShowClock();
+                ((TextBox)Field("userBox")).Text = "ana@rallavan.example";
+                ((TextBox)Field("passBox")).Text = "rallavan";
+            });
+            app.Until(() => !(bool)Field("splashing"));
+            app.Until(() => ((TextBox)Field("passBox")).Focus() && ((TextBox)Field("passBox")).Focused);
+            Assert.True(Key(Keys.Enter));
+            app.Until(() => Session.IsLoggedIn);
+            Assert.True(Key(Keys.Escape));
+            Assert.False(app.Ui(() => app.Clock.Visible));
+        }
+
+        [Fact]
+        public void TheCalendarAnswersHoverArrowsAndClicks()
+        {
+            app.Login("prova@rallavan.example", "prova");
+            app.Ui(() => { Harness.Call(app.Clock, "OnToggleDetails"); Harness.Call(app.Clock, "EndSplash"); });
+            app.Until(() => !(bool)Field("loading"));
+            DateTime today = DateTime.Today;
+            // Never past the current month; the left arrow goes one back.
+            Key(Keys.Right);
+            Assert.Equal(today.Month, Field("viewMonth"));
+            Key(Keys.Left);
+            Assert.Equal(today.AddMonths(-1).Month, Field("viewMonth"));
+            // The year view: a click on a month's title opens that month.
+            app.Ui(() => Harness.Call(app.Clock, "SwitchView", Enum.Parse(Field("calView").GetType(), "Year")));
+            app.Until(() => Field("yearData") != null);
+            Key(Keys.Left);
+            Assert.Equal(today.Year - 1, Field("viewYear"));
+            app.Until(() => Field("yearData") != null);
+            app.Ui(() =>
+            {
+                var title = (RectangleF)Harness.Call(app.Clock.GetType(), "MiniTitle", 3);
+                float scale = (float)Field("scale");
+                var e = new MouseEventArgs(MouseButtons.Left, 1, (int)((title.Left + 10) * scale), (int)((title.Top + 10) * scale), 0);
+                Harness.Call(app.Clock, "OnMouseMove", e);
+                Harness.Call(app.Clock, "OnMouseDown", e);
+                Harness.Call(app.Clock, "OnMouseUp", e);
+            });
+            Assert.Equal("Month", Field("calView").ToString());
+            Assert.Equal(3, Field("viewMonth"));
+            app.Until(() => Field("monthData") != null);
+            // Hovering a worked day shows its popover.
+            app.Ui(() =>
+            {
+                var data = (MonthData)Field("monthData");
+                DayRecord worked = data.Days.Find(d => d.Kind == DayKind.Complete);
+                var cell = (RectangleF)Harness.Call(app.Clock, "MonthCell", worked.Date);
+                float scale = (float)Field("scale");
+                Harness.Call(app.Clock, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, (int)((cell.Left + 5) * scale), (int)((cell.Top + 5) * scale), 0));
+                Assert.Same(worked, Field("hoverDay"));
+            });
+            app.Ui(() => Harness.Call(app.Clock, "OnToggleDetails"));
+        }
+    }
+}
