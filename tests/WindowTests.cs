@@ -92,6 +92,9 @@ namespace RallaVan.Tests
                 Harness.Call(app.Clock, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, (int)((cell.Left + 5) * scale), (int)((cell.Top + 5) * scale), 0));
                 Assert.Same(worked, Field("hoverDay"));
             });
+            // A horizontal wheel turn (WM_MOUSEHWHEEL) goes to the next month.
+            app.Ui(() => Harness.Call(app.Clock, "WndProc", Message.Create(app.Clock.Handle, 0x020E, (IntPtr)(240 << 16), IntPtr.Zero)));
+            Assert.Equal(4, Field("viewMonth"));
             app.Ui(() => Harness.Call(app.Clock, "OnToggleDetails"));
         }
     }
