@@ -52,7 +52,6 @@ namespace RallaVan
             if (Session.IsLoggedIn && SupportOpen) SupportMouseDown(ToBase(e.Location));
             SwipeMouseDown(e.Location);
             pressed = ButtonAt(e.Location);
-            if (pressed != null || !(ActiveControl is TextBox)) ActiveControl = null;
             Invalidate();
         }
 
