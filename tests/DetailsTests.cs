@@ -32,6 +32,22 @@ namespace RallaVan.Tests
         }
 
         [Fact]
+        public void AFailedLoadSaysSo()
+        {
+            app.Login("prova@rallavan.example", "prova");
+            string stub = Environment.GetEnvironmentVariable("RALLAVAN_API");
+            Environment.SetEnvironmentVariable("RALLAVAN_API", "http://127.0.0.1:9/");  // nothing listens there
+            try
+            {
+                app.Ui(() => Harness.Call(app.Clock, "OnToggleDetails"));
+                app.Until(() => !(bool)Field("loading"));
+            }
+            finally { Environment.SetEnvironmentVariable("RALLAVAN_API", stub); }
+            Assert.Equal(L10n.F("load.error", L10n.T("net.error")), Field("statusText"));
+            app.Ui(() => Harness.Call(app.Clock, "OnToggleDetails"));
+        }
+
+        [Fact]
         public void PeriodButtonsStopAtTodayAndThreeYearsBack()
         {
             app.Login("prova@rallavan.example", "prova");
