@@ -12,8 +12,6 @@ namespace RallaVan.Tests
         readonly Harness app;
         public DetailsTests(Harness app) { this.app = app; }
 
-        object Field(string name) { return Harness.Get(app.Clock, name); }
-
         [Fact]
         public void MonthAndYearStatsComeFromThePunches()
         {
@@ -40,10 +38,10 @@ namespace RallaVan.Tests
             try
             {
                 app.Ui(() => Harness.Call(app.Clock, "OnToggleDetails"));
-                app.Until(() => !(bool)Field("loading"));
+                app.Until(() => !(bool)app.Field("loading"));
             }
             finally { Environment.SetEnvironmentVariable("RALLAVAN_API", stub); }
-            Assert.Equal(L10n.F("load.error", L10n.T("net.error")), Field("statusText"));
+            Assert.Equal(L10n.F("load.error", L10n.T("net.error")), app.Field("statusText"));
             app.Ui(() => Harness.Call(app.Clock, "OnToggleDetails"));
         }
 
@@ -52,7 +50,7 @@ namespace RallaVan.Tests
         {
             app.Login("prova@rallavan.example", "prova");
             DateTime today = DateTime.Today;
-            Func<string, bool> enabled = b => (bool)Harness.Get(Field(b), "Enabled");
+            Func<string, bool> enabled = b => (bool)Harness.Get(app.Field(b), "Enabled");
             app.Ui(() => Harness.Call(app.Clock, "OnToggleDetails"));
             app.Ui(() => Harness.Call(app.Clock, "LayoutCalendarButtons"));
             Assert.False(enabled("nextButton"));

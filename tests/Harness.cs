@@ -77,6 +77,9 @@ namespace RallaVan.Tests
 
         public void Logout() { Ui(() => Session.Logout("test")); }
 
+        // A field of the program's ClockForm.
+        public object Field(string name) { return Get(Clock, name); }
+
         // A click where a person would click: the middle of one of the form's buttons, through its mouse events.
         public void Click(string button)
         {

@@ -13,12 +13,10 @@ namespace RallaVan.Tests
         readonly Harness app;
         public PanelTests(Harness app) { this.app = app; }
 
-        object Field(string name) { return Harness.Get(app.Clock, name); }
-
         // The row of a panel's cards with the given label.
         object Row(string cards, string label)
         {
-            foreach (object card in (Array)Field(cards))
+            foreach (object card in (Array)app.Field(cards))
                 foreach (object row in (Array)Harness.Get(card, "Rows"))
                     if ((string)Harness.Get(row, "Label") == label) return row;
             throw new ArgumentException(label);
@@ -29,10 +27,10 @@ namespace RallaVan.Tests
         [Fact]
         public void ALanguageChosenInTheMenuRelabelsTheWindowAndIsKept()
         {
-            var menu = (SettingsMenu)Field("settingsMenu");
+            var menu = (SettingsMenu)app.Field("settingsMenu");
             app.Ui(() => ((ToolStripMenuItem)menu.LanguageStrip.Items[1]).PerformClick());
             Assert.Equal("ca", L10n.Code);
-            Assert.Equal("Detalls", Harness.Get(Field("detailsButton"), "Text"));
+            Assert.Equal("Detalls", Harness.Get(app.Field("detailsButton"), "Text"));
             Assert.Equal("ca", AppSettings.Read(AppSettings.LanguageValue));
             app.Ui(() => menu.Update());
             Assert.True(menu.LanguageItem.MenuItems[1].Checked);
@@ -45,7 +43,7 @@ namespace RallaVan.Tests
         [Fact]
         public void AThemeSegmentSetsAndKeepsTheMode()
         {
-            var segments = (Array)Field("themeButtons");
+            var segments = (Array)app.Field("themeButtons");
             Press(segments.GetValue(2));
             Assert.Equal(ThemeMode.Dark, Palette.Mode);
             Assert.Same(Palette.Dark, Palette.Current);
@@ -79,7 +77,7 @@ namespace RallaVan.Tests
             string[] labels = { "profile.company", "profile.center", "profile.box" };
             string[] values = labels.Select(l => ((Func<string>)Harness.Get(Row("profileCards", l), "Value"))()).ToArray();
             Assert.Equal(new[] { "RallaVan Demo S.L.", "Oficina Barcelona", "Caja 01 · Recepción" }, values);
-            Press(Field("logoutButton"));
+            Press(app.Field("logoutButton"));
             Assert.False(Session.IsLoggedIn);
         }
     }

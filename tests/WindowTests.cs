@@ -12,8 +12,6 @@ namespace RallaVan.Tests
         readonly Harness app;
         public WindowTests(Harness app) { this.app = app; }
 
-        object Field(string name) { return Harness.Get(app.Clock, name); }
-
         bool Key(Keys key)
         {
             return app.Ui(() =>
@@ -31,7 +29,7 @@ namespace RallaVan.Tests
             bool was = Fichajes.IsWorking;
             app.Click("punchButton");
             app.Until(() => Fichajes.IsWorking != was);
-            app.Until(() => ((string)Field("statusText") ?? "").Contains(DateTime.Now.ToString("HH:")));
+            app.Until(() => ((string)app.Field("statusText") ?? "").Contains(DateTime.Now.ToString("HH:")));
         }
 
         [Fact]
@@ -41,11 +39,11 @@ namespace RallaVan.Tests
             app.Ui(() =>
             {
                 app.Clock.ShowClock();
-                ((TextBox)Field("userBox")).Text = "ana@rallavan.example";
-                ((TextBox)Field("passBox")).Text = "rallavan";
+                ((TextBox)app.Field("userBox")).Text = "ana@rallavan.example";
+                ((TextBox)app.Field("passBox")).Text = "rallavan";
             });
-            app.Until(() => !(bool)Field("splashing"));
-            app.Until(() => ((TextBox)Field("passBox")).Focus() && ((TextBox)Field("passBox")).Focused);
+            app.Until(() => !(bool)app.Field("splashing"));
+            app.Until(() => ((TextBox)app.Field("passBox")).Focus() && ((TextBox)app.Field("passBox")).Focused);
             Assert.True(Key(Keys.Enter));
             app.Until(() => Session.IsLoggedIn);
             Assert.True(Key(Keys.Escape));
@@ -57,44 +55,44 @@ namespace RallaVan.Tests
         {
             app.Login("prova@rallavan.example", "prova");
             app.Ui(() => { Harness.Call(app.Clock, "OnToggleDetails"); Harness.Call(app.Clock, "EndSplash"); });
-            app.Until(() => !(bool)Field("loading"));
+            app.Until(() => !(bool)app.Field("loading"));
             DateTime today = DateTime.Today;
             // Never past the current month; the left arrow goes one back.
             Key(Keys.Right);
-            Assert.Equal(today.Month, Field("viewMonth"));
+            Assert.Equal(today.Month, app.Field("viewMonth"));
             Key(Keys.Left);
-            Assert.Equal(today.AddMonths(-1).Month, Field("viewMonth"));
+            Assert.Equal(today.AddMonths(-1).Month, app.Field("viewMonth"));
             // The year view: a click on a month's title opens that month.
-            app.Ui(() => Harness.Call(app.Clock, "SwitchView", Enum.Parse(Field("calView").GetType(), "Year")));
-            app.Until(() => Field("yearData") != null);
+            app.Ui(() => Harness.Call(app.Clock, "SwitchView", Enum.Parse(app.Field("calView").GetType(), "Year")));
+            app.Until(() => app.Field("yearData") != null);
             Key(Keys.Left);
-            Assert.Equal(today.Year - 1, Field("viewYear"));
-            app.Until(() => Field("yearData") != null);
+            Assert.Equal(today.Year - 1, app.Field("viewYear"));
+            app.Until(() => app.Field("yearData") != null);
             app.Ui(() =>
             {
                 var title = (RectangleF)Harness.Call(app.Clock.GetType(), "MiniTitle", 3);
-                float scale = (float)Field("scale");
+                float scale = (float)app.Field("scale");
                 var e = new MouseEventArgs(MouseButtons.Left, 1, (int)((title.Left + 10) * scale), (int)((title.Top + 10) * scale), 0);
                 Harness.Call(app.Clock, "OnMouseMove", e);
                 Harness.Call(app.Clock, "OnMouseDown", e);
                 Harness.Call(app.Clock, "OnMouseUp", e);
             });
-            Assert.Equal("Month", Field("calView").ToString());
-            Assert.Equal(3, Field("viewMonth"));
-            app.Until(() => Field("monthData") != null);
+            Assert.Equal("Month", app.Field("calView").ToString());
+            Assert.Equal(3, app.Field("viewMonth"));
+            app.Until(() => app.Field("monthData") != null);
             // Hovering a worked day shows its popover.
             app.Ui(() =>
             {
-                var data = (MonthData)Field("monthData");
+                var data = (MonthData)app.Field("monthData");
                 DayRecord worked = data.Days.Find(d => d.Kind == DayKind.Complete);
                 var cell = (RectangleF)Harness.Call(app.Clock, "MonthCell", worked.Date);
-                float scale = (float)Field("scale");
+                float scale = (float)app.Field("scale");
                 Harness.Call(app.Clock, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, (int)((cell.Left + 5) * scale), (int)((cell.Top + 5) * scale), 0));
-                Assert.Same(worked, Field("hoverDay"));
+                Assert.Same(worked, app.Field("hoverDay"));
             });
             // A horizontal wheel turn (WM_MOUSEHWHEEL) goes to the next month.
             app.Ui(() => Harness.Call(app.Clock, "WndProc", Message.Create(app.Clock.Handle, 0x020E, (IntPtr)(240 << 16), IntPtr.Zero)));
-            Assert.Equal(4, Field("viewMonth"));
+            Assert.Equal(4, app.Field("viewMonth"));
             app.Ui(() => Harness.Call(app.Clock, "OnToggleDetails"));
         }
     }
