@@ -474,7 +474,7 @@ namespace RallaVan
         private bool SwipeKey(Keys keyData)
         {
             if (!CanSwipe || (keyData != Keys.Left && keyData != Keys.Right)) return false;
-            if (ActiveControl is TextBox) return false;
+            if (ActiveControl is TextBox && ActiveControl.Visible) return false;
             int delta = keyData == Keys.Right ? 1 : -1;
             if (SwipeAllowed(delta)) SwipeNavigate(delta, 0);
             return true;

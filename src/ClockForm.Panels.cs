@@ -87,7 +87,7 @@ namespace RallaVan
             {
                 new PanelCard { Title = "help.contact", Top = HelpContactTop, Rows = new[]
                 {
-                    Row(MaterialIcon.Forum, "support", OpenTicketsText, () => OpenPanel(Panel.Support)),
+                    Row(MaterialIcon.Forum, "support", OpenTicketsText, () => { ResetWizard(); OpenPanel(Panel.Support); }),
                     Row(MaterialIcon.Mail, "about.mail", null, OpenMail),
                 } },
                 new PanelCard { Title = "help.app", Top = 588f, Rows = new[]

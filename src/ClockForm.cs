@@ -251,7 +251,7 @@ namespace RallaVan
             int month = 0;
             if (DetailsOpen && !loading)
             {
-                foreach (KeyValuePair<DayRecord, RectangleF> entry in VisibleDays())
+                foreach (KeyValuePair<DayRecord, RectangleF> entry in CalendarCells())
                 {
                     RectangleF rect = entry.Value;
                     if (rect.Contains(bp)) { day = entry.Key; cell = entry.Value; break; }

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
+using System.Windows.Forms;
 using Xunit;
 
 namespace RallaVan.Tests
@@ -42,6 +44,14 @@ namespace RallaVan.Tests
             }
             finally { Environment.SetEnvironmentVariable("RALLAVAN_API", stub); }
             Assert.Equal(L10n.F("load.error", L10n.T("net.error")), app.Field("statusText"));
+            // A hover over the empty calendar finds no day.
+            app.Ui(() =>
+            {
+                var cell = (RectangleF)Harness.Call(app.Clock, "MonthCell", DateTime.Today);
+                float scale = (float)app.Field("scale");
+                Harness.Call(app.Clock, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, (int)((cell.Left + 5) * scale), (int)((cell.Top + 5) * scale), 0));
+            });
+            Assert.Null(app.Field("hoverDay"));
             app.Ui(() => Harness.Call(app.Clock, "OnToggleDetails"));
         }
 

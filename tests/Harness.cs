@@ -80,6 +80,17 @@ namespace RallaVan.Tests
         // A field of the program's ClockForm.
         public object Field(string name) { return Get(Clock, name); }
 
+        // The row of a panel's cards with the given label.
+        public object Row(string cards, string label)
+        {
+            foreach (object card in (Array)Field(cards))
+                foreach (object row in (Array)Get(card, "Rows"))
+                    if ((string)Get(row, "Label") == label) return row;
+            throw new ArgumentException(label);
+        }
+
+        public void Press(object button) { Ui(() => ((Action)Get(button, "Click"))()); }
+
         // A click where a person would click: the middle of one of the form's buttons, through its mouse events.
         public void Click(string button)
         {

@@ -13,17 +13,6 @@ namespace RallaVan.Tests
         readonly Harness app;
         public PanelTests(Harness app) { this.app = app; }
 
-        // The row of a panel's cards with the given label.
-        object Row(string cards, string label)
-        {
-            foreach (object card in (Array)app.Field(cards))
-                foreach (object row in (Array)Harness.Get(card, "Rows"))
-                    if ((string)Harness.Get(row, "Label") == label) return row;
-            throw new ArgumentException(label);
-        }
-
-        void Press(object button) { app.Ui(() => ((Action)Harness.Get(button, "Click"))()); }
-
         [Fact]
         public void ALanguageChosenInTheMenuRelabelsTheWindowAndIsKept()
         {
@@ -44,11 +33,11 @@ namespace RallaVan.Tests
         public void AThemeSegmentSetsAndKeepsTheMode()
         {
             var segments = (Array)app.Field("themeButtons");
-            Press(segments.GetValue(2));
+            app.Press(segments.GetValue(2));
             Assert.Equal(ThemeMode.Dark, Palette.Mode);
             Assert.Same(Palette.Dark, Palette.Current);
             Assert.Equal("dark", AppSettings.Read(AppSettings.ThemeValue));
-            Press(segments.GetValue(0));
+            app.Press(segments.GetValue(0));
             Assert.Equal(ThemeMode.System, Palette.Mode);
             Assert.Null(AppSettings.Read(AppSettings.ThemeValue));
         }
@@ -56,17 +45,17 @@ namespace RallaVan.Tests
         [Fact]
         public void TheAutostartRowWritesAndRemovesTheRunValue()
         {
-            object row = Row("settingsCards", "tray.autostart");
+            object row = app.Row("settingsCards", "tray.autostart");
             Func<object> run = () =>
             {
                 using (var key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
                     return key == null ? null : key.GetValue("RallaVan");
             };
             bool before = Autostart.IsEnabled();
-            Press(Harness.Get(row, "Button"));
+            app.Press(Harness.Get(row, "Button"));
             Assert.Equal(!before, run() != null);
             Assert.Equal(!before, ((Func<bool>)Harness.Get(row, "Toggle"))());
-            Press(Harness.Get(row, "Button"));
+            app.Press(Harness.Get(row, "Button"));
             Assert.Equal(before, run() != null);
         }
 
@@ -75,9 +64,9 @@ namespace RallaVan.Tests
         {
             app.Login("ana@rallavan.example", "rallavan");
             string[] labels = { "profile.company", "profile.center", "profile.box" };
-            string[] values = labels.Select(l => ((Func<string>)Harness.Get(Row("profileCards", l), "Value"))()).ToArray();
+            string[] values = labels.Select(l => ((Func<string>)Harness.Get(app.Row("profileCards", l), "Value"))()).ToArray();
             Assert.Equal(new[] { "RallaVan Demo S.L.", "Oficina Barcelona", "Caja 01 · Recepción" }, values);
-            Press(app.Field("logoutButton"));
+            app.Press(app.Field("logoutButton"));
             Assert.False(Session.IsLoggedIn);
         }
     }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Xunit;
 
 namespace RallaVan.Tests
@@ -75,6 +76,47 @@ namespace RallaVan.Tests
             var rated = app.Ui(() => SupportDesk.Get(mine.Id));
             Assert.Equal(4, rated.Rating);
             Assert.False(rated.CanRate);
+        }
+
+        // Through the window: Help's row, a category, subject and message, Next, then Send.
+        [Fact]
+        public void TheWizardSendsOneTicketAVisitAndHelpCountsTheOpenOnes()
+        {
+            app.Login("prova@rallavan.example", "prova");
+            app.Press(app.Field("helpButton"));
+            app.Press(Harness.Get(app.Row("helpCards", "support"), "Button"));
+            app.Press(((Array)app.Field("categoryButtons")).GetValue(0));
+            app.Ui(() =>
+            {
+                ((TextBox)app.Field("subjectBox")).Text = "Doble clic";
+                ((TextBox)app.Field("messageBox")).Text = "Un solo caso";
+            });
+            app.Press(app.Field("nextStepButton"));
+            // A double click: the second send starts before the first is answered.
+            var send = (Action)Harness.Get(app.Field("sendTicketButton"), "Click");
+            app.Ui(() => { send(); send(); });
+            app.Until(() => app.Field("panel").ToString() == "Ticket");
+            app.Ui(() => SupportDesk.LoadNow());
+            Assert.Single((object[])app.Stub("GET", "soporte/_stub/tickets")["tickets"],
+                t => (string)((Dictionary<string, object>)t)["subject"] == "Doble clic");
+
+            // Back to Help and in again: a fresh wizard.
+            app.Press(app.Field("ticketBack"));
+            app.Press(app.Field("supportBack"));
+            app.Press(Harness.Get(app.Row("helpCards", "support"), "Button"));
+            Assert.Equal(0, app.Field("wizStep"));
+            Assert.Equal("", app.Ui(() => ((TextBox)app.Field("subjectBox")).Text));
+
+            // Help opened before the desk ever was: its row comes to count the open case.
+            app.Logout();
+            app.Ui(() => SupportDesk.All());     // signed out, the desk forgets the account
+            app.Login("prova@rallavan.example", "prova");
+            app.Press(app.Field("helpButton"));
+            app.Until(() =>
+            {
+                Harness.Call(app.Clock, "Tick", false);
+                return Harness.Call(typeof(ClockForm), "OpenTicketsText") != null;
+            });
         }
 
         [Fact]

@@ -32,28 +32,61 @@ namespace RallaVan.Tests
             app.Until(() => ((string)app.Field("statusText") ?? "").Contains(DateTime.Now.ToString("HH:")));
         }
 
-        [Fact]
-        public void EnterInTheLoginFieldsSignsInAndEscapeHides()
+        // Signs in as a person does: the fields filled, Enter in the focused password box.
+        void SignInWithEnter(string user, string password)
         {
             app.Logout();
             app.Ui(() =>
             {
                 app.Clock.ShowClock();
-                ((TextBox)app.Field("userBox")).Text = "ana@rallavan.example";
-                ((TextBox)app.Field("passBox")).Text = "rallavan";
+                ((TextBox)app.Field("userBox")).Text = user;
+                ((TextBox)app.Field("passBox")).Text = password;
             });
             app.Until(() => !(bool)app.Field("splashing"));
             app.Until(() => ((TextBox)app.Field("passBox")).Focus() && ((TextBox)app.Field("passBox")).Focused);
             Assert.True(Key(Keys.Enter));
             app.Until(() => Session.IsLoggedIn);
+        }
+
+        [Fact]
+        public void EnterInTheLoginFieldsSignsInAndEscapeHides()
+        {
+            SignInWithEnter("ana@rallavan.example", "rallavan");
             Assert.True(Key(Keys.Escape));
             Assert.False(app.Ui(() => app.Clock.Visible));
         }
 
         [Fact]
+        public void AGlyphIsDrawnInItsSquareAtAFractionalScale()
+        {
+            // 15 base units at 1.45: a 21.75 px glyph, centred on (9.5, 12) in base units.
+            Rectangle ink = app.Ui(() =>
+            {
+                float was = (float)app.Field("scale");
+                Harness.Set(app.Clock, "scale", 1.45f);
+                var found = Rectangle.Empty;
+                using (var bmp = new Bitmap(40, 40))
+                {
+                    using (Graphics g = Graphics.FromImage(bmp))
+                        Harness.Call(app.Clock, "DrawGlyph", g, '\uE5C8', 2f, 12f, 15f, Color.Black);
+                    for (int y = 0; y < 40; y++)
+                        for (int x = 0; x < 40; x++)
+                            if (bmp.GetPixel(x, y).A > 128)
+                                found = found.IsEmpty ? new Rectangle(x, y, 1, 1) : Rectangle.Union(found, new Rectangle(x, y, 1, 1));
+                }
+                Harness.Set(app.Clock, "scale", was);
+                return found;
+            });
+            Assert.False(ink.IsEmpty, "no glyph drawn");
+            Assert.InRange(ink.Left + ink.Width / 2f, 9.5f * 1.45f - 2f, 9.5f * 1.45f + 2f);
+            Assert.InRange(ink.Top + ink.Height / 2f, 12f * 1.45f - 2f, 12f * 1.45f + 2f);
+        }
+
+        [Fact]
         public void TheCalendarAnswersHoverArrowsAndClicks()
         {
-            app.Login("prova@rallavan.example", "prova");
+            // The hidden password box keeps the focus: the arrows still reach the calendar.
+            SignInWithEnter("prova@rallavan.example", "prova");
             app.Ui(() => { Harness.Call(app.Clock, "OnToggleDetails"); Harness.Call(app.Clock, "EndSplash"); });
             app.Until(() => !(bool)app.Field("loading"));
             DateTime today = DateTime.Today;

@@ -88,19 +88,22 @@ namespace RallaVan {
             ShowWizardStep(2);
         }
         private async void OnSendTicket() {
+            if (supportSending) return;
             if (subjectBox.Text.Trim().Length == 0 || messageBox.Text.Trim().Length == 0) {
                 ShowStatus(L10n.T("ticket.missing"), Error);
                 return;
             }
+            supportSending = true;
             SupportDesk.Attachment att = await BuildAttachment();
             string err = await SupportDesk.Create(wizCategory,
                 subjectBox.Text.Trim(), messageBox.Text.Trim(), att);
+            supportSending = false;
             if (!SupportOpen) return;
             if (err != null) ShowStatus(L10n.T(err), Error);
             else OpenTicket(SupportDesk.Tickets[SupportDesk.Tickets.Count - 1].Id);
         }
         private void PollSupport() {
-            if (!SupportOpen || !Session.IsLoggedIn) return;
+            if (!(SupportOpen || panel == Panel.Help) || !Session.IsLoggedIn) return;
             int interval = SupportDesk.AnyTyping
                 ? SupportTypingPollMs : SupportPollMs;
             if ((DateTime.UtcNow - lastSupportPoll).TotalMilliseconds < interval)
