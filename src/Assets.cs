@@ -45,8 +45,11 @@ namespace RallaVan
         public static Icon IconFromBitmap(Bitmap bmp)
         {
             IntPtr h = bmp.GetHicon();
+            Icon copy;
             using (var icon = Icon.FromHandle(h))
-                return (Icon)icon.Clone();
+                copy = (Icon)icon.Clone();
+            NativeMethods.DestroyIcon(h); // the handle is ours; the copy holds its own
+            return copy;
         }
     }
 }

@@ -407,7 +407,7 @@ namespace RallaVan
                 swipeTimer = new System.Windows.Forms.Timer { Interval = 15 };
                 swipeTimer.Tick += (s, e) =>
                 {
-                    if (!swipeDragging && (swipeAnimStart < 0
+                    if (!swipeDragging && (swipeAnimStart == null
                         || unchecked((int)(Environment.TickCount - swipeAnimStart)) >= SwipeAnimMs)) StopSwipeAnim();
                     Invalidate();
                 };
@@ -440,7 +440,7 @@ namespace RallaVan
 
         private void StopSwipeAnim()
         {
-            swipeAnimStart = -1;
+            swipeAnimStart = null;
             if (swipeTimer != null) swipeTimer.Stop();
             if (swipeOld != null) { swipeOld.Dispose(); swipeOld = null; }
         }
@@ -448,7 +448,7 @@ namespace RallaVan
         private float SwipeOffset()
         {
             if (swipeDragging) return swipeDrag;
-            if (swipeAnimStart < 0) return 0;
+            if (swipeAnimStart == null) return 0;
             float t = Math.Min(1f, unchecked((int)(Environment.TickCount - swipeAnimStart)) / 260f);
             float ease = 1 - (1 - t) * (1 - t) * (1 - t); // cubic out: quick start, settles gently
             return swipeAnimFrom * (1 - ease);

@@ -474,7 +474,7 @@ namespace RallaVan
             const int period = 1600;
             float beam = 140 * scale;
             float width = FormWidth * scale;
-            float cx = (Environment.TickCount % period) / (float)period * (width + 2 * beam) - beam;
+            float cx = ((Environment.TickCount % period + period) % period) / (float)period * (width + 2 * beam) - beam;
             RectangleF clip = new RectangleF(cx - beam, 0, 2 * beam, ClientSize.Height);
             using (LinearGradientBrush beamBrush = new LinearGradientBrush(new PointF(clip.Left, 0), new PointF(clip.Right, beam * 0.5f), Color.Transparent, Color.Transparent))
             {
@@ -486,6 +486,7 @@ namespace RallaVan
                 g.SetClip(shapes, CombineMode.Intersect);
                 g.FillRectangle(beamBrush, clip);
                 g.Clip = old;
+                old.Dispose();
             }
         }
     }

@@ -16,6 +16,16 @@ namespace RallaVan
       catch (Exception) {} // not supported: treat as default
     }
 
+    [DllImport("user32.dll", EntryPoint = "DestroyIcon")]
+    static extern bool DestroyIconNative(IntPtr hIcon);
+
+    // Frees an icon handle made by GetHicon; an Icon made from it does not.
+    public static void DestroyIcon(IntPtr hIcon)
+    {
+      try { DestroyIconNative(hIcon); }
+      catch (Exception) {} // not supported: treat as default
+    }
+
     [StructLayout(LayoutKind.Sequential)]
     struct POINT
     {

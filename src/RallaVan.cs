@@ -184,7 +184,7 @@ internal sealed partial class ClockForm : Form
     private readonly Dictionary<string, Image> remotePhotos = new Dictionary<string, Image>();
     private readonly HashSet<string> remotePending = new HashSet<string>();
     private readonly Dictionary<string, DateTime> remoteRetryAt = new Dictionary<string, DateTime>();
-    private int swipeAnimStart = -1;
+    private int? swipeAnimStart;
 
     Image Logo { get { return P.IsLight ? logoColor : logoWhite; } }
 

@@ -14,7 +14,7 @@ namespace RallaVan
   // so a change of transport or base Url is a one-line edit.
   internal static class SupportApi
   {
-    public const string DefaultBase = "http://203.0.113.10/";
+    public const string DefaultBase = "https://203.0.113.10/";
 
     public const string BaseValue = "SupportApiBase";
 

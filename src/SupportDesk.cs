@@ -99,6 +99,7 @@ namespace RallaVan {
         // Synchronous twin of Refresh: loads the account's tickets into memory.
         public static void LoadNow() {
             CheckOwner();
+            if (Preview || !Session.IsLoggedIn) return;
             try { var r = Fetch(owner, cache); Apply(r); Loaded = true; } catch (Exception ex) { Error = Api.Message(ex); }
         }
 

@@ -76,6 +76,11 @@ namespace RallaVan.Tests
             var rated = app.Ui(() => SupportDesk.Get(mine.Id));
             Assert.Equal(4, rated.Rating);
             Assert.False(rated.CanRate);
+
+            // Without the variable or the setting, the token goes to the default address over HTTPS.
+            Environment.SetEnvironmentVariable("RALLAVAN_SOPORTE_API", null);
+            try { Assert.StartsWith("https://", SupportApi.Base); }
+            finally { Environment.SetEnvironmentVariable("RALLAVAN_SOPORTE_API", app.Base + "soporte/"); }
         }
 
         // Through the window: Help's row, a category, subject and message, Next, then Send.

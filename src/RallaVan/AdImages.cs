@@ -54,6 +54,7 @@ namespace RallaVan
                 bool any = false;
                 foreach (string name in Names)
                     any |= Download(name);
+                refreshing = false;
                 if (any)
                     changed();                // repaint with the fresh artwork
             });

@@ -645,7 +645,7 @@ namespace RallaVan
         void DrawAdText(Graphics g, string title, string subtitle, float alpha, float dy)
         {
             if (alpha <= 0) return;
-            float x = AdRect.Left + MiniRowGap, w = AdRect.Width - 32f + 48f;
+            float x = AdRect.Left + MiniRowGap, w = AdRect.Width - 32f;
             float y = AdRect.Top + AdVisualHeight;
             DrawText(g, title, InputGlyphSize, Color.FromArgb((int)(255 * alpha), TimeColor), x, y + 24 + dy, Align.Left, "D", w);
             DrawText(g, subtitle, BubbleEm, Color.FromArgb((int)(255 * alpha), DateColor), x, y + 50 + dy, Align.Left, "D", w);

@@ -18,6 +18,7 @@ namespace RallaVan
     private static readonly string[] ModeKeys = { "theme.system", "theme.light", "theme.dark" };
     private readonly ToolStripMenuItem languageSub = new ToolStripMenuItem();
     private readonly ToolStripMenuItem themeSub = new ToolStripMenuItem();
+    private Font stripFont;
 
     public SettingsMenu()
     {
@@ -69,6 +70,8 @@ namespace RallaVan
     {
       var font = new Font("Segoe UI", 12f * scale, FontStyle.Regular, GraphicsUnit.Pixel);
       Strip.Font = LanguageStrip.Font = font;
+      if (stripFont != null) stripFont.Dispose();
+      stripFont = font;
     }
   }
 }
