@@ -1,493 +1,527 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
+using System.Windows.Forms;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using System.Windows.Forms;
+using System.Web.Script.Serialization;
 
 namespace RallaVan
 {
-    internal sealed partial class ClockForm : Form
+internal sealed partial class ClockForm : Form
+{
+    void DrawPopover(Graphics g, DayRecord d, RectangleF cell)
     {
-        private void LayoutCalendarButtons()
+        var rows = new List<KeyValuePair<string, string>>();
+        foreach (Punch p in d.Punches)
         {
-            prevButton.Bounds = new RectangleF(24, 305, 30, 30);
-            nextButton.Bounds = new RectangleF(194, 305, 30, 30);
-
-            float monthW = Math.Max(50, MeasureBase(monthTab.Text, 15) + 18);
-            float yearW = Math.Max(50, MeasureBase(yearTab.Text, 15) + 18);
-            monthTab.Bounds = new RectangleF(ContentRight - yearW - 4 - monthW, 307, monthW, LogoTop);
-            yearTab.Bounds = new RectangleF(ContentRight - yearW, 307, yearW, LogoTop);
-            monthTab.Selected = calView == CalView.Month;
-            yearTab.Selected = calView == CalView.Year;
-
-            DateTime now = DateTime.Today;
-            nextButton.Enabled = calView == CalView.Year
-                ? viewYear < now.Year
-                : new DateTime(viewYear, viewMonth, 1) < new DateTime(now.Year, now.Month, 1);
-            prevButton.Enabled = viewYear > now.Year - 3
-                || (calView == CalView.Month && viewMonth > 1);
+            string wholeDay = d.Kind == DayKind.Working ? L10n.T("punch.open") : L10n.T("punch.noout");
+            string range = p.In.ToString("HH:mm") + " – " + (p.Out.HasValue ? p.Out.Value.ToString("HH:mm") : wholeDay);
+            string duration = p.Out.HasValue ? FormatDuration(p.Out.Value - p.In)
+                : d.Kind == DayKind.Working ? FormatDuration(DateTime.Now - p.In) : "";
+            rows.Add(new KeyValuePair<string, string>(range, duration));
         }
 
-        private void ResetCalendar()
+        float height = StatsHeight + (rows.Count > 0 ? 6 + rows.Count * InputGlyphSize : 0) + 12f - 4f;
+        float left = Math.Max(8f, Math.Min(FormWidth - 8f - 230f, cell.Left + cell.Width / 2f - 115f));
+        float top = cell.Top - 8f - height;
+        if (top < 260f) top = cell.Bottom + 8f;
+        RectangleF box = new RectangleF(left, top, 230f, height);
+
+        using (GraphicsPath path = RoundedRect(Scale(new RectangleF(left + 2f, top + 4f, 230f, height)), CardRadius * scale))
+            using (SolidBrush shadow = new SolidBrush(P.Shadow)) g.FillPath(shadow, path);
+        FillRounded(g, box, PopoverFill, CardRadius);
+        StrokeRounded(g, box, PopoverBorder, 1, CardRadius);
+
+        float rowH = InputGlyphSize;
+        float textTop = top + 12f + 9f;
+        float textWidth = 254f;
+        string heading = Dates.DayMonth(d.Date);
+        DrawText(g, heading, MiniRowGap, TimeColor, left + 12f, textTop, Align.Left, "D", textWidth);
+        textTop += 22f;
+        using (SolidBrush dot = new SolidBrush(KindColor(d.Kind)))
+            g.FillEllipse(dot, Scale(new RectangleF(left + 12f, textTop - 4f, 8f, 8f)));
+        DrawText(g, DayStatus(d), RowIconLeft, CellText, left + 12f + RowIconLeft, textTop, Align.Left, "D", textWidth - RowIconLeft);
+        textTop += 6;
+        foreach (KeyValuePair<string, string> row in rows)
         {
-            loadRequest++;
-            monthRequests.Clear(); yearRequests.Clear();
-            loading = false;
-            if (animTimer != null) animTimer.Stop();
-            monthData = null; yearData = null;
-            hoverDay = null; hoverMonthTitle = 0;
-            calView = CalView.Month;
-            viewYear = DateTime.Today.Year;
-            viewMonth = DateTime.Today.Month;
-        }
-
-        private void OpenCalendar()
-        {
-            ResetCalendar();
-            BeginViewLoad();
-        }
-
-        private void Navigate(int delta)
-        {
-            if (calView == CalView.Year)
-                viewYear += delta;
-            else
-            {
-                DateTime target = new DateTime(viewYear, viewMonth, 1).AddMonths(delta);
-                viewYear = target.Year;
-                viewMonth = target.Month;
-            }
-            BeginViewLoad();
-            LayoutCalendarButtons();
-        }
-
-        private void SwitchView(CalView view)
-        {
-            if (calView == view) return;
-            calView = view;
-            Telemetry.Track("calendar_view", "view", view == CalView.Year ? "year" : "month");
-            BeginViewLoad();
-            PlaceNearTray();
-        }
-
-        private Task<MonthData> MonthRequest(int year, int month)
-        {
-            string key = year + "-" + month;
-            Task<MonthData> task;
-            if (!monthRequests.TryGetValue(key, out task) || task.IsFaulted)
-                monthRequests[key] = task = Fichajes.FetchMonthAsync(year, month);
-            return task;
-        }
-
-        private Task<YearData> YearRequest(int year)
-        {
-            Task<YearData> task;
-            if (!yearRequests.TryGetValue(year, out task) || task.IsFaulted)
-                yearRequests[year] = task = Fichajes.FetchYearAsync(year);
-            return task;
-        }
-
-        private MonthData ReadyMonth(int year, int month)
-        {
-            Task<MonthData> task;
-            return monthRequests.TryGetValue(year + "-" + month, out task)
-                && task.Status == TaskStatus.RanToCompletion ? task.Result : null;
-        }
-
-        private YearData ReadyYear(int year)
-        {
-            Task<YearData> task;
-            return yearRequests.TryGetValue(year, out task)
-                && task.Status == TaskStatus.RanToCompletion ? task.Result : null;
-        }
-
-        private void ForgetOtherRequests()
-        {
-            string key = viewYear + "-" + viewMonth;
-            foreach (string stale in new List<string>(monthRequests.Keys))
-                if (calView != CalView.Month || stale != key) monthRequests.Remove(stale);
-            foreach (int staleYear in new List<int>(yearRequests.Keys))
-                if (calView != CalView.Year || staleYear != viewYear) yearRequests.Remove(staleYear);
-        }
-
-        private void RefreshCalendarData()
-        {
-            monthRequests.Clear(); yearRequests.Clear();
-            if (loading || !Session.IsLoggedIn) return;
-            if (monthData != null) monthData = Fichajes.GetMonth(monthData.Year, monthData.Month);
-            if (yearData != null) yearData = Fichajes.GetYear(yearData.Year);
-            hoverDay = null;
-        }
-
-        private string PdfPeriod()
-        {
-            if (DetailsOpen && calView == CalView.Year) return Dates.PeriodYear(viewYear);
-            int year = DetailsOpen ? viewYear : DateTime.Today.Year;
-            int month = DetailsOpen ? viewMonth : DateTime.Today.Month;
-            return Dates.PeriodMonth(month, year);
-        }
-
-        private string PdfFileName()
-        {
-            string user = (Session.User ?? "").Split('@')[0];
-            if (DetailsOpen && calView == CalView.Year) return L10n.T("pdf.file") + "_" + viewYear + "_" + user + ".pdf";
-            int year = DetailsOpen ? viewYear : DateTime.Today.Year;
-            int month = DetailsOpen ? viewMonth : DateTime.Today.Month;
-            return L10n.T("pdf.file") + "_" + year + "-" + month.ToString("00") + "_" + user + ".pdf";
-        }
-
-        private PdfReport BuildPdf()
-        {
-            PdfReport pdf = new PdfReport();
-            Bitmap logo = (Bitmap)Assets.LoadImage("logo_color.png");
-            try { pdf.Image(logo, 50, RowHeight, LogoHeight * logo.Width / logo.Height, LogoHeight); }
-            finally { logo.Dispose(); }
-
-            string period = PdfPeriod();
-            pdf.Text(50, 108, L10n.F("pdf.title", char.ToUpperInvariant(period[0]) + period.Substring(1)), 18, true);
-            pdf.Text(50, 128, Session.DisplayName + " (" + Session.User + ")", 11, gray: 0.35f);
-            DateTime now = DateTime.Now;
-            pdf.Text(50, 144, L10n.F("pdf.generated", Dates.Full(now).ToLower(L10n.Culture), now.ToString("HH:mm")), 9, gray: 0.5f);
-            pdf.Rect(50, MiniH, 495, 3, 0.9843137f, 0.6901961f, 0.23137255f);
-
-            bool year = DetailsOpen && calView == CalView.Year;
-            PeriodStats s; MonthData month; YearData year2;
-            List<string[]> rows = new List<string[]>();
-            if (year)
-            {
-                year2 = Fichajes.GetYear(viewYear);
-                s = year2.Stats;
-                foreach (MonthData m in year2.Months)
-                    rows.Add(new[] { Dates.MonthTitle(m.Month), FormatDuration(m.Stats.Total),
-                        m.Stats.WorkedDays.ToString(), FormatDuration(m.Stats.Average), m.Stats.Incidents.ToString() });
-            }
-            else
-            {
-                month = Fichajes.GetMonth(DetailsOpen ? viewYear : DateTime.Today.Year,
-                    DetailsOpen ? viewMonth : DateTime.Today.Month);
-                s = month.Stats;
-                foreach (DayRecord d in month.Days)
-                {
-                    List<string> punches = new List<string>();
-                    foreach (Punch p in d.Punches) punches.Add(p.In.ToString("HH:mm") + "-" + (p.Out.HasValue ? p.Out.Value.ToString("HH:mm") : "--:--"));
-                    rows.Add(new[] { Dates.ShortDay(d.Date) + " " + d.Date.Day, string.Join("  ", punches),
-                        d.Worked > TimeSpan.Zero ? ShortDuration(d.Worked) : "", DayStatus(d).Split('·')[0].Trim() });
-                }
-            }
-
-            string[] labels = { L10n.T("stats.hours"), L10n.T("stats.days"), L10n.T("stats.average"), L10n.T("stats.incidents") };
-            string[] values = { FormatDuration(s.Total), s.WorkedDays.ToString(), FormatDuration(s.Average), s.Incidents.ToString() };
-            float[] tileX = { 50, 173.75f, 297.5f, 421.25f };
-            for (int i = 0; i < 4; i++)
-            {
-                pdf.Text(tileX[i], 182, labels[i], 9, gray: 0.45f);
-                pdf.Text(tileX[i], AdVisualHeight, values[i], RowIconLeft, true);
-            }
-
-            string[] head = year ? new[] { L10n.T("pdf.col.month"), L10n.T("pdf.col.hours"), L10n.T("pdf.col.days"), L10n.T("pdf.col.average"), L10n.T("stats.incidents") }
-                : new[] { L10n.T("pdf.col.day"), L10n.T("pdf.col.punches"), L10n.T("pdf.col.hours"), L10n.T("pdf.col.status") };
-            float[] cols = year ? new float[] { 50, 180, 280, 360, 460 } : new float[] { 50, TicketCardH, 350, 410 };
-            float y = 236;
-            float rowStep = year ? InputGlyphSize : 17;
-            for (int i = 0; i < head.Length; i++) pdf.Text(cols[i], y, head[i], 9, true, 0.3f);
-            pdf.Line(50, y + 6, 545, y + 6, 0.3f, 0.8f);
-            foreach (string[] row in rows)
-            {
-                y += rowStep;
-                if (y > 782) { pdf.NewPage(); y = SwipeTrigger; }
-                for (int i = 0; i < row.Length; i++) pdf.Text(cols[i], y, row[i], 9, i == 0, 0.1f);
-                pdf.Line(50, y + 6, 545, y + 6, 0.88f, 0.5f);
-            }
-            pdf.Text(50, 812, L10n.T("pdf.footer"), 8, gray: 0.55f);
-            return pdf;
-        }
-
-        private static int MondayIndex(DateTime d) { return ((int)d.DayOfWeek + 6) % 7; }
-
-        private RectangleF MonthCell(DateTime date)
-        {
-            const float cell = 49.714287f;
-            int index = MondayIndex(new DateTime(date.Year, date.Month, 1)) + date.Day - 1;
-            return new RectangleF(24 + (index % 7) * (cell + 4), MonthGridTop + (index / 7) * 42, cell, 38);
-        }
-
-        private static PointF MiniOrigin(int month)
-        {
-            int i = month - 1;
-            return new PointF(24 + (i % 6) * 184, YearMonthsTop + (i / 6) * 172);
-        }
-
-        private static RectangleF MiniTitle(int month)
-        {
-            PointF p = MiniOrigin(month);
-            return new RectangleF(p.X, p.Y, MiniW, 22);
-        }
-
-        private static RectangleF MiniCellRect(DateTime date)
-        {
-            PointF o = MiniOrigin(date.Month);
-            int i = MondayIndex(new DateTime(date.Year, date.Month, 1)) + date.Day - 1;
-            return new RectangleF(o.X + (i % 7) * 24, o.Y + 38 + (i / 7) * InputGlyphSize, 22, 18);
-        }
-
-        private IEnumerable<KeyValuePair<DayRecord, RectangleF>> VisibleDays()
-        {
-            if (calView == CalView.Month)
-            {
-                foreach (DayRecord d in monthData.Days) yield return new KeyValuePair<DayRecord, RectangleF>(d, MonthCell(d.Date));
-            }
-            else if (yearData != null)
-            {
-                foreach (MonthData m in yearData.Months)
-                    foreach (DayRecord d in m.Days) yield return new KeyValuePair<DayRecord, RectangleF>(d, MiniCellRect(d.Date));
-            }
-        }
-
-        private bool UpdateHoverDay(PointF bp)
-        {
-            DayRecord day = null;
-            RectangleF cell = RectangleF.Empty;
-            int month = 0;
-            if (DetailsOpen && !loading)
-            {
-                foreach (KeyValuePair<DayRecord, RectangleF> entry in CalendarCells())
-                {
-                    RectangleF rect = entry.Value;
-                    if (rect.Contains(bp)) { day = entry.Key; cell = entry.Value; break; }
-                }
-                if (yearData != null)
-                    for (int m = 1; m <= BaseMargin; m++)
-                        if (MiniTitle(m).Contains(bp)) month = m;
-            }
-            if (day == hoverDay && month == hoverMonthTitle) return false;
-            hoverDay = day;
-            hoverCell = cell;
-            hoverMonthTitle = month;
-            return true;
-        }
-
-        private bool HoverIsClickable()
-        {
-            return yearData != null && (hoverDay != null || hoverMonthTitle != 0);
-        }
-
-        private void CalendarClick(PointF bp)
-        {
-            if (!HoverIsClickable()) return;
-            viewMonth = hoverDay != null ? hoverDay.Date.Month : hoverMonthTitle;
-            calView = CalView.Month;
-            BeginViewLoad();
-            PlaceNearTray();
-        }
-
-        private void DrawCalendar(Graphics g)
-        {
-            using (Pen sep = new Pen(Border, Math.Max(1, scale)))
-                g.DrawLine(sep, 24 * scale, 294 * scale, ContentRight * scale, 294 * scale);
-            string title = calView == CalView.Year ? viewYear.ToString() : Dates.MonthYear(viewMonth, viewYear);
-            DrawText(g, title, 18, TimeColor, 124, HeaderCenter, Align.Center, "D", 184);
-            foreach (PanelButton b in calendarButtons) DrawButton(g, b);
-            DrawSwipePages(g);
-            DrawFooter(g);
-            if (hoverDay != null && hoverDay.Kind != DayKind.Future) DrawPopover(g, hoverDay, hoverCell);
-        }
-
-        private void DrawStats(Graphics g, PeriodStats s, string daysLabel)
-        {
-            string[] values = { FormatDuration(s.Total), s.WorkedDays.ToString(), FormatDuration(s.Average), s.Incidents.ToString() };
-            string[] labels = { L10n.T("stats.hours"), daysLabel, L10n.T("stats.average"), L10n.T("stats.incidents") };
-            Color[] colors = { AccentText, TimeColor, TimeColor, s.Incidents > 0 ? Error : Success };
-            List<RectangleF> tiles = new List<RectangleF>(StatsCells());
-            string[][] lines = new string[4][];
-            bool twoLines = false;
-            for (int i = 0; i < 4; i++)
-            {
-                string label = labels[i];
-                lines[i] = new[] { label };
-                if (MeasureAdvance(g, label, 12 * scale) / scale > tiles[i].Width - 8 && label.IndexOf(' ') > 0)
-                {
-                    int split = label.Length / 2, before = label.LastIndexOf(' ', split), after = label.IndexOf(' ', split);
-                    int at = before < 0 ? after : after < 0 ? before : split - before <= after - split ? before : after;
-                    lines[i] = new[] { label.Substring(0, at), label.Substring(at + 1) };
-                    twoLines = true;
-                }
-            }
-            for (int i = 0; i < 4; i++)
-            {
-                RectangleF rect = tiles[i];
-                FillRounded(g, rect, TileFill, 8);
-                float cx = rect.Left + rect.Width / 2;
-                float labelWidth = rect.Width - 8 + SupportWheelStep;
-                DrawText(g, values[i], InputGlyphSize, colors[i], cx, rect.Top + (twoLines ? 18 : 21), Align.Center, "0");
-                if (lines[i].Length == 1)
-                    DrawText(g, lines[i][0], 12, Muted, cx, rect.Top + (twoLines ? RowHeight : 42), Align.Center, "D", labelWidth);
-                else
-                {
-                    DrawText(g, lines[i][0], 11, Muted, cx, rect.Top + 36, Align.Center, "D", labelWidth);
-                    DrawText(g, lines[i][1], 11, Muted, cx, rect.Top + 47, Align.Center, "D", labelWidth);
-                }
-            }
-        }
-
-        private void DrawMonth(Graphics g, MonthData data)
-        {
-            DrawWeekLetters(g);
-            DateTime today = DateTime.Today;
-            foreach (DayRecord d in data.Days)
-            {
-                RectangleF cell = MonthCell(d.Date);
-                bool dim = d.Kind == DayKind.Future || d.Kind == DayKind.Weekend;
-                bool hovered = d == hoverDay && d.Kind != DayKind.Future;
-                FillRounded(g, cell, hovered ? SecondaryHover : dim ? CellFillDim : CellFill, 6);
-                if (d.Date == today) StrokeRounded(g, cell, AccentOrange, ShotScale, 6);
-                float x = cell.Left + cell.Width / 2;
-                Color center = d.Kind == DayKind.Future ? Disabled : d.Kind == DayKind.Weekend || d.Kind == DayKind.Holiday ? Muted
-                    : d.Date == today ? TimeColor : CellText;
-                DrawText(g, d.Date.Day.ToString(), RowIconLeft, center, x, cell.Top + 12);
-                string line = null;
-                Color hours = KindColor(d.Kind);
-                switch (d.Kind)
-                {
-                    case DayKind.Working: case DayKind.Complete: case DayKind.Partial: case DayKind.Incident:
-                        line = ShortDuration(d.Worked); break;
-                    case DayKind.Missing: line = "—"; break;
-                    case DayKind.Holiday: line = L10n.T("cell.holiday"); break;
-                }
-                if (line != null) DrawText(g, line, 12, hours, x, cell.Top + IntroRise);
-            }
-        }
-
-        private void DrawWeekLetters(Graphics g)
-        {
-            const float cell = 49.714287f;
-            for (int i = 0; i < 7; i++)
-                DrawText(g, WeekLetters[i], 12, Muted, 24 + i * (cell + 4) + cell / 2, MonthWeekdaysCenter, Align.Center, "D");
-        }
-
-        private void DrawMiniMonth(Graphics g, MonthData m)
-        {
-            PointF o = MiniOrigin(m.Month);
-            bool future = new DateTime(m.Year, m.Month, 1) > DateTime.Today;
-            bool titleHover = hoverMonthTitle == m.Month;
-            DrawText(g, Dates.MonthTitle(m.Month), 15, titleHover ? AccentText : future ? Muted : TimeColor,
-                o.X, o.Y + CardRadius, Align.Left, "D");
-            if (m.Stats.Total > TimeSpan.Zero)
-                DrawText(g, ShortDuration(m.Stats.Total), BubblePadX, m.Stats.Incidents > 0 ? Error : Muted,
-                    o.X + MiniW, o.Y + CardRadius, Align.Right);
-            for (int i = 0; i < 7; i++)
-                DrawText(g, WeekLetters[i], CardRadius, Disabled, o.X + i * 24 + 11, o.Y + 29,
-                    Align.Center, "D");
-            DateTime today = DateTime.Today;
-            foreach (DayRecord d in m.Days)
-            {
-                RectangleF rect = MiniCellRect(d.Date);
-                Color heat = HeatColor(d.Kind);
-                using (SolidBrush b = new SolidBrush(heat)) g.FillRectangle(b, Scale(rect));
-                if (d.Date == today || d == hoverDay)
-                {
-                    using (Pen pen = new Pen(d == hoverDay ? TimeColor : AccentOrange, ShotScale * scale))
-                        g.DrawRectangle(pen, Scale(rect).X, Scale(rect).Y, Scale(rect).Width, Scale(rect).Height);
-                }
-                bool bright = heat.GetBrightness() > 0.35f;
-                DrawText(g, d.Date.Day.ToString(), CardRadius,
-                    bright ? Color.FromArgb(25, 25, 25) : d.Kind == DayKind.Future ? Disabled : Muted,
-                    rect.Left + rect.Width / 2, rect.Top + rect.Height / 2, Align.Center, "0");
-            }
-        }
-
-        private void DrawFooter(Graphics g)
-        {
-            float y = 300 + CalendarHeight - 18;
-            string[] names = { L10n.T("legend.complete"), L10n.T("legend.partial"), L10n.T("legend.working"), L10n.T("legend.incident"), L10n.T("legend.holiday") };
-            DayKind[] kinds = { DayKind.Complete, DayKind.Partial, DayKind.Working, DayKind.Missing, DayKind.Holiday };
-            float x = 24;
-            for (int i = 0; i < names.Length; i++)
-            {
-                using (SolidBrush b = new SolidBrush(KindColor(kinds[i]))) g.FillEllipse(b, Scale(new RectangleF(x, y - 4, 8, 8)));
-                DrawText(g, names[i], 12, Muted, x + BubblePadX, y, Align.Left, "D");
-                x += BubblePadX + MeasureAdvance(g, names[i], 12 * scale) / scale + RowIconLeft;
-            }
-        }
-
-        private void DrawSkeleton(Graphics g)
-        {
-            using (GraphicsPath bars = new GraphicsPath())
-            {
-                foreach (RectangleF rect in StatsCells())
-                {
-                    FillRounded(g, rect, TileFill, 8);
-                    float cx = rect.Left + rect.Width / 2;
-                    AddBar(bars, new RectangleF(cx - rect.Width * 0.26f, rect.Top + RowIconLeft, rect.Width * 0.52f, RowIconLeft));
-                    AddBar(bars, new RectangleF(cx - rect.Width * 0.34f, rect.Top + 38, rect.Width * 0.68f, 8));
-                }
-                DateTime today = DateTime.Today;
-                if (calView == CalView.Month)
-                {
-                    DrawWeekLetters(g);
-                    DateTime first = new DateTime(viewYear, viewMonth, 1);
-                    for (int i = 0; i < DateTime.DaysInMonth(viewYear, viewMonth); i++)
-                    {
-                        DateTime d = first.AddDays(i);
-                        RectangleF rect = MonthCell(d);
-                        bool dim = d.DayOfWeek == DayOfWeek.Saturday || d.DayOfWeek == DayOfWeek.Sunday;
-                        bool future = d > today;
-                        FillRounded(g, rect, dim || future ? CellFillDim : CellFill, 6);
-                        if (d == today) StrokeRounded(g, rect, AccentOrange, ShotScale, 6);
-                        float cx = rect.Left + rect.Width / 2;
-                        DrawText(g, d.Day.ToString(), RowIconLeft, future ? Disabled : dim ? Muted
-                            : d == today ? TimeColor : CellText, cx, rect.Top + 12);
-                        if (!dim && !future) AddBar(bars, new RectangleF(cx - BubblePadX, rect.Top + 24, LogoTop, 8));
-                    }
-                }
-                else
-                {
-                    for (int m = 1; m <= BaseMargin; m++)
-                    {
-                        PointF o = MiniOrigin(m);
-                        DateTime first = new DateTime(viewYear, m, 1);
-                        DrawText(g, Dates.MonthTitle(m), 15, first > today ? Muted : TimeColor, o.X, o.Y + CardRadius, Align.Left, "D");
-                        if (first <= today) AddBar(bars, new RectangleF(o.X + MiniW - 30, o.Y + 5, 30, CardRadius));
-                        for (int i = 0; i < 7; i++)
-                            DrawText(g, WeekLetters[i], CardRadius, Disabled, o.X + i * 24 + 11, o.Y + 29, Align.Center, "D");
-                        for (int i = 0; i < DateTime.DaysInMonth(viewYear, m); i++)
-                        {
-                            DateTime d = first.AddDays(i);
-                            RectangleF rect = MiniCellRect(d);
-                            if (d > today) { using (SolidBrush b = new SolidBrush(CellFillDim)) g.FillRectangle(b, Scale(rect)); }
-                            else bars.AddRectangle(Scale(rect));
-                        }
-                    }
-                }
-                FillShimmer(g, bars);
-            }
-        }
-
-        private void AddBar(GraphicsPath bars, RectangleF r)
-        {
-            using (GraphicsPath path = RoundedRect(Scale(r), r.Height / 2 * scale)) bars.AddPath(path, false);
-        }
-
-        private void FillShimmer(Graphics g, GraphicsPath shapes)
-        {
-            using (SolidBrush b = new SolidBrush(SkeletonBase)) g.FillPath(b, shapes);
-            const int period = 1600;
-            float beam = 140 * scale;
-            float width = FormWidth * scale;
-            float cx = ((Environment.TickCount % period + period) % period) / (float)period * (width + 2 * beam) - beam;
-            RectangleF clip = new RectangleF(cx - beam, 0, 2 * beam, ClientSize.Height);
-            using (LinearGradientBrush beamBrush = new LinearGradientBrush(new PointF(clip.Left, 0), new PointF(clip.Right, beam * 0.5f), Color.Transparent, Color.Transparent))
-            {
-                ColorBlend blend = new ColorBlend();
-                blend.Colors = new[] { Color.FromArgb(0, SkeletonShine), SkeletonShine, Color.FromArgb(0, SkeletonShine) };
-                blend.Positions = new[] { 0f, 0.5f, 1f };
-                beamBrush.InterpolationColors = blend;
-                Region old = g.Clip;
-                g.SetClip(shapes, CombineMode.Intersect);
-                g.FillRectangle(beamBrush, clip);
-                g.Clip = old;
-                old.Dispose();
-            }
+            textTop += rowH;
+            DrawText(g, row.Key, RowIconLeft, TimeColor, left + 12f, textTop, Align.Left, "0");
+            DrawText(g, row.Value, RowIconLeft, Muted, left + 230f - 12f, textTop, Align.Right, "0");
         }
     }
+
+    static string DayStatus(DayRecord d)
+    {
+        switch (d.Kind)
+        {
+            case DayKind.Complete: return L10n.F("day.complete", FormatDuration(d.Worked));
+            case DayKind.Partial: return L10n.F("day.partial", FormatDuration(d.Worked), (int)d.Expected.TotalHours);
+            case DayKind.Working: return L10n.F("day.working", FormatDuration(d.Worked));
+            case DayKind.Incident: return L10n.T("day.incident");
+            case DayKind.Missing: return L10n.T("day.missing");
+            case DayKind.Holiday: return L10n.F("day.holiday", d.Holiday);
+            case DayKind.Weekend: return L10n.T("day.weekend");
+            case DayKind.Pending: return L10n.T("day.pending");
+            default: return "";
+        }
+    }
+
+    static Color KindColor(DayKind kind)
+    {
+        switch (kind)
+        {
+            case DayKind.Complete: return Success;
+            case DayKind.Partial: return P.Partial;
+            case DayKind.Working: return AccentOrange;
+            case DayKind.Missing:
+            case DayKind.Incident: return Error;
+            case DayKind.Holiday: return HolidayColor;
+            default: return Muted;
+        }
+    }
+
+    static Color HeatColor(DayKind kind)
+    {
+        switch (kind)
+        {
+            case DayKind.Holiday:
+            case DayKind.Working:
+            case DayKind.Complete:
+            case DayKind.Partial:
+            case DayKind.Missing:
+            case DayKind.Incident: return Blend(CellFill, KindColor(kind), P.IsLight ? 0.6f : 0.8f);
+            case DayKind.Pending: return P.HeatPending;
+            case DayKind.Weekend: return CellFill;
+            default: return CellFillDim;
+        }
+    }
+
+    static string ShortDuration(TimeSpan t)
+    {
+        int m = (int)t.TotalMinutes;
+        return (m / 60) + ":" + (m % 60).ToString("00");
+    }
+
+    static Color Blend(Color a, Color b, float f)
+    {
+        return Color.FromArgb((int)(a.R + (b.R - a.R) * f), (int)(a.G + (b.G - a.G) * f), (int)(a.B + (b.B - a.B) * f));
+    }
+
+    void FillRounded(Graphics g, RectangleF r, Color color, float radius)
+    {
+        using (GraphicsPath path = RoundedRect(Scale(r), radius * scale))
+            using (SolidBrush brush = new SolidBrush(color)) g.FillPath(brush, path);
+    }
+
+    void StrokeRounded(Graphics g, RectangleF r, Color color, float width, float radius)
+    {
+        using (GraphicsPath path = RoundedRect(Scale(r), radius * scale))
+            using (Pen pen = new Pen(color, width * scale)) g.DrawPath(pen, path);
+    }
+
+    static double SplashLogoMs { get { return Session.IsLoggedIn ? 350 : 880; } }
+    static double SplashMoveMs { get { return Session.IsLoggedIn ? 200 : 510; } }
+    static double SplashRevealMs { get { return Session.IsLoggedIn ? 250 : 610; } }
+
+    static Palette P { get { return Palette.Current; } }
+    static Color Background { get { return P.Background; } }
+    static Color DateColor { get { return P.Date; } }
+    static Color TimeColor { get { return P.Time; } }
+    static Color Border { get { return P.Border; } }
+    static Color AccentYellow { get { return P.AccentYellow; } }
+    static Color AccentOrange { get { return P.AccentOrange; } }
+    static Color AccentText { get { return P.AccentText; } }
+    static Color Success { get { return P.Success; } }
+    static Color SecondaryFill { get { return P.SecondaryFill; } }
+    static Color SecondaryHover { get { return P.SecondaryHover; } }
+    static Color SecondaryBorder { get { return P.SecondaryBorder; } }
+    static Color ButtonText { get { return P.ButtonText; } }
+    static Color Muted { get { return P.Muted; } }
+    static Color Disabled { get { return P.Disabled; } }
+    static Color CellText { get { return P.CellText; } }
+    static Color Error { get { return P.Error; } }
+    static Color InputFill { get { return P.InputFill; } }
+    static Color TileFill { get { return P.TileFill; } }
+    static Color CellFill { get { return P.CellFill; } }
+    static Color CellFillDim { get { return P.CellFillDim; } }
+    static Color SkeletonBase { get { return P.SkeletonBase; } }
+    static Color SkeletonShine { get { return P.SkeletonShine; } }
+    static Color PopoverFill { get { return P.PopoverFill; } }
+    static Color PopoverBorder { get { return P.PopoverBorder; } }
+    static Color HolidayColor { get { return P.Holiday; } }
+
+    private readonly List<Ad> ads = new List<Ad>();
+    private readonly Dictionary<string, Task<MonthData>> monthRequests = new Dictionary<string, Task<MonthData>>();
+
+    private readonly Dictionary<int, Task<YearData>> yearRequests = new Dictionary<int, Task<YearData>>();
+    private float scale = 1f;
+    private string dateText = "";
+    private string timeText = "";
+    private DateTime lastHiddenUtc = DateTime.MinValue;
+    private readonly HashSet<int> ratePrompted = new HashSet<int>();
+    private readonly List<PanelButton> rateStars = new List<PanelButton>();
+    private int wizCategory = -1;
+    private bool attachDevice = true;
+    private readonly List<TicketCard> ticketCards = new List<TicketCard>();
+    private readonly Dictionary<int, PanelButton> ticketButtonById = new Dictionary<int, PanelButton>();
+    private readonly List<ThreadItem> threadItems = new List<ThreadItem>();
+    private readonly float[] reviewTops = new float[3];
+    private readonly List<string>[] reviewLines = new List<string>[3];
+    private readonly Dictionary<string, Image> agentPhotos = new Dictionary<string, Image>();
+    private DateTime lastSupportPoll = DateTime.MinValue;
+    private readonly Dictionary<string, List<string>> wrapCache = new Dictionary<string, List<string>>();
+    private readonly List<KeyValuePair<string, RectangleF>> avatarSpots = new List<KeyValuePair<string, RectangleF>>();
+    private readonly List<PanelButton> avatarButtons = new List<PanelButton>();
+    private readonly List<AttachSpot> attachSpots = new List<AttachSpot>();
+    private readonly Dictionary<string, PanelButton> attachButtonByKey = new Dictionary<string, PanelButton>();
+    private float suggestTop = -1f;
+    private readonly DateTime typingStart = DateTime.UtcNow;
+    private readonly List<ActionChip> actionChips = new List<ActionChip>();
+    private readonly Dictionary<string, PanelButton> actionButtonByKey = new Dictionary<string, PanelButton>();
+    private readonly Dictionary<string, Image> remotePhotos = new Dictionary<string, Image>();
+    private readonly HashSet<string> remotePending = new HashSet<string>();
+    private readonly Dictionary<string, DateTime> remoteRetryAt = new Dictionary<string, DateTime>();
+    private int? swipeAnimStart;
+
+    Image Logo { get { return P.IsLight ? logoColor : logoWhite; } }
+
+    public ClockForm()
+    {
+        Text = "RallaVan";
+        FormBorderStyle = FormBorderStyle.None;
+        StartPosition = FormStartPosition.Manual;
+        AutoScaleMode = AutoScaleMode.None;
+        ShowInTaskbar = false;
+        TopMost = true;
+        BackColor = Background;
+        SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+
+        logoWhite = Assets.LoadImage("logo_white.png");
+        logoColor = Assets.LoadImage("logo_color.png");
+        logisoso = Assets.Logisoso;
+
+        punchButton = new PanelButton { Primary = true, Click = PunchAsync };
+        detailsButton = new PanelButton { Click = OnToggleDetails, GlyphRight = true };
+        pdfButton = new PanelButton { Text = "PDF", Click = DownloadPdfAsync, Glyph = '\uE415' };
+        profileButton = new PanelButton { Text = "", Ghost = true, Click = delegate { TogglePanel(Panel.Profile); } };
+        minimizeButton = new PanelButton { Text = "", Ghost = true, Click = HideClock, Glyph = '\uE15B' };
+        settingsButton = new PanelButton { Text = "", Ghost = true, Click = OnSettings, Glyph = '\uE8B8' };
+        helpButton = new PanelButton { Text = "", Ghost = true, Click = delegate { TogglePanel(Panel.Help); }, Glyph = '\uE8FD' };
+        sessionButtons = new List<PanelButton> { punchButton, detailsButton, pdfButton, helpButton, settingsButton, profileButton, minimizeButton };
+        loginButton = new PanelButton { Primary = true, Click = SubmitLoginAsync, Glyph = '\uE5C8', GlyphRight = true };
+        loginButtons = new List<PanelButton> { loginButton, settingsButton, minimizeButton };
+
+        InitAd();
+
+        userBox = CreateInput(false);
+        passBox = CreateInput(true);
+
+        hint = new ToolTip();
+        hint.OwnerDraw = true;
+        hint.Draw += DrawHint;
+
+        settingsMenu = new SettingsMenu();
+        foreach (ContextMenuStrip strip in new ContextMenuStrip[] { settingsMenu.Strip, settingsMenu.LanguageStrip })
+            strip.Closed += delegate { menuOpen = false; hovered = pressed = null; Invalidate(); };
+
+        timer = new Timer();
+        timer.Interval = 200;
+        timer.Tick += delegate { Tick(false); };
+
+        splashTimer = new Timer();
+        splashTimer.Interval = 16;
+        splashTimer.Tick += delegate { SplashTick(); };
+
+        InitCalendar();
+        InitPanels();
+        ApplyLanguage();
+        Fichajes.Changed += OnFichajesChanged;
+        Session.Changed += OnSessionChanged;
+        L10n.Changed += OnLanguageChanged;
+        Palette.Changed += OnPaletteChanged;
+    }
+
+    void ApplyLanguage()
+    {
+        detailsButton.Text = L10n.T("details");
+        profileButton.Hint = L10n.T("profile");
+        minimizeButton.Hint = L10n.T("minimize");
+        settingsButton.Hint = L10n.T("settings");
+        helpButton.Hint = L10n.T("help");
+        if (!loggingIn) loginButton.Text = L10n.T("login");
+        ApplyCalendarLanguage();
+        ApplyPanelLanguage();
+        if (userBox.IsHandleCreated) NativeMethods.SetCueBanner(userBox.Handle, L10n.T("login.user"));
+        if (passBox.IsHandleCreated) NativeMethods.SetCueBanner(passBox.Handle, L10n.T("login.password"));
+        loginError = null;
+        LayoutButtons();
+    }
+
+    void OnLanguageChanged(object sender, EventArgs e)
+    {
+        ApplyLanguage();
+        hint.Hide(this);
+        RefreshCalendarData();
+        Tick(true);
+    }
+
+    void OnPaletteChanged(object sender, EventArgs e)
+    {
+        BackColor = Background;
+        userBox.BackColor = passBox.BackColor = InputFill;
+        userBox.ForeColor = passBox.ForeColor = TimeColor;
+        ApplySupportPalette();
+        if (IsHandleCreated) NativeMethods.ApplyRoundedCorners(Handle, Border);
+        Invalidate(true);
+    }
+
+    void OnSettings()
+    {
+        hint.Hide(this);
+        if (Session.IsLoggedIn)
+        {
+            TogglePanel(Panel.Settings);
+            return;
+        }
+        RectangleF b = Scale(settingsButton.Bounds);
+        menuOpen = true;
+        settingsMenu.SetScale(scale);
+        settingsMenu.Strip.Show(this, new Point((int)b.Left, (int)b.Bottom + (int)(4 * scale)));
+    }
+
+    void DrawHint(object sender, DrawToolTipEventArgs e)
+    {
+        using (SolidBrush b = new SolidBrush(P.PopoverFill)) e.Graphics.FillRectangle(b, e.Bounds);
+        using (Pen p = new Pen(P.PopoverBorder))
+        e.Graphics.DrawRectangle(p, e.Bounds.X, e.Bounds.Y, e.Bounds.Width - 1, e.Bounds.Height - 1);
+        TextRenderer.DrawText(e.Graphics, e.ToolTipText, e.Font, e.Bounds, TimeColor,
+            TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
+    }
+
+    TextBox CreateInput(bool password)
+    {
+        TextBox box = new TextBox();
+        box.BorderStyle = BorderStyle.None;
+        box.BackColor = InputFill;
+        box.ForeColor = TimeColor;
+        box.UseSystemPasswordChar = password;
+        box.Visible = false;
+        box.HandleCreated += delegate { NativeMethods.SetCueBanner(box.Handle, L10n.T(password ? "login.password" : "login.user")); };
+        box.GotFocus += delegate { Invalidate(); };
+        box.LostFocus += delegate { Invalidate(); };
+        box.TextChanged += delegate { if (loginError != null) { loginError = null; Invalidate(); } };
+        Controls.Add(box);
+        return box;
+    }
+
+    IEnumerable<PanelButton> ActiveButtons
+    {
+        get { if (!Session.IsLoggedIn) return loginButtons; List<PanelButton> all = new List<PanelButton>(sessionButtons); all.AddRange(DetailsOpen ? calendarButtons : PanelButtons); return all; }
+    }
+
+    bool DetailsOpen { get { return panel == Panel.Details; } }
+
+    float FormWidth { get { return Session.IsLoggedIn ? (DetailsOpen ? CalendarWidth : (SupportOpen ? SupportWidth : 420f)) : 420f; } }
+    float FormHeight { get { return Session.IsLoggedIn ? 300f + (DetailsOpen ? CalendarHeight : PanelHeight) : LoginHeight; } }
+    float TopOffset { get { return (FormWidth - 420f) / 2f; } }
+
+    void LayoutButtons()
+    {
+        float punchLeft = 24f + TopOffset;
+        punchButton.Bounds = new RectangleF(punchLeft, ButtonsTop, 146f, 36f);
+        detailsButton.Bounds = new RectangleF(punchLeft + 154f, ButtonsTop, TicketCardH, 36f);
+        pdfButton.Bounds = new RectangleF(punchLeft + 154f + 118f, ButtonsTop, 420f + TopOffset - 24f - punchLeft - 154f - 118f, 36f);
+        minimizeButton.Bounds = new RectangleF(FormWidth - 12f - 30f, 12f, 30f, 30f);
+        profileButton.Bounds = new RectangleF(FormWidth - 12f - SwipeTrigger - 4f, 12f, 30f, 30f);
+        int n = Session.IsLoggedIn ? 3 : 2;
+        settingsButton.Bounds = new RectangleF(FormWidth - 12f - n * 30f - (n - 1) * 4, 12f, 30f, 30f);
+        helpButton.Bounds = new RectangleF(FormWidth - 12f - 120f - 12f, 12f, 30f, 30f);
+        loginButton.Bounds = new RectangleF(24f, 344f, 372f, 36f);
+        LayoutCalendarButtons();
+        LayoutPanelButtons();
+    }
+
+    protected override CreateParams CreateParams
+    {
+        get { CreateParams cp = base.CreateParams; cp.ClassStyle |= CS_DROPSHADOW; cp.ExStyle |= WS_EX_TOOLWINDOW; return cp; }
+    }
+
+    protected override void OnHandleCreated(EventArgs e)
+    {
+        base.OnHandleCreated(e);
+        NativeMethods.ApplyRoundedCorners(Handle, Border);
+    }
+
+    public void Toggle()
+    {
+        if (Visible) HideClock();
+        else if ((DateTime.UtcNow - lastHiddenUtc).TotalMilliseconds > 300) ShowClock("tray");
+    }
+
+    public void ShowClock() { ShowClock("menu"); }
+
+    public void ShowClock(string source)
+    {
+        Tick(true);
+        anchor = Cursor.Position;
+        if (!Visible)
+        {
+            Telemetry.Track("app_open", "source", source, "session", Session.IsLoggedIn);
+            splashing = true;
+            splashStart = DateTime.UtcNow;
+            splashTimer.Start();
+            StartAd(SplashLogoMs + SplashMoveMs);
+        }
+        if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
+        PlaceNearTray();
+        if (!Visible) Show();
+        Activate();
+        NativeMethods.SetForegroundWindow(Handle);
+        if (!Session.IsLoggedIn && !splashing) FocusLogin();
+        timer.Start();
+    }
+
+    double SplashElapsed { get { return (DateTime.UtcNow - splashStart).TotalMilliseconds; } }
+
+    void SplashTick()
+    {
+        if (SplashElapsed >= SplashLogoMs + SplashMoveMs + SplashRevealMs) { EndSplash(); LayoutInputs(); if (!Session.IsLoggedIn) FocusLogin(); Invalidate(); }
+        else Invalidate();
+    }
+
+    void EndSplash()
+    {
+        splashing = false;
+        splashTimer.Stop();
+    }
+
+    void FocusLogin()
+    {
+        if (userBox.TextLength == 0) userBox.Text = Session.LastUser;
+        (userBox.TextLength == 0 ? userBox : passBox).Focus();
+    }
+
+    void HideClock()
+    {
+        timer.Stop();
+        ReleaseAds();
+        adTimer.Stop();
+        EndSplash();
+        EndAboutIntro();
+        Hide();
+        hint.Hide(this);
+        hovered = pressed = null;
+        hoverDay = null;
+        lastHiddenUtc = DateTime.UtcNow;
+    }
+
+    void Tick(bool force)
+    {
+        DateTime now = DateTime.Now;
+        PollSupport();
+        string d = Dates.Full(now);
+        string t = now.ToString("HH:mm:ss");
+        if (statusText != null && now >= statusUntil) { statusText = null; force = true; }
+        if (!force && d == dateText && t == timeText) return;
+        dateText = d;
+        timeText = t;
+        Invalidate();
+    }
+
+    void ShowStatus(string text, Color color)
+    {
+        statusText = text;
+        statusColor = color;
+        statusUntil = DateTime.Now.AddSeconds(5);
+        Invalidate();
+    }
+
+    private void OnFichajesChanged(object sender, EventArgs e)
+    {
+        RefreshCalendarData();
+        Invalidate();
+    }
+
+    void OnLogout()
+    {
+        hint.Hide(this);
+        Session.Logout("user");
+    }
+
+    void OnSessionChanged(object sender, EventArgs e)
+    {
+        panel = Panel.None;
+        ResetCalendar();
+        ResetWizard();
+        statusText = null;
+        loginError = null;
+        hovered = pressed = null;
+        Cursor = Cursors.Default;
+        UpdateAdTimer();
+        if (Visible)
+        {
+            PlaceNearTray();
+            if (!Session.IsLoggedIn) FocusLogin(); else Focus();
+        }
+    }
+
+    void OnToggleDetails()
+    {
+        panel = DetailsOpen ? Panel.None : Panel.Details;
+        if (DetailsOpen)
+        {
+            Telemetry.Track("details_open");
+            OpenCalendar();
+        }
+        else ResetCalendar();
+        hovered = pressed = null;
+        PlaceNearTray();
+    }
+
+    string PdfKind()
+    {
+        return DetailsOpen && calView == CalView.Year ? "year" : "month";
+    }
+
+    void PlaceNearTray()
+    {
+        Screen screen = Screen.FromPoint(anchor);
+        // Fit within the monitor's working area, accounting for scale changes.
+        float newScale = (float)NativeMethods.DpiForPoint(anchor) / 96f;
+        int margin = (int)Math.Round(12 * newScale);
+        Rectangle full = screen.Bounds, work = screen.WorkingArea;
+        bool taskbarTop = work.Top > full.Top;
+        bool taskbarLeft = !taskbarTop && work.Left > full.Left;
+        float fit = Math.Min(1f, Math.Min((work.Width - 2 * margin) / (FormWidth * newScale),
+            (work.Height - 2 * margin) / (FormHeight * newScale)));
+        scale = newScale * fit;
+        int width = (int)Math.Round(FormWidth * scale);
+        int height = (int)Math.Round(FormHeight * scale);
+        int x, y;
+        if (taskbarTop) { x = work.Right - width - margin; y = work.Top + margin; }
+        else if (taskbarLeft) { x = work.Left + margin; y = work.Bottom - height - margin; }
+        else { x = work.Right - width - margin; y = work.Bottom - height - margin; }
+        LayoutButtons();
+        Bounds = new Rectangle(x, y, width, height);
+        LayoutInputs();
+        Invalidate();
+    }
+
+    void LayoutInputs()
+    {
+        bool showLogin = !Session.IsLoggedIn;
+        userBox.Visible = passBox.Visible = showLogin && !splashing;
+        LayoutSupportInputs();
+        if (!showLogin) return;
+        Font f = new Font("Segoe UI", 15f * scale, FontStyle.Regular, GraphicsUnit.Pixel);
+        userBox.Font = passBox.Font = f;
+        if (inputFont != null) inputFont.Dispose();
+        inputFont = f;
+        PlaceInput(userBox, InputRect(LoginUserTop));
+        PlaceInput(passBox, InputRect(268f));
+    }
+}
 }
