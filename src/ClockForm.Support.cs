@@ -18,7 +18,7 @@ namespace RallaVan
             {
                 Session.PreviewAs("preview.user@sample.example");
             }
-            IntPtr taken = Handle;
+            IntPtr handle = Handle; // creates the window handle
             splashing = false;
             // "about@<ms>" shows the about panel that many milliseconds into its intro
             double aboutAt;
@@ -207,7 +207,7 @@ namespace RallaVan
                 Glyph = '\uE5CB',
                 Click = () => OpenPanel(Panel.Support),
             };
-            supportBack.Bounds = ticketBack.Bounds = new RectangleF(24, 305, 30, 30);
+            supportBack.Bounds = ticketBack.Bounds = new RectangleF(SidePadding, 305, 30, 30);
             categoryButtons = new PanelButton[SupportDesk.Categories.Length];
             for (int i = 0; i < categoryButtons.Length; i++)
             {
@@ -220,7 +220,7 @@ namespace RallaVan
                         wizCategory = cat;
                         ShowWizardStep(1);
                     },
-                    Bounds = new RectangleF(24, WizPageTop + i * 72, SupportColW, 64),
+                    Bounds = new RectangleF(SupportLeftX, WizPageTop + i * (CategoryH + CategoryGap), SupportColW, CategoryH),
                 };
             }
             chipButton = new PanelButton
@@ -228,7 +228,7 @@ namespace RallaVan
                 Text = "",
                 Click = () => ShowWizardStep(0),
             };
-            RectangleF below = new RectangleF(24, SupportButtonTop, SupportColW, 36);
+            RectangleF below = new RectangleF(SupportLeftX, SupportButtonTop, SupportColW, ButtonHeight);
             nextStepButton = new PanelButton
             {
                 Primary = true,
@@ -269,7 +269,7 @@ namespace RallaVan
             {
                 Text = "",
                 Click = OnSendReply,
-                Bounds = new RectangleF(758, ReplyTop, 38, 38),
+                Bounds = new RectangleF(758, ReplyTop, ReplyH, ReplyH),
             };
             subjectBox = CreateSupportBox(new TextBox(), "ticket.subject.hint");
             messageBox = CreateSupportBox(new CueTextBox
@@ -361,8 +361,8 @@ namespace RallaVan
         {
             if (categoryButtons == null) return;
             string category = wizCategory >= 0 ? L10n.T(SupportDesk.Categories[wizCategory]) : "";
-            chipButton.Bounds = new RectangleF(24, WizPageTop,
-                MeasureBase(category, BubblePadX) + IntroRise, IntroRise);
+            chipButton.Bounds = new RectangleF(SupportLeftX, WizPageTop,
+                MeasureBase(category, 13f) + 28f, 28f);
             if (panel == Panel.Support)
             {
                 if (wizStep == 2) LayoutReview();
@@ -385,8 +385,7 @@ namespace RallaVan
                 subjectBox.Text.Trim(),
                 messageBox.Text.Trim(),
             };
-            string editText = L10n.T("edit");
-            float editWidth = MeasureBase(editText, BubblePadX) + MiniRowGap;
+            float editWidth = MeasureBase(L10n.T("edit"), 13f) + 16f;
             float top = 450;
             for (int i = 0; i < 3; i++)
             {
@@ -396,10 +395,10 @@ namespace RallaVan
                     : new List<string> { Ellipsize(values[i], BubbleEm, reviewWidth, false) };
                 reviewTops[i] = top;
                 editButtons[i].Bounds = new RectangleF(390 - editWidth, top + 3, editWidth, 22);
-                top += 24 + reviewLines[i].Count * 18 + CardRadius;
+                top += 24 + reviewLines[i].Count * 18 + 10f;
             }
             reviewBottom = top;
-            attachButton.Bounds = new RectangleF(24, reviewBottom + 8, SupportColW, 44);
+            attachButton.Bounds = new RectangleF(SupportLeftX, reviewBottom + 8, SupportColW, 44);
         }
 
         // The tickets keep their height, only the offset of each one moves, and the
@@ -408,15 +407,15 @@ namespace RallaVan
         {
             ticketCards.Clear();
             List<SupportDesk.Ticket> desk = SupportDesk.All();
-            float total = desk.Count * 118 - 8;
-            listScroll = Math.Max(0, Math.Min(listScroll, total - 402));
-            RectangleF area = new RectangleF(422, ListTop,
-                SupportColW, 402);
+            float total = desk.Count * (TicketCardH + TicketCardGap) - TicketCardGap;
+            listScroll = Math.Max(0, Math.Min(listScroll, total - (ListBottom - ListTop)));
+            RectangleF area = new RectangleF(SupportRightX, ListTop,
+                SupportColW, (ListBottom - ListTop));
             for (int i = 0; i < desk.Count; i++)
             {
                 SupportDesk.Ticket t = desk[i];
-                RectangleF rect = new RectangleF(422,
-                    ListTop + i * 118 - listScroll, SupportColW, TicketCardH);
+                RectangleF rect = new RectangleF(SupportRightX,
+                    ListTop + i * (TicketCardH + TicketCardGap) - listScroll, SupportColW, TicketCardH);
                 PanelButton button;
                 if (!ticketButtonById.TryGetValue(t.Id, out button))
                 {
@@ -446,14 +445,14 @@ namespace RallaVan
             attachSpots.Clear();
             foreach (SupportDesk.Message m in ticket.Messages)
             {
-                float width = 494 - (m.Agent ? 38 : 0);
+                float width = BubbleMaxW - 2 * BubblePadX - (m.Agent ? AvatarSpace : 0);
                 List<string> lines = WrapText(m.Text, BubbleEm, width);
                 // The width the bubble actually asks for: it only grows as wide as its
                 // longest line.
                 float longest = 0;
                 foreach (string l in lines) longest = Math.Max(longest, MeasureBase(l, BubbleEm));
                 ThreadItem item = new ThreadItem { Message = m, Top = top, Lines = lines };
-                float contentH = lines.Count * 18;
+                float contentH = lines.Count * BubbleLineH;
                 // A table sits below the text, each column as wide as its widest cell.
                 if (m.TableCols != null && m.TableCols.Count > 0)
                 {
@@ -466,42 +465,42 @@ namespace RallaVan
                         {
                             if (c < row.Length) need = Math.Max(need, MeasureBase(row[c], TableEm));
                         }
-                        item.ColW[c] = need + MiniRowGap;
+                        item.ColW[c] = need + 2 * TableCellPad;
                     }
                     // A table wider than the bubble gives up the excess from its second column
                     float tableWidth = 0;
                     foreach (float v in item.ColW) tableWidth += v;
                     if (tableWidth > width && n > 1)
                     {
-                        item.ColW[1] = Math.Max(SwipeTrigger, item.ColW[1] - (tableWidth - width));
+                        item.ColW[1] = Math.Max(60f, item.ColW[1] - (tableWidth - width));
                         tableWidth = 0;
                         foreach (float v in item.ColW) tableWidth += v;
                     }
                     item.TableTop = contentH + 8;
-                    item.TableH = 24 + m.TableRows.Count * 22;
+                    item.TableH = TableHeadH + m.TableRows.Count * TableRowH;
                     contentH = item.TableTop + item.TableH;
                     longest = Math.Max(longest, tableWidth);
                 }
                 // An attachment goes below, as wide as its name needs within the bubble.
                 if (m.AttachmentName != null)
                 {
-                    item.AttachTop = contentH + CardRadius;
+                    item.AttachTop = contentH + 10f;
                     float widthNeeded = Math.Min(width, Math.Max(240,
-                        MeasureBase(m.AttachmentName, BubblePadX) + TypingBubbleW));
-                    contentH = item.AttachTop + 44;
+                        MeasureBase(m.AttachmentName, 13f) + 70f));
+                    contentH = item.AttachTop + AttachH;
                     longest = Math.Max(longest, widthNeeded);
                     item.AttachW = widthNeeded;
                 }
-                // The bubble's width includes horizontal padding, its height counts the
-                // time line at the bottom.
-                item.BubbleWidth = longest + LogoTop;
-                item.BubbleH = contentH + 18;
+                // The bubble's width includes horizontal padding, its height adds the
+                // vertical padding.
+                item.BubbleWidth = longest + 2 * BubblePadX;
+                item.BubbleH = contentH + 2 * BubblePadY;
                 threadItems.Add(item);
                 // Agent messages get a clickable avatar
                 if (m.Agent)
                 {
                     avatarSpots.Add(new KeyValuePair<string, RectangleF>(
-                        m.Name ?? ticket.Agent, new RectangleF(24, top + 18, 30, 30)));
+                        m.Name ?? ticket.Agent, new RectangleF(24, top + 18, AvatarSize, AvatarSize)));
                 }
                 // A button over the attachment opens it
                 if (m.AttachmentName != null)
@@ -524,11 +523,11 @@ namespace RallaVan
                     {
                         Message = m,
                         Button = button,
-                        Rect = new RectangleF(x + BubblePadX, top + 18 + 9 + item.AttachTop,
-                            item.AttachW, 44),
+                        Rect = new RectangleF(x + BubblePadX, top + 18 + BubblePadY + item.AttachTop,
+                            item.AttachW, AttachH),
                     });
                 }
-                top += 18 + item.BubbleH + RowIconLeft;
+                top += 18 + item.BubbleH + 14f;
             }
             // The actions of the agent's last message go below it, and while the agent
             // is writing a row with the typing dots follows.
@@ -549,7 +548,7 @@ namespace RallaVan
                     float row = top - 6;
                     foreach (SupportDesk.Action a in offered)
                     {
-                        float w = MeasureBase(a.Text, BubblePadX) + LogoTop + 18 + 6;
+                        float w = MeasureBase(a.Text, 13f) + 2 * BubblePadX + 18 + 6;
                         if (x > 62 && x + w > 796)
                         {
                             x = 62;
@@ -558,22 +557,22 @@ namespace RallaVan
                         actionChips.Add(new ActionChip
                         {
                             Action = a,
-                            Rect = new RectangleF(x, row, w, 30),
+                            Rect = new RectangleF(x, row, w, ActionChipH),
                             Button = ChipButton(ticket, last, a),
                         });
                         x += w + 8;
                     }
-                    top = row + 30 + RowIconLeft;
+                    top = row + ActionChipH + 14f;
                 }
                 if (suggested.Count > 0)
                 {
                     suggestTop = top;
-                    float row = top + InputGlyphSize;
+                    float row = top + 20f;
                     float right = 796;
                     float x = right;
                     foreach (SupportDesk.Action a in suggested)
                     {
-                        float w = MeasureBase(a.Text, BubblePadX) + LogoTop + 18 + 6;
+                        float w = MeasureBase(a.Text, 13f) + 2 * BubblePadX + 18 + 6;
                         if (x < right && x - w < 350)
                         {
                             x = right;
@@ -583,19 +582,19 @@ namespace RallaVan
                         {
                             Action = a,
                             Suggested = true,
-                            Rect = new RectangleF(x - w, row, w, 30),
+                            Rect = new RectangleF(x - w, row, w, ActionChipH),
                             Button = ChipButton(ticket, last, a),
                         });
                         x -= w + 8;
                     }
-                    top = row + 30 + RowIconLeft;
+                    top = row + ActionChipH + 14f;
                 }
             }
             threadTypingTop = top;
             if (ticket.Typing)
             {
                 avatarSpots.Add(new KeyValuePair<string, RectangleF>(
-                    ticket.Agent, new RectangleF(24, top + 4, 30, 30)));
+                    ticket.Agent, new RectangleF(24, top + 4, AvatarSize, AvatarSize)));
                 top += 52;
                 typingTimer.Start();
             }
@@ -605,28 +604,28 @@ namespace RallaVan
             // A closed ticket that can be or has been rated leaves room for the rating.
             bool ratable = ticket.Status == SupportDesk.Status.Closed
                 && (ticket.CanRate || ticket.Rating > 0);
-            if (ratable) top += 46;
+            if (ratable) top += RateTailH;
             threadContentH = top;
             // Jump to the end when asked, otherwise keep the scroll within range.
-            float maxScroll = Math.Max(0, threadContentH - 338);
+            float maxScroll = Math.Max(0, threadContentH - (ThreadBottom - ThreadTop));
             threadScroll = threadToEnd ? maxScroll : Math.Max(0, Math.Min(threadScroll, maxScroll));
             threadToEnd = false;
-            float solveWidth = MeasureBase(L10n.T("mark.solved"), RowIconLeft) + IntroRise;
+            float solveWidth = MeasureBase(L10n.T("mark.solved"), 14f) + 28f;
             RectangleF solved = new RectangleF((SupportWidth - solveWidth) / 2,
                 ThreadTop + threadTailTop - threadScroll + 4,
                 solveWidth, 30);
             solveButton.Bounds = RectangleF.Intersect(solved,
-                new RectangleF(0, ThreadTop, SupportWidth, 338));
+                new RectangleF(0, ThreadTop, SupportWidth, (ThreadBottom - ThreadTop)));
             closeOffered = actionChips.Exists(c => c.Action.Type == SupportDesk.ActionType.Close);
             solveButton.Enabled = ticket.Status != SupportDesk.Status.Closed && !closeOffered
                 && solveButton.Bounds.Height > 4;
-            float rateWidth = MeasureBase(L10n.T("rate.link"), RowIconLeft) + 50;
+            float rateWidth = MeasureBase(L10n.T("rate.link"), 14f) + 50;
             RectangleF rate = RectangleF.Intersect(new RectangleF((SupportWidth - rateWidth) / 2,
                     solved.Top, rateWidth, 30),
-                new RectangleF(0, ThreadTop, SupportWidth, 338));
+                new RectangleF(0, ThreadTop, SupportWidth, (ThreadBottom - ThreadTop)));
             rateLink.Bounds = rate;
             rateLink.Enabled = ratable && ticket.CanRate && rate.Height > 4;
-            RectangleF view = new RectangleF(0, ThreadTop, SupportWidth, 338);
+            RectangleF view = new RectangleF(0, ThreadTop, SupportWidth, (ThreadBottom - ThreadTop));
             LayoutAvatarButtons(view);
             // Attachment buttons, clipped to the visible part of the conversation.
             foreach (AttachSpot spot in attachSpots)
@@ -651,20 +650,20 @@ namespace RallaVan
 
         private void InitAgentCard()
         {
-            float cardY = AgentCardRect.Bottom - StatsHeight;
+            float cardY = AgentCardRect.Bottom - 54f;
             float left = AgentCardRect.Left + 24;
             cardCall = new PanelButton
             {
                 Primary = true,
                 Glyph = '\uE0B0',
                 Click = () => CallSupport(SupportDesk.Agent(agentCard).Phone),
-                Bounds = new RectangleF(left, cardY, 196, 36),
+                Bounds = new RectangleF(left, cardY, 196, ButtonHeight),
             };
             cardClose = new PanelButton
             {
                 Click = CloseAgentCard,
                 Bounds = new RectangleF(left + 196 + 12, cardY,
-                    AgentCardRect.Width - SupportWheelStep - 208, 36),
+                    AgentCardRect.Width - 2 * SidePadding - 208, ButtonHeight),
             };
         }
 
@@ -719,15 +718,15 @@ namespace RallaVan
                 g.FillRectangle(dim, Scale(new RectangleF(0, 294, SupportWidth, 506)));
             }
             RectangleF card = AgentCardRect;
-            FillRounded(g, card, TileFill, MiniRowGap);
-            StrokeRounded(g, card, Border, 1, MiniRowGap);
+            FillRounded(g, card, TileFill, 16f);
+            StrokeRounded(g, card, Border, 1, 16f);
             SupportDesk.AgentInfo info = SupportDesk.Agent(agentCard);
             float cx = card.Left + card.Width / 2;
             DrawAgentAvatar(g, agentCard, new RectangleF(cx - 46,
-                card.Top + InputGlyphSize, 92, 92));
+                card.Top + 20f, 92, 92));
             DrawText(g, agentCard, 22, TimeColor, cx, card.Top + 134,
                 Align.Center, "D", float.MaxValue);
-            DrawText(g, info.Role, BubblePadX, Muted, cx, card.Top + 158,
+            DrawText(g, info.Role, 13f, Muted, cx, card.Top + 158,
                 Align.Center, "D", float.MaxValue);
             int tickets = SupportDesk.TicketsWith(agentCard);
             List<KeyValuePair<char, string>> rows = new List<KeyValuePair<char, string>>
@@ -740,12 +739,12 @@ namespace RallaVan
             };
             float rowTop = card.Top + 192;
             float left = card.Left + 30;
-            float width = card.Width - SwipeTrigger - IntroRise;
+            float width = card.Width - 60f - 28f;
             foreach (KeyValuePair<char, string> row in rows)
             {
                 DrawGlyph(g, row.Key, left, rowTop, 18, AccentOrange);
                 DrawText(g, Ellipsize(row.Value, BubbleEm, width, false), BubbleEm, CellText,
-                    left + IntroRise, rowTop, Align.Left, "D", float.MaxValue);
+                    left + 28f, rowTop, Align.Left, "D", float.MaxValue);
                 rowTop += 27;
             }
             cardCall.Text = L10n.T("a.call");
@@ -814,7 +813,7 @@ namespace RallaVan
         // +34612345678 -> +34 612 345 678, anything not of the national form goes as is.
         private static string FormatPhone(string n)
         {
-            if (n.StartsWith("+34") && n.Length == BaseMargin)
+            if (n.StartsWith("+34") && n.Length == 12)
             {
                 return "+34 " + n.Substring(3, 3) + " " + n.Substring(6, 3) + " " + n.Substring(9);
             }

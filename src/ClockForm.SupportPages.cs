@@ -13,11 +13,11 @@ namespace RallaVan {
             bool any = Session.IsLoggedIn && !splashing;
             bool wizard = any && panel == Panel.Support && wizStep == 1;
             bool thread = any && panel == Panel.Ticket && agentCard == null && !RateOpen;
-            float buttonSize = RowIconLeft * scale;
+            float fontSize = 14f * scale;
             if (supportFont == null ||
-                Math.Abs(supportFont.Size - buttonSize) > 0.01f) {
+                Math.Abs(supportFont.Size - fontSize) > 0.01f) {
                 Font old = supportFont;
-                supportFont = new Font("Segoe UI", buttonSize,
+                supportFont = new Font("Segoe UI", fontSize,
                     FontStyle.Regular, GraphicsUnit.Pixel);
                 subjectBox.Font = messageBox.Font = replyBox.Font = supportFont;
                 if (old != null) old.Dispose();
@@ -68,7 +68,7 @@ namespace RallaVan {
             hovered = pressed = null;
             LayoutSupport();
             LayoutSupportInputs();
-            if (step == 1) (subjectBox.TextLength == 0 ? (Control)subjectBox : messageBox).Focus();
+            if (step == 1) (subjectBox.TextLength == 0 ? subjectBox : messageBox).Focus();
             Invalidate();
         }
         private bool SupportBack() {
@@ -215,20 +215,16 @@ namespace RallaVan {
         }
         private void SupportMouseDown(PointF bp) {
             if (agentCard != null) {
-                RectangleF r = AgentCardRect; if (!r.Contains(bp)) CloseAgentCard(); return;
+                if (!AgentCardRect.Contains(bp)) CloseAgentCard(); return;
             }
             if (RateOpen) {
-                RectangleF card = RateCardRect;
-                if (!card.Contains(bp)) { CloseRating(); return; }
-                RectangleF ask = RateCommentRect;
-                if (ask.Contains(bp) && rateBox.Visible) rateBox.Focus();
+                if (!RateCardRect.Contains(bp)) { CloseRating(); return; }
+                if (RateCommentRect.Contains(bp) && rateBox.Visible) rateBox.Focus();
                 return;
             }
             if (panel == Panel.Support && wizStep == 1) {
-                RectangleF subj = SubjectRect;
-                if (subj.Contains(bp)) { subjectBox.Focus(); return; }
-                RectangleF msg = MessageRect;
-                if (msg.Contains(bp)) { messageBox.Focus(); return; }
+                if (SubjectRect.Contains(bp)) { subjectBox.Focus(); return; }
+                if (MessageRect.Contains(bp)) { messageBox.Focus(); return; }
             } else if (panel == Panel.Ticket) {
                 if (ReplyRect.Contains(bp)) replyBox.Focus();
             }
@@ -250,16 +246,16 @@ namespace RallaVan {
         private void DrawSupport(Graphics g) {
             DrawButton(g, supportBack);
             DrawText(g, L10n.T("support"), 18f, TimeColor, 410f, HeaderCenter,
-                Align.Center, "D", WizStepY);
-            DrawText(g, L10n.T("new.ticket"), 20f, TimeColor, LogoTop, 360f, Align.Left, "D", Room(SupportColW));
-            float barW = (SupportColW - 12) / 3f;
-            for (int i = 0; i < 3; i++)
-                FillRounded(g, new RectangleF(24 + i * (barW + 6), WizBarsTop, barW, 4),
+                Align.Center, "D", 400f);
+            DrawText(g, L10n.T("new.ticket"), 20f, TimeColor, 26f, ColTitleY, Align.Left, "D", Room(SupportColW));
+            float barW = (SupportColW - 12) / WizardSteps;
+            for (int i = 0; i < WizardSteps; i++)
+                FillRounded(g, new RectangleF(SupportLeftX + i * (barW + 6), WizBarsTop, barW, 4),
                     i <= wizStep ? AccentOrange : SecondaryBorder, 2);
-            DrawText(g, L10n.F("wizard.step", wizStep + 1, 3), 12.5f, DateColor,
-                LogoTop, WizStepY, Align.Left, "D", Room(SupportColW));
+            DrawText(g, L10n.F("wizard.step", wizStep + 1, WizardSteps), 12.5f, DateColor,
+                26f, WizStepY, Align.Left, "D", Room(SupportColW));
             DrawText(g, L10n.T("wizard.q" + (wizStep + 1)), 18f, TimeColor,
-                LogoTop, 422f, Align.Left, "D", Room(SupportColW));
+                26f, WizQuestionY, Align.Left, "D", Room(SupportColW));
             if (wizStep == 0) DrawCategoryPage(g);
             else if (wizStep == 1) DrawDetailsPage(g);
             else DrawReviewPage(g);
@@ -267,7 +263,7 @@ namespace RallaVan {
             using (var divider = new Pen(Border, Math.Max(1f, scale)))
                 g.DrawLine(divider, divX * scale, (ListTop - 36) * scale,
                     divX * scale, ListBottom * scale);
-            DrawText(g, L10n.T("my.tickets"), 20f, TimeColor, ListTop + 40, 360, Align.Left, "D", Room(SupportColW));
+            DrawText(g, L10n.T("my.tickets"), 20f, TimeColor, 424f, ColTitleY, Align.Left, "D", Room(SupportColW));
             DrawTicketList(g);
         }
         private void DrawCategoryPage(Graphics g) {
@@ -282,7 +278,7 @@ namespace RallaVan {
                 StrokeRounded(g, r, selected ? AccentOrange : Border,
                     selected ? 2 : 1, 12);
                 float cy = r.Top + r.Height / 2f;
-                RectangleF iconR = new RectangleF(r.Left + 12, cy - AboutLineHeight, 38, 38);
+                RectangleF iconR = new RectangleF(r.Left + 12, cy - 19f, 38, 38);
                 using (var tint = new SolidBrush(Blend(TileFill, AccentOrange, 0.20f)))
                     g.FillEllipse(tint, Scale(iconR));
                 DrawGlyph(g, CategoryGlyphs[i], iconR.Left + 9, cy,
@@ -299,7 +295,7 @@ namespace RallaVan {
         private void DrawDetailsPage(Graphics g) {
             RectangleF chip = chipButton.Bounds;
             FillRounded(g, chip, Blend(TileFill, AccentOrange,
-                chipButton == hovered ? 0.30f : 0.18f), RowIconLeft);
+                chipButton == hovered ? 0.30f : 0.18f), 14f);
             DrawText(g, L10n.T(SupportDesk.Categories[Math.Max(0, wizCategory)]),
                 13f, AccentOrange, chip.Left + RowIconLeft,
                 chip.Top + chip.Height / 2f, Align.Left, "D", float.MaxValue);
@@ -312,7 +308,7 @@ namespace RallaVan {
             DrawButton(g, nextStepButton);
         }
         private void DrawReviewPage(Graphics g) {
-            RectangleF card = new RectangleF(24, WizPageTop, SupportColW, reviewBottom - WizPageTop);
+            RectangleF card = new RectangleF(SupportLeftX, WizPageTop, SupportColW, reviewBottom - WizPageTop);
             FillRounded(g, card, TileFill, 12);
             StrokeRounded(g, card, Border, 1, 12);
             string[] labels = { "ticket.category", "ticket.subject", "ticket.message" };
@@ -354,13 +350,13 @@ namespace RallaVan {
         }
         private void DrawTicketList(Graphics g) {
             if (ticketCards.Count == 0) {
-                string hint = !SupportDesk.Loaded ? (SupportDesk.Error ?? L10n.T("support.loading"))
+                string emptyText = !SupportDesk.Loaded ? (SupportDesk.Error ?? L10n.T("support.loading"))
                     : L10n.T("no.tickets");
-                DrawText(g, hint, 14, SupportDesk.Error != null && !SupportDesk.Loaded
-                    ? Error : Muted, 428, ThreadTop, Align.Left, "D", Room(SupportColW));
+                DrawText(g, emptyText, 14, SupportDesk.Error != null && !SupportDesk.Loaded
+                    ? Error : Muted, 428, 398f, Align.Left, "D", Room(SupportColW));
                 return;
             }
-            GraphicsState clip = g.Save();
+            GraphicsState state = g.Save();
             g.SetClip(Scale(new RectangleF(420, ListTop, 362 + 16, ListBottom - ListTop)));
             foreach (TicketCard card in ticketCards) {
                 RectangleF r = card.Rect;
@@ -369,12 +365,12 @@ namespace RallaVan {
                 bool hov = card.Button == hovered;
                 FillRounded(g, r, hov ? (card.Button == pressed ? P.SecondaryDown : SecondaryHover) : TileFill, 12);
                 StrokeRounded(g, r, Border, 1, 12);
-                float tx = r.Left + MiniRowGap;
+                float tx = r.Left + 16f;
                 float w = r.Width - 32;
-                float chipR = DrawStatusChip(g, t.Status, r.Right - RowIconLeft,
-                    r.Top + InputGlyphSize);
+                float chipW = DrawStatusChip(g, t.Status, r.Right - 14f,
+                    r.Top + 20f);
                 DrawText(g, Ellipsize("#" + t.Id + " · " + L10n.T(SupportDesk.Categories[t.Category]),
-                    12, w - chipR - 10), 12, DateColor, tx, r.Top + InputGlyphSize,
+                    12, w - chipW - 10), 12, DateColor, tx, r.Top + 20f,
                     Align.Left, "D", float.MaxValue);
                 DrawText(g, Ellipsize(t.Subject, 15, w), 15, TimeColor,
                     tx, r.Top + 44, Align.Left, "D", float.MaxValue);
@@ -395,9 +391,9 @@ namespace RallaVan {
                 DrawText(g, WhenText(t.Updated), 11.5f, Muted, r.Right - 16,
                     r.Top + 96, Align.Right, "D", float.MaxValue);
             }
-            g.Restore(clip);
+            g.Restore(state);
             DrawScrollHint(g, 802f, ListTop, ListBottom, listScroll,
-                ticketCards.Count * 118 - 8f);
+                ticketCards.Count * (TicketCardH + TicketCardGap) - TicketCardGap);
         }
     }
 }

@@ -6,7 +6,6 @@ using System.Net;
 using System.Text;
 using System.Web.Script.Serialization;
 using System.Collections;
-using System.Net.Sockets;
 
 namespace RallaVan
 {

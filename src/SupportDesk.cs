@@ -12,7 +12,7 @@ namespace RallaVan {
     //
     //  * Useless while signed out: nothing logged in means no calls.
     //  * Tickets are scoped to the account: one user's tickets never show to another's.
-    //  * Network work never runs on the UI thread.
+    //  * Network work never runs on the UI thread, except LoadNow, for the screenshot mode.
     internal static class SupportDesk {
         const string TeamName = "RallaVan";
         public const string Phone = "+34900000000";
@@ -93,14 +93,14 @@ namespace RallaVan {
         }
 
         // ---------------------------------------------------------------------
-        // Synchronous API
+        // Service calls
         // ---------------------------------------------------------------------
 
         // Synchronous twin of Refresh: loads the account's tickets into memory.
         public static void LoadNow() {
             CheckOwner();
             if (Preview || !Session.IsLoggedIn) return;
-            try { var r = Fetch(owner, cache); Apply(r); Loaded = true; } catch (Exception ex) { Error = Api.Message(ex); }
+            try { Apply(Fetch(owner, cache)); Loaded = true; } catch (Exception ex) { Error = Api.Message(ex); }
         }
 
         static object Send(string method, string path, object body) {
@@ -256,20 +256,19 @@ namespace RallaVan {
             int cat = Array.IndexOf(Categories, "cat." + (Api.Str(t, "category") ?? ""));
 
             var ticket = new Ticket { Id = Api.Int(t, "id"), Subject = Api.Str(t, "subject") ?? "", Category = cat < 0 ? Categories.Length - 1 : cat };
-            var assigned = agentName;
-            ticket.Agent = string.IsNullOrEmpty(assigned) ? TeamName : assigned;
+            ticket.Agent = string.IsNullOrEmpty(agentName) ? TeamName : agentName;
             var spec = SpecialtyText(agent);
-            if (assigned != null && spec != null) specialties[assigned] = spec;
-            if (assigned != null && !isBot) RememberPhoto(assigned, Api.Str(agent, "photoUrl"));
+            if (agentName != null && spec != null) specialties[agentName] = spec;
+            if (agentName != null && !isBot) RememberPhoto(agentName, Api.Str(agent, "photoUrl"));
 
             foreach (var item in c.Messages) {
-                var at = Api.Str(item, "authorType");
-                var name = at == "agent" ? Api.Str(item, "agentName") : null;
+                var authorType = Api.Str(item, "authorType");
+                var name = authorType == "agent" ? Api.Str(item, "agentName") : null;
                 if (string.IsNullOrEmpty(name)) name = ticket.Agent; else RememberPhoto(name, Api.Str(item, "agentPhotoUrl"));
                 var m = new Message {
-                    Agent = at != "customer",
-                    Bot = at == "bot",
-                    Name = at == "system" ? TeamName : ((at == "agent" || at == "bot") ? name : null),
+                    Agent = authorType != "customer",
+                    Bot = authorType == "bot",
+                    Name = authorType == "system" ? TeamName : ((authorType == "agent" || authorType == "bot") ? name : null),
                     Text = Api.Str(item, "body") ?? "",
                     At = SupportApi.Date(item, "createdAt"),
                     Index = ticket.Messages.Count
@@ -357,20 +356,20 @@ namespace RallaVan {
         // shown only in preview mode.
         // ---------------------------------------------------------------------
         static List<Ticket> Samples() {
-            var today = DateTime.Now;
-            DateTime d1 = today.Date.AddDays(-12), d2 = today.Date.AddDays(-3), d3 = today.Date.AddDays(-2);
-            var d4 = today.AddHours(-2);
+            var now = DateTime.Now;
+            DateTime d1 = now.Date.AddDays(-12), d2 = now.Date.AddDays(-3), d3 = now.Date.AddDays(-2);
+            var d4 = now.AddHours(-2);
             d4 = d4.AddSeconds(-d4.Second).AddMilliseconds(-d4.Millisecond); // a live conversation is read in whole minutes
             var list = new List<Ticket> {
                 Sample(1038, "Pau", "sample1.subject", 0, Status.Closed,
-                    User("sample1.q", d1.AddHours(9).AddMinutes(14)),
-                    Agent("Pau", "sample1.a", d1.AddHours(10).AddMinutes(2)),
-                    User("sample1.q2", d1.AddHours(10).AddMinutes(20))),
+                    UserMessage("sample1.q", d1.AddHours(9).AddMinutes(14)),
+                    AgentMessage("Pau", "sample1.a", d1.AddHours(10).AddMinutes(2)),
+                    UserMessage("sample1.q2", d1.AddHours(10).AddMinutes(20))),
                 Sample(1041, "Oriol", "sample2.subject", 2, Status.Answered,
-                    User("sample2.q", d2.AddHours(18).AddMinutes(41)),
-                    Agent("Oriol", "sample2.a", d3.AddHours(9).AddMinutes(5))),
+                    UserMessage("sample2.q", d2.AddHours(18).AddMinutes(41)),
+                    AgentMessage("Oriol", "sample2.a", d3.AddHours(9).AddMinutes(5))),
                 Sample(1044, "Iker", "sample3.subject", 1, Status.Waiting,
-                    User("sample3.q", d4))
+                    UserMessage("sample3.q", d4))
             };
             list[2].Typing = true;
             list[1].Messages[1].Actions.AddRange(new[] {
@@ -397,8 +396,8 @@ namespace RallaVan {
             return t;
         }
 
-        static Message User(string key, DateTime at) { return new Message { Agent = false, Text = L10n.T(key), At = at }; }
-        static Message Agent(string name, string key, DateTime at) { return new Message { Agent = true, Name = name, Text = L10n.F(key, name), At = at }; }
+        static Message UserMessage(string key, DateTime at) { return new Message { Agent = false, Text = L10n.T(key), At = at }; }
+        static Message AgentMessage(string name, string key, DateTime at) { return new Message { Agent = true, Name = name, Text = L10n.F(key, name), At = at }; }
 
         public sealed class Message {
             public bool Agent;
