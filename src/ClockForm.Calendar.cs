@@ -11,13 +11,13 @@ namespace RallaVan
     {
         private void LayoutCalendarButtons()
         {
-            prevButton.Bounds = new RectangleF(24, 305, 30, 30);
+            prevButton.Bounds = new RectangleF(SidePadding, 305, 30, 30);
             nextButton.Bounds = new RectangleF(194, 305, 30, 30);
 
             float monthW = Math.Max(50, MeasureBase(monthTab.Text, 15) + 18);
             float yearW = Math.Max(50, MeasureBase(yearTab.Text, 15) + 18);
-            monthTab.Bounds = new RectangleF(ContentRight - yearW - 4 - monthW, 307, monthW, LogoTop);
-            yearTab.Bounds = new RectangleF(ContentRight - yearW, 307, yearW, LogoTop);
+            monthTab.Bounds = new RectangleF(ContentRight - yearW - 4 - monthW, 307, monthW, 26);
+            yearTab.Bounds = new RectangleF(ContentRight - yearW, 307, yearW, 26);
             monthTab.Selected = calView == CalView.Month;
             yearTab.Selected = calView == CalView.Year;
 
@@ -141,7 +141,7 @@ namespace RallaVan
         {
             PdfReport pdf = new PdfReport();
             Bitmap logo = (Bitmap)Assets.LoadImage("logo_color.png");
-            try { pdf.Image(logo, 50, RowHeight, LogoHeight * logo.Width / logo.Height, LogoHeight); }
+            try { pdf.Image(logo, 50, 40, LogoHeight * logo.Width / logo.Height, LogoHeight); }
             finally { logo.Dispose(); }
 
             string period = PdfPeriod();
@@ -149,16 +149,16 @@ namespace RallaVan
             pdf.Text(50, 128, Session.DisplayName + " (" + Session.User + ")", 11, gray: 0.35f);
             DateTime now = DateTime.Now;
             pdf.Text(50, 144, L10n.F("pdf.generated", Dates.Full(now).ToLower(L10n.Culture), now.ToString("HH:mm")), 9, gray: 0.5f);
-            pdf.Rect(50, MiniH, 495, 3, 0.9843137f, 0.6901961f, 0.23137255f);
+            pdf.Rect(50, 156, 495, 3, 0.9843137f, 0.6901961f, 0.23137255f);
 
-            bool year = DetailsOpen && calView == CalView.Year;
-            PeriodStats s; MonthData month; YearData year2;
+            bool byYear = DetailsOpen && calView == CalView.Year;
+            PeriodStats s; MonthData month; YearData year;
             List<string[]> rows = new List<string[]>();
-            if (year)
+            if (byYear)
             {
-                year2 = Fichajes.GetYear(viewYear);
-                s = year2.Stats;
-                foreach (MonthData m in year2.Months)
+                year = Fichajes.GetYear(viewYear);
+                s = year.Stats;
+                foreach (MonthData m in year.Months)
                     rows.Add(new[] { Dates.MonthTitle(m.Month), FormatDuration(m.Stats.Total),
                         m.Stats.WorkedDays.ToString(), FormatDuration(m.Stats.Average), m.Stats.Incidents.ToString() });
             }
@@ -182,20 +182,20 @@ namespace RallaVan
             for (int i = 0; i < 4; i++)
             {
                 pdf.Text(tileX[i], 182, labels[i], 9, gray: 0.45f);
-                pdf.Text(tileX[i], AdVisualHeight, values[i], RowIconLeft, true);
+                pdf.Text(tileX[i], 200, values[i], 14, true);
             }
 
-            string[] head = year ? new[] { L10n.T("pdf.col.month"), L10n.T("pdf.col.hours"), L10n.T("pdf.col.days"), L10n.T("pdf.col.average"), L10n.T("stats.incidents") }
+            string[] head = byYear ? new[] { L10n.T("pdf.col.month"), L10n.T("pdf.col.hours"), L10n.T("pdf.col.days"), L10n.T("pdf.col.average"), L10n.T("stats.incidents") }
                 : new[] { L10n.T("pdf.col.day"), L10n.T("pdf.col.punches"), L10n.T("pdf.col.hours"), L10n.T("pdf.col.status") };
-            float[] cols = year ? new float[] { 50, 180, 280, 360, 460 } : new float[] { 50, TicketCardH, 350, 410 };
+            float[] cols = byYear ? new float[] { 50, 180, 280, 360, 460 } : new float[] { 50, 110, 350, 410 };
             float y = 236;
-            float rowStep = year ? InputGlyphSize : 17;
+            float rowStep = byYear ? 20 : 17;
             for (int i = 0; i < head.Length; i++) pdf.Text(cols[i], y, head[i], 9, true, 0.3f);
             pdf.Line(50, y + 6, 545, y + 6, 0.3f, 0.8f);
             foreach (string[] row in rows)
             {
                 y += rowStep;
-                if (y > 782) { pdf.NewPage(); y = SwipeTrigger; }
+                if (y > 782) { pdf.NewPage(); y = 60; }
                 for (int i = 0; i < row.Length; i++) pdf.Text(cols[i], y, row[i], 9, i == 0, 0.1f);
                 pdf.Line(50, y + 6, 545, y + 6, 0.88f, 0.5f);
             }
@@ -209,13 +209,13 @@ namespace RallaVan
         {
             const float cell = 49.714287f;
             int index = MondayIndex(new DateTime(date.Year, date.Month, 1)) + date.Day - 1;
-            return new RectangleF(24 + (index % 7) * (cell + 4), MonthGridTop + (index / 7) * 42, cell, 38);
+            return new RectangleF(SidePadding + (index % 7) * (cell + MonthGap), MonthGridTop + (index / 7) * (MonthCellH + MonthGap), cell, MonthCellH);
         }
 
         private static PointF MiniOrigin(int month)
         {
             int i = month - 1;
-            return new PointF(24 + (i % 6) * 184, YearMonthsTop + (i / 6) * 172);
+            return new PointF(24 + (i % 6) * (MiniW + MiniColGap), YearMonthsTop + (i / 6) * (MiniH + MiniRowGap));
         }
 
         private static RectangleF MiniTitle(int month)
@@ -228,7 +228,7 @@ namespace RallaVan
         {
             PointF o = MiniOrigin(date.Month);
             int i = MondayIndex(new DateTime(date.Year, date.Month, 1)) + date.Day - 1;
-            return new RectangleF(o.X + (i % 7) * 24, o.Y + 38 + (i / 7) * InputGlyphSize, 22, 18);
+            return new RectangleF(o.X + (i % 7) * (MiniCell + MiniGap), o.Y + 38 + (i / 7) * (MiniCellH + MiniGap), MiniCell, MiniCellH);
         }
 
         private IEnumerable<KeyValuePair<DayRecord, RectangleF>> VisibleDays()
@@ -253,11 +253,10 @@ namespace RallaVan
             {
                 foreach (KeyValuePair<DayRecord, RectangleF> entry in CalendarCells())
                 {
-                    RectangleF rect = entry.Value;
-                    if (rect.Contains(bp)) { day = entry.Key; cell = entry.Value; break; }
+                    if (entry.Value.Contains(bp)) { day = entry.Key; cell = entry.Value; break; }
                 }
                 if (yearData != null)
-                    for (int m = 1; m <= BaseMargin; m++)
+                    for (int m = 1; m <= 12; m++)
                         if (MiniTitle(m).Contains(bp)) month = m;
             }
             if (day == hoverDay && month == hoverMonthTitle) return false;
@@ -318,10 +317,10 @@ namespace RallaVan
                 RectangleF rect = tiles[i];
                 FillRounded(g, rect, TileFill, 8);
                 float cx = rect.Left + rect.Width / 2;
-                float labelWidth = rect.Width - 8 + SupportWheelStep;
-                DrawText(g, values[i], InputGlyphSize, colors[i], cx, rect.Top + (twoLines ? 18 : 21), Align.Center, "0");
+                float labelWidth = Room(rect.Width - 8);
+                DrawText(g, values[i], 20, colors[i], cx, rect.Top + (twoLines ? 18 : 21), Align.Center, "0");
                 if (lines[i].Length == 1)
-                    DrawText(g, lines[i][0], 12, Muted, cx, rect.Top + (twoLines ? RowHeight : 42), Align.Center, "D", labelWidth);
+                    DrawText(g, lines[i][0], 12, Muted, cx, rect.Top + (twoLines ? 40 : 42), Align.Center, "D", labelWidth);
                 else
                 {
                     DrawText(g, lines[i][0], 11, Muted, cx, rect.Top + 36, Align.Center, "D", labelWidth);
@@ -340,11 +339,11 @@ namespace RallaVan
                 bool dim = d.Kind == DayKind.Future || d.Kind == DayKind.Weekend;
                 bool hovered = d == hoverDay && d.Kind != DayKind.Future;
                 FillRounded(g, cell, hovered ? SecondaryHover : dim ? CellFillDim : CellFill, 6);
-                if (d.Date == today) StrokeRounded(g, cell, AccentOrange, ShotScale, 6);
+                if (d.Date == today) StrokeRounded(g, cell, AccentOrange, 1.5f, 6);
                 float x = cell.Left + cell.Width / 2;
                 Color center = d.Kind == DayKind.Future ? Disabled : d.Kind == DayKind.Weekend || d.Kind == DayKind.Holiday ? Muted
                     : d.Date == today ? TimeColor : CellText;
-                DrawText(g, d.Date.Day.ToString(), RowIconLeft, center, x, cell.Top + 12);
+                DrawText(g, d.Date.Day.ToString(), 14, center, x, cell.Top + 12);
                 string line = null;
                 Color hours = KindColor(d.Kind);
                 switch (d.Kind)
@@ -354,7 +353,7 @@ namespace RallaVan
                     case DayKind.Missing: line = "—"; break;
                     case DayKind.Holiday: line = L10n.T("cell.holiday"); break;
                 }
-                if (line != null) DrawText(g, line, 12, hours, x, cell.Top + IntroRise);
+                if (line != null) DrawText(g, line, 12, hours, x, cell.Top + 28);
             }
         }
 
@@ -362,7 +361,7 @@ namespace RallaVan
         {
             const float cell = 49.714287f;
             for (int i = 0; i < 7; i++)
-                DrawText(g, WeekLetters[i], 12, Muted, 24 + i * (cell + 4) + cell / 2, MonthWeekdaysCenter, Align.Center, "D");
+                DrawText(g, WeekLetters[i], 12, Muted, 24 + i * (cell + MonthGap) + cell / 2, MonthWeekdaysCenter, Align.Center, "D");
         }
 
         private void DrawMiniMonth(Graphics g, MonthData m)
@@ -371,12 +370,12 @@ namespace RallaVan
             bool future = new DateTime(m.Year, m.Month, 1) > DateTime.Today;
             bool titleHover = hoverMonthTitle == m.Month;
             DrawText(g, Dates.MonthTitle(m.Month), 15, titleHover ? AccentText : future ? Muted : TimeColor,
-                o.X, o.Y + CardRadius, Align.Left, "D");
+                o.X, o.Y + 10, Align.Left, "D");
             if (m.Stats.Total > TimeSpan.Zero)
-                DrawText(g, ShortDuration(m.Stats.Total), BubblePadX, m.Stats.Incidents > 0 ? Error : Muted,
-                    o.X + MiniW, o.Y + CardRadius, Align.Right);
+                DrawText(g, ShortDuration(m.Stats.Total), 13, m.Stats.Incidents > 0 ? Error : Muted,
+                    o.X + MiniW, o.Y + 10, Align.Right);
             for (int i = 0; i < 7; i++)
-                DrawText(g, WeekLetters[i], CardRadius, Disabled, o.X + i * 24 + 11, o.Y + 29,
+                DrawText(g, WeekLetters[i], 10, Disabled, o.X + i * 24 + 11, o.Y + 29,
                     Align.Center, "D");
             DateTime today = DateTime.Today;
             foreach (DayRecord d in m.Days)
@@ -386,11 +385,11 @@ namespace RallaVan
                 using (SolidBrush b = new SolidBrush(heat)) g.FillRectangle(b, Scale(rect));
                 if (d.Date == today || d == hoverDay)
                 {
-                    using (Pen pen = new Pen(d == hoverDay ? TimeColor : AccentOrange, ShotScale * scale))
+                    using (Pen pen = new Pen(d == hoverDay ? TimeColor : AccentOrange, 1.5f * scale))
                         g.DrawRectangle(pen, Scale(rect).X, Scale(rect).Y, Scale(rect).Width, Scale(rect).Height);
                 }
                 bool bright = heat.GetBrightness() > 0.35f;
-                DrawText(g, d.Date.Day.ToString(), CardRadius,
+                DrawText(g, d.Date.Day.ToString(), 10,
                     bright ? Color.FromArgb(25, 25, 25) : d.Kind == DayKind.Future ? Disabled : Muted,
                     rect.Left + rect.Width / 2, rect.Top + rect.Height / 2, Align.Center, "0");
             }
@@ -398,15 +397,15 @@ namespace RallaVan
 
         private void DrawFooter(Graphics g)
         {
-            float y = 300 + CalendarHeight - 18;
+            float y = CalTop + CalendarHeight - 18;
             string[] names = { L10n.T("legend.complete"), L10n.T("legend.partial"), L10n.T("legend.working"), L10n.T("legend.incident"), L10n.T("legend.holiday") };
             DayKind[] kinds = { DayKind.Complete, DayKind.Partial, DayKind.Working, DayKind.Missing, DayKind.Holiday };
-            float x = 24;
+            float x = SidePadding;
             for (int i = 0; i < names.Length; i++)
             {
                 using (SolidBrush b = new SolidBrush(KindColor(kinds[i]))) g.FillEllipse(b, Scale(new RectangleF(x, y - 4, 8, 8)));
-                DrawText(g, names[i], 12, Muted, x + BubblePadX, y, Align.Left, "D");
-                x += BubblePadX + MeasureAdvance(g, names[i], 12 * scale) / scale + RowIconLeft;
+                DrawText(g, names[i], 12, Muted, x + 13, y, Align.Left, "D");
+                x += 13 + MeasureAdvance(g, names[i], 12 * scale) / scale + 14;
             }
         }
 
@@ -418,7 +417,7 @@ namespace RallaVan
                 {
                     FillRounded(g, rect, TileFill, 8);
                     float cx = rect.Left + rect.Width / 2;
-                    AddBar(bars, new RectangleF(cx - rect.Width * 0.26f, rect.Top + RowIconLeft, rect.Width * 0.52f, RowIconLeft));
+                    AddBar(bars, new RectangleF(cx - rect.Width * 0.26f, rect.Top + 14, rect.Width * 0.52f, 14));
                     AddBar(bars, new RectangleF(cx - rect.Width * 0.34f, rect.Top + 38, rect.Width * 0.68f, 8));
                 }
                 DateTime today = DateTime.Today;
@@ -433,23 +432,23 @@ namespace RallaVan
                         bool dim = d.DayOfWeek == DayOfWeek.Saturday || d.DayOfWeek == DayOfWeek.Sunday;
                         bool future = d > today;
                         FillRounded(g, rect, dim || future ? CellFillDim : CellFill, 6);
-                        if (d == today) StrokeRounded(g, rect, AccentOrange, ShotScale, 6);
+                        if (d == today) StrokeRounded(g, rect, AccentOrange, 1.5f, 6);
                         float cx = rect.Left + rect.Width / 2;
-                        DrawText(g, d.Day.ToString(), RowIconLeft, future ? Disabled : dim ? Muted
+                        DrawText(g, d.Day.ToString(), 14, future ? Disabled : dim ? Muted
                             : d == today ? TimeColor : CellText, cx, rect.Top + 12);
-                        if (!dim && !future) AddBar(bars, new RectangleF(cx - BubblePadX, rect.Top + 24, LogoTop, 8));
+                        if (!dim && !future) AddBar(bars, new RectangleF(cx - 13, rect.Top + 24, 26, 8));
                     }
                 }
                 else
                 {
-                    for (int m = 1; m <= BaseMargin; m++)
+                    for (int m = 1; m <= 12; m++)
                     {
                         PointF o = MiniOrigin(m);
                         DateTime first = new DateTime(viewYear, m, 1);
-                        DrawText(g, Dates.MonthTitle(m), 15, first > today ? Muted : TimeColor, o.X, o.Y + CardRadius, Align.Left, "D");
-                        if (first <= today) AddBar(bars, new RectangleF(o.X + MiniW - 30, o.Y + 5, 30, CardRadius));
+                        DrawText(g, Dates.MonthTitle(m), 15, first > today ? Muted : TimeColor, o.X, o.Y + 10, Align.Left, "D");
+                        if (first <= today) AddBar(bars, new RectangleF(o.X + MiniW - 30, o.Y + 5, 30, 10));
                         for (int i = 0; i < 7; i++)
-                            DrawText(g, WeekLetters[i], CardRadius, Disabled, o.X + i * 24 + 11, o.Y + 29, Align.Center, "D");
+                            DrawText(g, WeekLetters[i], 10, Disabled, o.X + i * 24 + 11, o.Y + 29, Align.Center, "D");
                         for (int i = 0; i < DateTime.DaysInMonth(viewYear, m); i++)
                         {
                             DateTime d = first.AddDays(i);

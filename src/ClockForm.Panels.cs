@@ -120,9 +120,9 @@ namespace RallaVan
             box.BorderStyle = BorderStyle.None;
             box.Visible = false;
             if (cueKey != null) box.HandleCreated += delegate { NativeMethods.SetCueBanner(box.Handle, L10n.T(cueKey)); };
-            box.GotFocus += RepaintOnBoxEvent<T>;
-            box.LostFocus += RepaintOnBoxEvent<T>;
-            box.TextChanged += RepaintOnBoxChange<T>;
+            box.GotFocus += RepaintOnBox;
+            box.LostFocus += RepaintOnBox;
+            box.TextChanged += RepaintOnBox;
             Controls.Add(box);
             return box;
         }

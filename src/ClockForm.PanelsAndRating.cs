@@ -12,7 +12,7 @@ namespace RallaVan
         private bool HelpOpen { get { return panel == Panel.Help || panel == Panel.About || SupportOpen; } }
                                                     /// help is one surface: About and the support views count as Help
 
-        private static string OpenTicketsText()     /// the team subtitle of the Help panel: `null` while unknown
+        private static string OpenTicketsText()     /// the value of the Help panel's support row: `null` while unknown
         {
             List<SupportDesk.Ticket> all = SupportDesk.All();
             if (!SupportDesk.Loaded) return null;                            /// sense dades: sense text
@@ -48,7 +48,7 @@ namespace RallaVan
 
         private static string PdfFolder()            /// destination of the statistics PDF: the chosen folder, else Downloads
         {
-            string chosen = AppSettings.Read("PdfFolder");
+            string chosen = AppSettings.Read(AppSettings.PdfFolderValue);
             return !string.IsNullOrEmpty(chosen) && System.IO.Directory.Exists(chosen) ? chosen : PdfReport.DownloadsFolder();
         }
 
@@ -58,7 +58,7 @@ namespace RallaVan
             string clean = folder.TrimEnd('\\');
             if (string.Equals(clean, PdfReport.DownloadsFolder().TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
                 return L10n.T("folder.downloads");     /// Downloads gets its localized name
-            string name = System.IO.Path.GetFileName(folder.TrimEnd('\\'));
+            string name = System.IO.Path.GetFileName(clean);
             return string.IsNullOrEmpty(name) ? folder : name;   /// drive root: the path speaks for itself
         }
 
@@ -72,7 +72,7 @@ namespace RallaVan
                 try
                 {
                     if (dlg.ShowDialog(this) == DialogResult.OK)
-                        AppSettings.Write("PdfFolder", dlg.SelectedPath);   /// seleccio aborted (Cancel): no es canvia res
+                        AppSettings.Write(AppSettings.PdfFolderValue, dlg.SelectedPath);   /// seleccio aborted (Cancel): no es canvia res
                 }
                 finally                             /// the picker kept no hover state: re-query it
                 {
@@ -136,10 +136,10 @@ namespace RallaVan
 
         private void DrawProfile(Graphics g)
         {
-            float cx = 210f;
-            DrawAvatar(g, new RectangleF((cx - IntroRise), 318f, 56f, 56f));
-            DrawText(g, Session.DisplayName, InputGlyphSize, TimeColor, cx, ThreadTop, Align.Center, "D");
-            DrawText(g, Session.User, BubblePadX, DateColor, cx, 422f, Align.Center, "D");
+            float cx = BaseWidth / 2f;
+            DrawAvatar(g, new RectangleF((cx - 28f), 318f, 56f, 56f));
+            DrawText(g, Session.DisplayName, 20f, TimeColor, cx, 398f, Align.Center, "D");
+            DrawText(g, Session.User, 13f, DateColor, cx, 422f, Align.Center, "D");
             DrawCards(g, profileCards);
             DrawButton(g, logoutButton);
         }
@@ -153,9 +153,9 @@ namespace RallaVan
 
         private void DrawHelp(Graphics g)
         {
-            const float cx = 210f;
-            DrawText(g, L10n.T("help"), InputGlyphSize, TimeColor, cx, 322f, Align.Center, "D", 300f);   /// centred without the feature glyph
-            DrawText(g, L10n.T("help.subtitle"), BubblePadX, DateColor, cx, 346f, Align.Center, "D");
+            const float cx = BaseWidth / 2f;
+            DrawText(g, L10n.T("help"), 20f, TimeColor, cx, 322f, Align.Center, "D", 300f);   /// centred without the feature glyph
+            DrawText(g, L10n.T("help.subtitle"), 13f, DateColor, cx, 346f, Align.Center, "D");
             string[] team = { "Nil", "Berta", "Carles", "Laia" };
             const float tile = 46f, gap = 30f;                         /// avatars show their name: more presence than initials
             float start = cx - (team.Length * tile + (team.Length - 1) * gap) / 2f;
@@ -165,21 +165,21 @@ namespace RallaVan
                 DrawAgentAvatar(g, team[i], new RectangleF(tx, 366f, tile, tile));
                 DrawText(g, team[i], 12f, CellText, tx + tile / 2f, 426f, Align.Center, "D", float.MaxValue);
             }
-            DrawText(g, L10n.T("help.team"), 11.5f, Muted, cx, WizPageTop, Align.Center, "D");
+            DrawText(g, L10n.T("help.team"), 11.5f, Muted, cx, 446f, Align.Center, "D");
             DrawCards(g, helpCards);
         }
 
         private void DrawAbout(Graphics g)
         {
-            float cx = 210f;
+            float cx = BaseWidth / 2f;
             DrawButton(g, backButton);
             DrawText(g, L10n.T("about"), 18f, TimeColor, cx, HeaderCenter, Align.Center, "D", 300f);
             if (!aboutIntro)                                /// empty for the rest of the entrance: the body rises in, the logo appears once it lands
                 g.DrawImage(Logo, AboutLogoRect);
-            DrawText(g, L10n.F("version", AppVersion), BubblePadX, DateColor, cx, 404f, Align.Center, "D");
+            DrawText(g, L10n.F("version", AppVersion), 13f, DateColor, cx, 404f, Align.Center, "D");
             List<string> lines = Wrap(g, L10n.T("about.text"), BubbleEm, 356f);
             for (int i = 0; i < lines.Count; i++)
-                DrawText(g, lines[i], BubbleEm, CellText, cx, AboutHeight + (i * AboutLineHeight), Align.Center, "D");
+                DrawText(g, lines[i], BubbleEm, CellText, cx, 432f + (i * AboutLineHeight), Align.Center, "D");
             DrawCards(g, aboutCards);
             DrawText(g, Licenses, 11.5f, Muted, cx, 676f, Align.Center, "D");        /// fonts SIL OFL · icons Apache — the pair's attribution
             DrawText(g, L10n.T("about.demo"), 11.5f, Muted, cx, 694f, Align.Center, "D");
@@ -206,8 +206,8 @@ namespace RallaVan
             float x = appRow.Right - 8f;
             for (int i = themeButtons.Length - 1; i >= 0; i--)
             {
-                float w = Math.Max(StatsHeight, MeasureBase(themeButtons[i].Text, 15f) + 18f);
-                themeButtons[i].Bounds = new RectangleF(x - w, appRow.Top + 6f, w, IntroRise);
+                float w = Math.Max(54f, MeasureBase(themeButtons[i].Text, 15f) + 18f);
+                themeButtons[i].Bounds = new RectangleF(x - w, appRow.Top + 6f, w, 28f);
                 x -= w + 2f;
             }
             LayoutSupport();
@@ -251,7 +251,7 @@ namespace RallaVan
                 switch (panel)
                 {
                     case Panel.Profile: return ProfileHeight;
-                    case Panel.Settings: return 268f;
+                    case Panel.Settings: return SettingsHeight;
                     case Panel.Help: return HelpHeight;
                     case Panel.About: return AboutHeight;
                     case Panel.Support:
@@ -285,13 +285,13 @@ namespace RallaVan
             if (p == Panel.About) StartAboutIntro();     /// brand moment: the header and body rise into place
         }
 
-        private void DrawAvatarButton(Graphics g)                   /// 32px circle: filled #FFD43B→#F2750A, initials centred
+        private void DrawAvatarButton(Graphics g)                   /// 30px circle: filled accent yellow→orange, initials centred
         {
             RectangleF r = profileButton.Bounds;
             bool active = panel == Panel.Profile;                   /// panel open: its own toolbar state stays lit, like the calendar
             if (active || profileButton == hovered)
                 FillRounded(g, r, active ? SecondaryHover : SecondaryFill, 8f);   /// quadrat 8px
-            r.Inflate(-3f, -3f);                                    /// avatar keeps its 26px size: the app's circle
+            r.Inflate(-3f, -3f);                                    /// avatar keeps its 24px size: the app's circle
             DrawAvatar(g, r);
         }
 
@@ -304,7 +304,7 @@ namespace RallaVan
                      baseRect.Left + baseRect.Width / 2f, baseRect.Top + baseRect.Height / 2f, Align.Center, "D", float.MaxValue);
         }
 
-        private void DrawCards(Graphics g, PanelCard[] cards)       /// section title + grouped rounded card, per the screen spec
+        private void DrawCards(Graphics g, PanelCard[] cards)       /// section title + grouped rounded card
         {
             foreach (PanelCard card in cards)
             {
@@ -318,33 +318,33 @@ namespace RallaVan
 
         private void DrawRow(Graphics g, PanelRow row, RectangleF r, bool divider)
         {
-            float cy = r.Top + InputGlyphSize;                /// vertical centre of the 40px row
-            if (divider)                                        /// shadcn item border, indented like the spec
+            float cy = r.Top + RowHeight / 2f;                /// vertical centre of the 40px row
+            if (divider)                                        /// item border, indented
                 using (Pen line = new Pen(Border, Math.Max(1f, scale)))
-                    g.DrawLine(line, (r.Left + 46f) * scale, r.Top * scale, (r.Right - 12f) * scale, r.Top * scale);
+                    g.DrawLine(line, (r.Left + RowTextLeft) * scale, r.Top * scale, (r.Right - 12f) * scale, r.Top * scale);
             if (row.Button != null && row.Button == hovered)
             {
                 RectangleF hi = r;
-                hi.Inflate(-3f, -2f);                         /// the rounded hover highlight, as the spec's labels describe
+                hi.Inflate(-3f, -2f);                         /// the rounded hover highlight
                 FillRounded(g, hi, row.Button == pressed ? P.SecondaryDown : SecondaryHover, 8f);
             }
             DrawGlyph(g, row.Glyph, r.Left + RowIconLeft, cy, InputGlyphSize, AccentOrange);
             float valueRight = r.Right - RowIconLeft;
-            if (row.Chevron) { DrawGlyph(g, '\uE5CC' /* chevron_right */, r.Right - 32f, cy, InputGlyphSize, Muted); valueRight = r.Right - 36f; }
+            if (row.Chevron) { DrawGlyph(g, MaterialIcon.ChevronRight, r.Right - 32f, cy, InputGlyphSize, Muted); valueRight = r.Right - 36f; }
             if (row.Toggle != null)
             {
-                DrawSwitch(g, new RectangleF(r.Right - RowIconLeft - 36f, cy - CardRadius, 36f, InputGlyphSize), row.Toggle());   /// the control sits where the chevron was: same rail
-                valueRight = r.Right - SwipeTrigger;
+                DrawSwitch(g, new RectangleF(r.Right - RowIconLeft - 36f, cy - 10f, 36f, 20f), row.Toggle());   /// the control sits where the chevron was: same rail
+                valueRight = r.Right - 60f;
             }
             string label = L10n.T(row.Label);
-            /// text rail: content start (glyph) + 32px, so it matches the text inputs — see INTERFACE.md
-            float free = valueRight - r.Left - 46f;   /// what the label has left: its width first, the truncation is its consequence
+            /// text rail: content start (glyph) + 32px, so it matches the text inputs
+            float free = valueRight - r.Left - RowTextLeft;   /// what the label has left: its width first, the truncation is its consequence
             float width = Math.Min(MeasureAdvance(g, label, 15f * scale) / scale, free);  /// the label's real advance (DIPs)
-            DrawText(g, label, 15f, CellText, r.Left + 46f, cy, Align.Left, "D", free + SupportWheelStep);
+            DrawText(g, label, 15f, CellText, r.Left + RowTextLeft, cy, Align.Left, "D", Room(free));
             string value = row.Value != null ? row.Value() : null;
-            float valueGap = valueRight - (r.Left + 46f + width + 12f);   /// what the value has left once the label claimed its width
+            float valueGap = valueRight - (r.Left + RowTextLeft + width + 12f);   /// what the value has left once the label claimed its width
             if (!string.IsNullOrEmpty(value) && valueGap > 24f)
-                DrawText(g, value, BubbleEm, DateColor, valueRight, cy, Align.Right, "D", valueGap + SupportWheelStep);   /// status next to the label; hidden when the card gets tight
+                DrawText(g, value, BubbleEm, DateColor, valueRight, cy, Align.Right, "D", Room(valueGap));   /// status next to the label; hidden when the card gets tight
         }
 
         private void DrawSwitch(Graphics g, RectangleF r, bool on)  /// pill toggle: accent when on, white thumb sliding to the edge
@@ -384,19 +384,19 @@ namespace RallaVan
         {
             /// the resting prompt: a link-styled button that opens the rating card
             rateLink = new PanelButton { Text = "", Click = () => OpenRating(openTicketId) };
-            RectangleF card = RateCardRect;      /// vista "Valora la teva experiència" (SupportProducts.tsx RateCard)
+            RectangleF card = RateCardRect;      /// vista "Valora la teva experiència"
             float btnY = card.Bottom - 62f;      /// 62px per sobre del peu de la targeta
             float x = card.Left + 24f, w = card.Width - 48f;
             rateSend = new PanelButton
             {
-                Primary = true, Glyph = '\uE163' /* send */, GlyphRight = true,
+                Primary = true, Glyph = MaterialIcon.Send, GlyphRight = true,
                 Click = OnSendRating,
-                Bounds = new RectangleF(x, btnY, w * 0.62f, 36f)        /// .support-form__row: primari 62% · secundari 38%, gap 10px
+                Bounds = new RectangleF(x, btnY, w * 0.62f, ButtonHeight)        /// primari 62% · secundari 38%, gap 10px
             };
             rateLater = new PanelButton
             {
                 Click = CloseRating,
-                Bounds = new RectangleF(x + w * 0.62f + CardRadius, btnY, w * 0.38f - CardRadius, 36f)
+                Bounds = new RectangleF(x + w * 0.62f + 10f, btnY, w * 0.38f - 10f, ButtonHeight)
             };
             rateBox = CreateSupportBox(new CueTextBox { Multiline = true, AcceptsReturn = true, WordWrap = true, ScrollBars = ScrollBars.None });
             rateBox.MaxLength = 2000;            /// the comment cap: aligned with the server's RATING_COMMENT_MAX_LENGTH
@@ -410,7 +410,7 @@ namespace RallaVan
             OpenRating(ticket.Id);               /// boca amunt: l'usuari l'ha de veure sense buscar-la al fons del tiquet
         }
 
-        private void OpenRating(int ticketId)    /// opens (or focuses) the prompt of a resolved case (see INTERFACE.md)
+        private void OpenRating(int ticketId)    /// opens (or focuses) the prompt of a resolved case
         {
             SupportDesk.Ticket t = SupportDesk.Get(ticketId);
             SupportDesk.RatingRules rules = SupportDesk.Rules;
@@ -433,12 +433,12 @@ namespace RallaVan
             Invalidate();                        /// the card goes, the tail repaints
         }
 
-        private void LayoutRating()              /// stars geometry + input plumbing of the prompt card (design px)
+        private void LayoutRating()              /// stars geometry of the prompt card (design px)
         {
             SupportDesk.RatingRules rules = SupportDesk.Rules;
             int n = rules != null ? rules.ScaleMax : 5;
             const float starSize = 42f;
-            float step = n > 5 ? 30f : starSize, total = n * step + (n - 1) * 4f;
+            float step = n > 5 ? 30f : starSize, total = n * step + (n - 1) * RateStarGap;
             float left = RateCardRect.Left + (RateCardRect.Width - total) / 2f, top = RateCardRect.Top + 84f;
             while (rateStars.Count < n)
             {
@@ -451,7 +451,7 @@ namespace RallaVan
             if (rateStars.Count > n) rateStars.RemoveRange(n, rateStars.Count - n);
             for (int i = 0; i < n; i++)
             {
-                rateStars[i].Bounds = new RectangleF(left + i * (step + 4f), top, step, step);
+                rateStars[i].Bounds = new RectangleF(left + i * (step + RateStarGap), top, step, step);
                 rateStars[i].Hint = L10n.F("rate.star", i + 1, n);
             }
         }
@@ -493,7 +493,7 @@ namespace RallaVan
             SupportDesk.RatingRules rules = SupportDesk.Rules;
             if (rateSending || RateOpen == false || ticket == null || rules == null) return;   /// tiquet esborrat mentrestant
             if (score < 1 || score > rules.ScaleMax) return;
-            if (rules.SubmitInvalid(score, comment)) { SetFooter(L10n.T("rate.comment.error"), ClockForm.Error); return; }  /// wording aligned with the server (see INTERFACE.md)
+            if (rules.SubmitInvalid(score, comment)) { SetFooter(L10n.T("rate.comment.error"), Error); return; }  /// wording aligned with the server
             rateSending = true;                  /// un clic, una valoració
             LayoutRating();
             Invalidate();
@@ -511,13 +511,13 @@ namespace RallaVan
             else                                 /// la targeta es queda, i el peu diu per què
             {
                 LayoutRating();                  /// repaint the send button label
-                SetFooter(L10n.T("rate.error"), ClockForm.Error);
+                SetFooter(L10n.T("rate.error"), Error);
                 Telemetry.Track("ticket_rate", "value", "failed");
             }
             Invalidate();
         }
 
-        private void DrawRatingCard(Graphics g)  /// the prompt card, over a dimmed ticket window (see INTERFACE.md)
+        private void DrawRatingCard(Graphics g)  /// the prompt card, over a dimmed ticket window
         {
             SupportDesk.Ticket ticket = SupportDesk.Get(rateTicketId);
             SupportDesk.RatingRules rules = SupportDesk.Rules;
@@ -541,7 +541,7 @@ namespace RallaVan
             {
                 RectangleF b = rateStars[i].Bounds;
                 bool on = i < shown;
-                DrawGlyph(g, on ? '\uE838' : '\uE83A', b.Left, b.Top + b.Height / 2f, b.Width,
+                DrawGlyph(g, on ? MaterialIcon.Star : MaterialIcon.StarBorder, b.Left, b.Top + b.Height / 2f, b.Width,
                           on ? AccentOrange : Muted);
             }
             if (rules.AllowsComment) DrawBoxFrame(g, RateCommentRect, rateBox.Focused);
@@ -557,18 +557,18 @@ namespace RallaVan
             if (t.CanRate)                             /// resting link: star icon + text, a rounded highlight on hover
             {
                 if (rateLink == hovered) FillRounded(g, rateLink.Bounds, SecondaryHover, 8f);   /// squared 8px
-                DrawGlyphText(g, '\uE838' /* star */, L10n.T("rate.link"),
-                              RowIconLeft, AccentOrange, SupportWidth / 2f, centerY);
+                DrawGlyphText(g, MaterialIcon.Star, L10n.T("rate.link"),
+                              14f, AccentOrange, SupportWidth / 2f, centerY);
             }
             else if (t.Rating > 0)                     /// already rated: the given stars and a thanks line
             {
-                int scale2 = Math.Max(t.Rating, SupportDesk.Rules != null ? SupportDesk.Rules.ScaleMax : 5);
+                int starCount = Math.Max(t.Rating, SupportDesk.Rules != null ? SupportDesk.Rules.ScaleMax : 5);
                 const float glyph = 18f;
-                float left = SupportWidth / 2f - scale2 * glyph / 2f;
-                for (int i = 0; i < scale2; i++)       /// the given stars in the accent, the rest of the scale muted
-                    DrawGlyph(g, i < t.Rating ? '\uE838' : '\uE83A', left + i * glyph, centerY, glyph,
+                float left = SupportWidth / 2f - starCount * glyph / 2f;
+                for (int i = 0; i < starCount; i++)       /// the given stars in the accent, the rest of the scale muted
+                    DrawGlyph(g, i < t.Rating ? MaterialIcon.Star : MaterialIcon.StarBorder, left + i * glyph, centerY, glyph,
                               i < t.Rating ? AccentOrange : Muted);
-                DrawText(g, L10n.T("rate.thanks"), 12f, Muted, SupportWidth / 2f, centerY + InputGlyphSize, Align.Center, "D", float.MaxValue);
+                DrawText(g, L10n.T("rate.thanks"), 12f, Muted, SupportWidth / 2f, centerY + 20f, Align.Center, "D", float.MaxValue);
             }
         }
     }

@@ -9,20 +9,20 @@ using System.Web.Script.Serialization;
 
 namespace RallaVan
 {
-    // === /support thread
+    // === support thread
     internal sealed partial class ClockForm : Form
     {
         private void DrawTicket(Graphics g)
         {
             DrawButton(g, ticketBack);
-            DrawText(g, "#" + openTicketId, 18, TimeColor, 410, HeaderCenter, Align.Center, "D", WizStepY);
+            DrawText(g, "#" + openTicketId, 18, TimeColor, 410, HeaderCenter, Align.Center, "D", 400);
 
             SupportDesk.Ticket t = SupportDesk.Get(openTicketId);
             if (t == null) return;
             float chipW = DrawStatusChip(g, t.Status, 796, 358);
-            DrawText(g, Ellipsize(t.Subject, AboutLineHeight, 772 - chipW - MiniRowGap, false),
-                AboutLineHeight, TimeColor, LogoTop, 358, Align.Left, "D");
-            DrawText(g, L10n.T(SupportDesk.Categories[t.Category]), TableEm, DateColor, LogoTop, 381, Align.Left, "D", WizStepY);
+            DrawText(g, Ellipsize(t.Subject, 19, 772 - chipW - 16, false),
+                19, TimeColor, 26, 358, Align.Left, "D");
+            DrawText(g, L10n.T(SupportDesk.Categories[t.Category]), TableEm, DateColor, 26, 381, Align.Left, "D", 400);
             using (Pen p = new Pen(Border, Math.Max(1f, scale))) g.DrawLine(p, 24 * scale, 394 * scale, 796 * scale, 394 * scale);
 
             var state = g.Save();
@@ -41,17 +41,17 @@ namespace RallaVan
                 else DrawText(g, meta, 11.5f, Muted, 790, top + 7, Align.Right, "D");
 
                 float left = m.Agent ? 62 : 796 - it.BubbleWidth;
-                if (m.Agent) DrawAgentAvatar(g, m.Name ?? t.Agent, new RectangleF(24, top + 18, 30, 30));
+                if (m.Agent) DrawAgentAvatar(g, m.Name ?? t.Agent, new RectangleF(24, top + 18, AvatarSize, AvatarSize));
                 RectangleF br = new RectangleF(left, top + 18, it.BubbleWidth, h);
-                using (GraphicsPath gp = BubblePath(Scale(br), MiniRowGap * scale, 4 * scale, m.Agent))
+                using (GraphicsPath gp = BubblePath(Scale(br), 16f * scale, 4 * scale, m.Agent))
                 {
                     using (SolidBrush sb = new SolidBrush(m.Agent ? TileFill
                         : Blend(Background, AccentOrange, P.IsLight ? 0.2f : 0.28f))) g.FillPath(sb, gp);
                     if (m.Agent) using (Pen pn = new Pen(Border, Math.Max(1f, scale))) g.DrawPath(pn, gp);
                 }
                 for (int i = 0; i < it.Lines.Count; i++)
-                    DrawText(g, it.Lines[i], BubbleEm, TimeColor, left + BubblePadX, br.Top + 9 + 9 + i * 18, Align.Left, "D");
-                if (it.ColW != null) DrawMessageTable(g, m, it, left + BubblePadX, br.Top + 9 + it.TableTop);
+                    DrawText(g, it.Lines[i], BubbleEm, TimeColor, left + BubblePadX, br.Top + BubblePadY + BubbleLineH / 2 + i * BubbleLineH, Align.Left, "D");
+                if (it.ColW != null) DrawMessageTable(g, m, it, left + BubblePadX, br.Top + BubblePadY + it.TableTop);
             }
             foreach (AttachSpot s in attachSpots) DrawAttachment(g, s);
 
@@ -60,7 +60,7 @@ namespace RallaVan
                 float top = ThreadTop + suggestTop - threadScroll + 8, edge = 796;
                 string cap = L10n.T("suggest.caption");
                 float capW = MeasureBase(cap, 11.5f);
-                DrawGlyph(g, '\uE90F', edge - capW - InputGlyphSize, top, 15, Muted);
+                DrawGlyph(g, MaterialIcon.Lightbulb, edge - capW - 20, top, 15, Muted);
                 DrawText(g, cap, 11.5f, Muted, edge, top, Align.Right, "D");
             }
 
@@ -69,39 +69,39 @@ namespace RallaVan
             if (t.Typing)
             {
                 float top = ThreadTop + threadTypingTop - threadScroll + 4;
-                DrawAgentAvatar(g, t.Agent, new RectangleF(24, top, 30, 30));
-                RectangleF b = new RectangleF(62, top, TypingBubbleW, 36);
-                using (GraphicsPath gp = BubblePath(Scale(b), MiniRowGap * scale, 4 * scale, true))
+                DrawAgentAvatar(g, t.Agent, new RectangleF(24, top, AvatarSize, AvatarSize));
+                RectangleF b = new RectangleF(62, top, TypingBubbleW, TypingBubbleH);
+                using (GraphicsPath gp = BubblePath(Scale(b), 16f * scale, 4 * scale, true))
                 {
                     using (SolidBrush sb = new SolidBrush(TileFill)) g.FillPath(sb, gp);
                     using (Pen pn = new Pen(Border, Math.Max(1f, scale))) g.DrawPath(pn, gp);
                 }
-                DrawTypingDots(g, b.Left + 17, b.Top + b.Height / 2f, 7, BubblePadX);
-                DrawText(g, L10n.F("agent.typing", t.Agent), 12, Muted, b.Right + CardRadius, b.Top + b.Height / 2f, Align.Left, "D");
+                DrawTypingDots(g, b.Left + 17, b.Top + b.Height / 2f, 7, 13);
+                DrawText(g, L10n.F("agent.typing", t.Agent), 12, Muted, b.Right + 10, b.Top + b.Height / 2f, Align.Left, "D");
             }
 
             // footer shows either the inline rating or the state action
-            float tail = ThreadTop + threadTailTop - threadScroll + AboutLineHeight;
+            float tail = ThreadTop + threadTailTop - threadScroll + 19;
             if (t.Status != SupportDesk.Status.Closed && !closeOffered)
             {
                 if (solveButton == hovered) FillRounded(g, solveButton.Bounds, SecondaryHover, 8);
-                DrawText(g, L10n.T("mark.solved"), RowIconLeft, AccentOrange, 410, tail, Align.Center, "D");
+                DrawText(g, L10n.T("mark.solved"), 14, AccentOrange, 410, tail, Align.Center, "D");
             }
             else if (t.Status == SupportDesk.Status.Closed)
             {
                 bool row = t.CanRate || t.Rating > 0;
                 if (row) DrawRatingTail(g, t, tail);
-                DrawText(g, L10n.T("ticket.closed.hint"), TableEm, Muted, 410, tail + (row ? 46 : 0), Align.Center, "D");
+                DrawText(g, L10n.T("ticket.closed.hint"), TableEm, Muted, 410, tail + (row ? RateTailH : 0), Align.Center, "D");
             }
             g.Restore(state);
             DrawScrollHint(g, 810, ThreadTop, ThreadBottom, threadScroll, threadContentH);
 
             DrawBoxFrame(g, ReplyRect, replyBox.Focused);
             RectangleF rb = replyButton.Bounds;
-            bool h2 = replyButton == hovered;
-            using (SolidBrush sb = new SolidBrush(h2 && replyButton == pressed ? Color.FromArgb(214, 76, 28) : h2 ? Color.FromArgb(250, 112, 60) : AccentOrange))
+            bool replyHot = replyButton == hovered;
+            using (SolidBrush sb = new SolidBrush(replyHot && replyButton == pressed ? Color.FromArgb(214, 76, 28) : replyHot ? Color.FromArgb(250, 112, 60) : AccentOrange))
                 g.FillEllipse(sb, Scale(rb));
-            DrawGlyph(g, '\uE163', rb.Left + (rb.Width - InputGlyphSize) / 2f + 1, rb.Top + rb.Height / 2f, InputGlyphSize, Color.White);
+            DrawGlyph(g, MaterialIcon.Send, rb.Left + (rb.Width - InputGlyphSize) / 2f + 1, rb.Top + rb.Height / 2f, InputGlyphSize, Color.White);
             if (agentCard != null) DrawAgentCard(g);
             else if (RateOpen) DrawRatingCard(g);
         }
@@ -113,16 +113,16 @@ namespace RallaVan
             foreach (float w in item.ColW) innerW += w;
             RectangleF box = new RectangleF(left, top, innerW, item.TableH);
             FillRounded(g, box, Background, 6);
-            FillRounded(g, new RectangleF(left, top, innerW, 24), Blend(Background, AccentOrange, 0.14f), 6);
+            FillRounded(g, new RectangleF(left, top, innerW, TableHeadH), Blend(Background, AccentOrange, 0.14f), 6);
             StrokeRounded(g, box, Border, 1, 6);
             float cx = left;
             for (int c = 0; c < item.ColW.Length; c++)
             {
-                DrawText(g, Ellipsize(m.TableCols[c], 11.5f, item.ColW[c] - MiniRowGap, false),
-                    11.5f, AccentOrange, cx + 8, top + 12, Align.Left, "D");
+                DrawText(g, Ellipsize(m.TableCols[c], 11.5f, item.ColW[c] - 2 * TableCellPad, false),
+                    11.5f, AccentOrange, cx + TableCellPad, top + 12, Align.Left, "D");
                 cx += item.ColW[c];
             }
-            float rowY = top + 24;
+            float rowY = top + TableHeadH;
             using (Pen p = new Pen(Border, Math.Max(1f, scale)))
             {
                 foreach (string[] r in m.TableRows)
@@ -131,11 +131,11 @@ namespace RallaVan
                     cx = left;
                     for (int c = 0; c < item.ColW.Length && c < r.Length; c++)
                     {
-                        DrawText(g, Ellipsize(r[c], TableEm, item.ColW[c] - MiniRowGap, false),
-                            TableEm, c == 0 ? DateColor : TimeColor, cx + 8, rowY + 11, Align.Left, "D");
+                        DrawText(g, Ellipsize(r[c], TableEm, item.ColW[c] - 2 * TableCellPad, false),
+                            TableEm, c == 0 ? DateColor : TimeColor, cx + TableCellPad, rowY + 11, Align.Left, "D");
                         cx += item.ColW[c];
                     }
-                    rowY += 22;
+                    rowY += TableRowH;
                 }
             }
         }
@@ -150,12 +150,12 @@ namespace RallaVan
             StrokeRounded(g, r, h ? AccentOrange : Border, 1, 8);
             RectangleF icon = new RectangleF(r.Left + 8, r.Top + 7, 30, 30);
             FillRounded(g, icon, Color.FromArgb(220, 60, 50), 6);
-            DrawGlyph(g, '\uE415', icon.Left + 5, icon.Top + 15, InputGlyphSize, Color.White);
-            float tx = icon.Right + CardRadius;
-            float nameW = r.Right - tx - LogoHeight;
-            DrawText(g, Ellipsize(s.Message.AttachmentName, BubblePadX, nameW, false), BubblePadX, TimeColor, tx, r.Top + 15, Align.Left, "D");
+            DrawGlyph(g, MaterialIcon.PictureAsPdf, icon.Left + 5, icon.Top + 15, InputGlyphSize, Color.White);
+            float tx = icon.Right + 10;
+            float nameW = r.Right - tx - 34;
+            DrawText(g, Ellipsize(s.Message.AttachmentName, 13, nameW, false), 13, TimeColor, tx, r.Top + 15, Align.Left, "D");
             DrawText(g, L10n.F("attach.size", Math.Max(1, (s.Message.AttachmentSize + 512) / 1024)), 11, Muted, tx, r.Top + 31, Align.Left, "D");
-            DrawGlyph(g, '\uE2C4', r.Right - IntroRise, r.Top + r.Height / 2f, InputGlyphSize, h ? AccentOrange : Muted);
+            DrawGlyph(g, MaterialIcon.Download, r.Right - 28, r.Top + r.Height / 2f, InputGlyphSize, h ? AccentOrange : Muted);
         }
 
         private void DrawActionChip(Graphics g, ActionChip c)
@@ -172,20 +172,20 @@ namespace RallaVan
             {
                 fill = pr ? Color.FromArgb(214, 76, 28) : h ? Color.FromArgb(250, 112, 60) : AccentOrange;
                 ink = Color.White;
-                glyph = '\uE0B0';
+                glyph = MaterialIcon.Call;
             }
             else if (type == SupportDesk.ActionType.Close)
             {
                 fill = Blend(Background, Success, h ? 0.28f : 0.16f);
                 ink = Success;
-                glyph = '\uE5CA';
+                glyph = MaterialIcon.Check;
             }
             else
             {
                 fill = h ? Blend(Background, AccentOrange, pr ? 0.24f : 0.14f) : Background;
                 ink = AccentOrange;
                 outline = AccentOrange;
-                glyph = '\uE15E';
+                glyph = MaterialIcon.Reply;
             }
             FillRounded(g, r, fill, r.Height / 2);
             if (!outline.IsEmpty)
@@ -201,7 +201,7 @@ namespace RallaVan
                 DrawGlyph(g, glyph, x - 2, cy, 18, ink);
                 x += 22;
             }
-            DrawText(g, c.Action.Text, BubblePadX, ink, x, cy, Align.Left, "D");
+            DrawText(g, c.Action.Text, 13, ink, x, cy, Align.Left, "D");
         }
 
         private void DrawTypingDots(Graphics g, float left, float cy, float size, float step)
@@ -214,8 +214,7 @@ namespace RallaVan
                 float lift = phase < 0.4 ? (float)Math.Sin(phase / 0.4 * Math.PI) : 0;
                 float dy = cy - lift * size * 0.7f;
                 // brighten only while the dot is up so the rest reads as a plain grey
-                Color color = Blend(Muted, AccentOrange, lift);
-                using (SolidBrush sb = new SolidBrush(color))
+                using (SolidBrush sb = new SolidBrush(Blend(Muted, AccentOrange, lift)))
                     g.FillEllipse(sb, Scale(new RectangleF(left + i * step, dy - size / 2, size, size)));
             }
         }
@@ -226,7 +225,7 @@ namespace RallaVan
             float view = bottom - top;
             float hint = Math.Max(24, view * view / content);
             float y = top + (view - hint) * (offset / (content - view));
-            FillRounded(g, new RectangleF(x - ShotScale, y, 3, hint), SecondaryBorder, ShotScale);
+            FillRounded(g, new RectangleF(x - 1.5f, y, 3, hint), SecondaryBorder, 1.5f);
         }
 
         private float DrawStatusChip(Graphics g, SupportDesk.Status s, float right, float cy)
@@ -236,7 +235,7 @@ namespace RallaVan
             string text = L10n.T(s == SupportDesk.Status.Answered ? "status.answered"
                                 : s == SupportDesk.Status.Waiting ? "status.waiting" : "status.closed");
             float w = MeasureBase(text, 11.5f) + 18;
-            RectangleF r = new RectangleF(right - w, cy - CardRadius, w, InputGlyphSize);
+            RectangleF r = new RectangleF(right - w, cy - 10, w, 20);
             FillRounded(g, r, Blend(TileFill, col, 0.18f), CardRadius);
             DrawText(g, text, 11.5f, col, r.Left + 9, cy, Align.Left, "D");
             return w;
@@ -249,7 +248,7 @@ namespace RallaVan
             using (GraphicsPath gp = RoundedRect(Scale(r), 8 * scale))
             {
                 using (SolidBrush sb = new SolidBrush(InputFill)) g.FillPath(sb, gp);
-                using (Pen p = new Pen(focused ? AccentOrange : SecondaryBorder, Math.Max(1f, scale * (focused ? ShotScale : 1f))))
+                using (Pen p = new Pen(focused ? AccentOrange : SecondaryBorder, Math.Max(1f, scale * (focused ? 1.5f : 1f))))
                     g.DrawPath(p, gp);
             }
         }
@@ -274,7 +273,7 @@ namespace RallaVan
             return t.ToString("d MMM", L10n.Culture) + " " + t.ToString("HH:mm");
         }
 
-        private static float Room(float width) { return width + SupportWheelStep; }
+        private static float Room(float width) { return width + 48f; }
 
         // base-resolution wrap, cached
         private List<string> WrapText(string text, float em, float maxWidth)
@@ -285,8 +284,7 @@ namespace RallaVan
             List<string> lines = new List<string>();
             using (Graphics measure = Graphics.FromImage(measureBitmap))
             {
-                string[] paras = (text ?? "").Replace("\r", "").Split('\n');
-                foreach (string para in paras)
+                foreach (string para in (text ?? "").Replace("\r", "").Split('\n'))
                 {
                     string line = "";
                     foreach (string word in para.Split(' '))
@@ -331,10 +329,10 @@ namespace RallaVan
         #region navigation
         // === month swipe (touch trackpad / mouse wheel / arrow keys)
         private bool CanSwipe { get { return DetailsOpen && Session.IsLoggedIn && !splashing; } }
-        // the body under the stats row, down to the gap above the logo
+        // the body under the stats row, stopping above the legend footer
         private RectangleF SwipeArea
         {
-            get { return new RectangleF(0, 342, FormWidth, 300 + CalendarHeight - LogoHeight - 342); }
+            get { return new RectangleF(0, 342, FormWidth, CalTop + CalendarHeight - 34 - 342); }
         }
 
         private void SwipeMouseDown(Point p)
@@ -352,7 +350,7 @@ namespace RallaVan
             float dx = (e.X - swipeStart.X) / scale, dy = (e.Y - swipeStart.Y) / scale;
             if (!swipeDragging)
             {
-                if (Math.Abs(dx) < 8 || Math.Abs(dx) < Math.Abs(dy)) return false;
+                if (Math.Abs(dx) < SwipeStart || Math.Abs(dx) < Math.Abs(dy)) return false;
                 swipeDragging = true;
                 StopSwipeAnim();
                 hoverDay = null;
@@ -449,7 +447,7 @@ namespace RallaVan
         {
             if (swipeDragging) return swipeDrag;
             if (swipeAnimStart == null) return 0;
-            float t = Math.Min(1f, unchecked((int)(Environment.TickCount - swipeAnimStart)) / 260f);
+            float t = Math.Min(1f, unchecked((int)(Environment.TickCount - swipeAnimStart)) / (float)SwipeAnimMs);
             float ease = 1 - (1 - t) * (1 - t) * (1 - t); // cubic out: quick start, settles gently
             return swipeAnimFrom * (1 - ease);
         }
@@ -541,11 +539,11 @@ namespace RallaVan
                     return;
                 }
             }
-            int keep = viewYear, keepMonth = viewMonth;
+            int keepYear = viewYear, keepMonth = viewMonth;
             viewYear = year;
             viewMonth = month;
             try { DrawSkeleton(g); }
-            finally { viewYear = keep; viewMonth = keepMonth; }
+            finally { viewYear = keepYear; viewMonth = keepMonth; }
         }
 
         private Bitmap CaptureCalendarBody()
@@ -565,8 +563,7 @@ namespace RallaVan
 
 
         #region drawing helpers
-        private void RepaintOnBoxEvent<T>(object s, EventArgs e) where T : TextBox { Invalidate(); }
-        private void RepaintOnBoxChange<T>(object s, EventArgs e) where T : TextBox { Invalidate(); }
+        private void RepaintOnBox(object s, EventArgs e) { Invalidate(); }
         #endregion
     }
 }
