@@ -360,7 +360,7 @@ namespace RallaVan
             int w = ClientSize.Width;
             int h = ClientSize.Height;
             float wipe = Ease(Phase(t, 0, IntroWipeMs));
-            float color = Smooth(Phase(t, 200, BoxMoveMs));
+            float color = Smooth(Phase(t, 200, 800));
             float move = EaseInOut(Phase(t, IntroMoveAt, IntroMoveMs));
             float reveal = Phase(t, IntroRevealAt, IntroRevealMs);
 
@@ -397,28 +397,28 @@ namespace RallaVan
 
             // Halo naranja que late detrás del logo y se apaga mientras vuela a su sitio.
             var logo = Logo;
-            float hasz = Math.Min(w * 0.8f, (float)IntroLogoMax * scale) * (1.12f - 0.12f * wipe);
-            float zErz = hasz * logo.Height / logo.Width;
+            float startW = Math.Min(w * 0.8f, IntroLogoMax * scale) * (1.12f - 0.12f * wipe);
+            float startH = startW * logo.Height / logo.Width;
             float scx = w / 2f, scy = h / 2f;
-            float aErz = (float)Math.Sin(Math.PI * Phase(t, 500, 1100)) * (1f - move);
-            if (aErz > 0f)
+            float haloAlpha = (float)Math.Sin(Math.PI * Phase(t, 500, 1100)) * (1f - move);
+            if (haloAlpha > 0f)
             {
-                float resp = hasz * 0.75f;
+                float haloR = startW * 0.75f;
                 using (var halo = new GraphicsPath())
                 {
-                    halo.AddEllipse(scx - resp, scy - resp, 2 * resp, 2 * resp);
-                    using (var bride = new PathGradientBrush(halo))
+                    halo.AddEllipse(scx - haloR, scy - haloR, 2 * haloR, 2 * haloR);
+                    using (var haloBrush = new PathGradientBrush(halo))
                     {
-                        bride.CenterColor = Color.FromArgb((int)(70 * aErz), AccentOrange);
-                        bride.SurroundColors = new[] { Color.FromArgb(0, AccentOrange) };
-                        g.FillPath(bride, halo);
+                        haloBrush.CenterColor = Color.FromArgb((int)(70 * haloAlpha), AccentOrange);
+                        haloBrush.SurroundColors = new[] { Color.FromArgb(0, AccentOrange) };
+                        g.FillPath(haloBrush, halo);
                     }
                 }
             }
             var r = AboutLogoRect;
-            var ojoFin = new RectangleF(Lerp(scx - hasz / 2f, r.X, move), Lerp(scy - zErz / 2f, r.Y, move),
-                                        Lerp(hasz, r.Width, move), Lerp(zErz, r.Height, move));
-            DrawIntroLogo(g, logo, ojoFin, wipe, color, Phase(t, IntroShineAt, IntroShineMs));
+            var logoRect = new RectangleF(Lerp(scx - startW / 2f, r.X, move), Lerp(scy - startH / 2f, r.Y, move),
+                                        Lerp(startW, r.Width, move), Lerp(startH, r.Height, move));
+            DrawIntroLogo(g, logo, logoRect, wipe, color, Phase(t, IntroShineAt, IntroShineMs));
         }
 
         static void DrawIntroLogo(Graphics g, Image logo, RectangleF r, float wipe, float color, float shine)
@@ -629,26 +629,26 @@ namespace RallaVan
 
         void DrawAdFooter(Graphics g, int index, bool hot)
         {
-            float x = AdRect.Left + MiniRowGap, y = AdRect.Bottom - InputGlyphSize;
+            float x = AdRect.Left + 16f, y = AdRect.Bottom - 20f;
             var accent = hot ? AccentText : AccentOrange;
             var cta = L10n.T("ad.cta");
-            float w = MeasureAdvance(g, cta, BubblePadX * scale) / scale;
-            DrawText(g, cta, BubblePadX, accent, x, y, Align.Left, "D", 420);
-            DrawGlyph(g, '\uE5C8', x + w + 3 + (hot ? 3 : 0), y, 15, accent);
+            float w = MeasureAdvance(g, cta, 13f * scale) / scale;
+            DrawText(g, cta, 13f, accent, x, y, Align.Left, "D", 420);
+            DrawGlyph(g, MaterialIcon.ArrowForward, x + w + 3 + (hot ? 3 : 0), y, 15, accent);
             // Puntos de paginación, uno por anuncio.
             if (ads.Count > 1)
                 for (int i = 0; i < ads.Count; i++)
                     using (var dot = new SolidBrush(i == index ? AccentOrange : SecondaryBorder))
-                        g.FillEllipse(dot, Scale(new RectangleF(AdRect.Right - MiniRowGap - (ads.Count - i) * (BubblePadX - 3f) + 4f, y - 3, 6, 6)));
+                        g.FillEllipse(dot, Scale(new RectangleF(AdRect.Right - 16f - (ads.Count - i) * 10f + 4f, y - 3, 6, 6)));
         }
 
         void DrawAdText(Graphics g, string title, string subtitle, float alpha, float dy)
         {
             if (alpha <= 0) return;
-            float x = AdRect.Left + MiniRowGap, w = AdRect.Width - 32f;
+            float x = AdRect.Left + 16f, w = AdRect.Width - 32f;
             float y = AdRect.Top + AdVisualHeight;
-            DrawText(g, title, InputGlyphSize, Color.FromArgb((int)(255 * alpha), TimeColor), x, y + 24 + dy, Align.Left, "D", w);
-            DrawText(g, subtitle, BubbleEm, Color.FromArgb((int)(255 * alpha), DateColor), x, y + 50 + dy, Align.Left, "D", w);
+            DrawText(g, title, 20f, Color.FromArgb((int)(255 * alpha), TimeColor), x, y + 24 + dy, Align.Left, "D", w);
+            DrawText(g, subtitle, 13.5f, Color.FromArgb((int)(255 * alpha), DateColor), x, y + 50 + dy, Align.Left, "D", w);
         }
 
         // Texto del anuncio: fuera de [start, end) se muestra la entradilla; dentro, los mensajes

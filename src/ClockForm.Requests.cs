@@ -57,21 +57,21 @@ namespace RallaVan
             RateCardRect.Top + 156f,
             RateCardRect.Width - 48f,
             86f);
-        private static readonly RectangleF SubjectRect = new RectangleF(24f, 502f, 374f, 36f);
-        private static readonly RectangleF MessageRect = new RectangleF(24f, 566f, 374f, 170f);
-        private static readonly RectangleF ReplyRect = new RectangleF(24f, 748f, 724f, 38f);
-        // Iconos de categoría del ticket (Segoe MDL2).
-        private static readonly char[] CategoryGlyphs = { '\uE8B5', '\uE7FD', '\uE1BD', '\uE0BF' };
+        private static readonly RectangleF SubjectRect = new RectangleF(SupportLeftX, 502f, SupportColW, 36f);
+        private static readonly RectangleF MessageRect = new RectangleF(SupportLeftX, 566f, SupportColW, 170f);
+        private static readonly RectangleF ReplyRect = new RectangleF(24f, ReplyTop, 724f, ReplyH);
+        // Iconos de categoría del ticket (Material Icons).
+        private static readonly char[] CategoryGlyphs = { MaterialIcon.Schedule, MaterialIcon.Person, MaterialIcon.Widgets, MaterialIcon.Forum };
         private static readonly RectangleF AgentCardRect = new RectangleF(220f, 356f, 380f, 356f);
 
-        // Un anuncio de la pantalla de fichaje: cuánto dura y cómo se dibuja.
+        // Un anuncio de la pantalla de login: cuánto dura y cómo se dibuja.
         private sealed class Ad
         {
-            public double Length;                 // segundos que dura
-            public Action<Graphics, double> Draw; // t = 0..1 a lo largo de la animación
+            public double Length;                 // milisegundos que dura
+            public Action<Graphics, double> Draw; // t = ms desde el inicio del anuncio
         }
 
-        // Botón de la barra inferior del detalle.
+        // Botón dibujado a mano de la ventana.
         private sealed class PanelButton
         {
             public RectangleF Bounds;
@@ -79,7 +79,7 @@ namespace RallaVan
             public bool Primary, Ghost, Selected;
             public bool Enabled = true;
             public Action Click;
-            public char Glyph;   // glifo Segoe MDL2 opcional
+            public char Glyph;   // glifo Material Icons opcional
             public bool GlyphRight;  // el glifo va a la derecha del botón
             public string Hint;  // ayuda al dejar el cursor encima
         }
@@ -161,9 +161,9 @@ namespace RallaVan
         // Rectángulos de las cuatro tarjetas de estadísticas.
         private IEnumerable<RectangleF> StatsCells()
         {
-            float width = (ContentRight - 24f - 24f) / 4f;
+            float width = (ContentRight - SidePadding - 3 * StatsGap) / 4f;
             for (int i = 0; i < 4; i++)
-                yield return new RectangleF(24f + i * (width + 8f), 344f, width, StatsHeight);
+                yield return new RectangleF(SidePadding + i * (width + StatsGap), StatsTop, width, StatsHeight);
         }
 
         // Carga por adelantado un mes o un año, sin avisar de errores.
@@ -274,13 +274,13 @@ namespace RallaVan
                 save.AddExtension = true;
                 save.OverwritePrompt = true;
                 save.FileName = PdfFileName();
-                string last = AppSettings.Read("PdfFolder");
+                string last = AppSettings.Read(AppSettings.PdfFolderValue);
                 save.InitialDirectory = !string.IsNullOrEmpty(last) && Directory.Exists(last) ? last : PdfReport.DownloadsFolder();
                 dialogOpen = true;
                 try { if (save.ShowDialog(this) != DialogResult.OK) return; }
                 finally { dialogOpen = false; hovered = pressed = null; Invalidate(); }
                 pdfPath = save.FileName;
-                AppSettings.Write("PdfFolder", Path.GetDirectoryName(pdfPath));
+                AppSettings.Write(AppSettings.PdfFolderValue, Path.GetDirectoryName(pdfPath));
             }
             pdfButton.Enabled = false;
             pdfButton.Text = "...";

@@ -17,14 +17,14 @@ internal sealed partial class ClockForm : Form
         var rows = new List<KeyValuePair<string, string>>();
         foreach (Punch p in d.Punches)
         {
-            string wholeDay = d.Kind == DayKind.Working ? L10n.T("punch.open") : L10n.T("punch.noout");
-            string range = p.In.ToString("HH:mm") + " – " + (p.Out.HasValue ? p.Out.Value.ToString("HH:mm") : wholeDay);
+            string openEnd = d.Kind == DayKind.Working ? L10n.T("punch.open") : L10n.T("punch.noout");
+            string range = p.In.ToString("HH:mm") + " – " + (p.Out.HasValue ? p.Out.Value.ToString("HH:mm") : openEnd);
             string duration = p.Out.HasValue ? FormatDuration(p.Out.Value - p.In)
                 : d.Kind == DayKind.Working ? FormatDuration(DateTime.Now - p.In) : "";
             rows.Add(new KeyValuePair<string, string>(range, duration));
         }
 
-        float height = StatsHeight + (rows.Count > 0 ? 6 + rows.Count * InputGlyphSize : 0) + 12f - 4f;
+        float height = 54f + (rows.Count > 0 ? 6 + rows.Count * 20f : 0) + 12f - 4f;
         float left = Math.Max(8f, Math.Min(FormWidth - 8f - 230f, cell.Left + cell.Width / 2f - 115f));
         float top = cell.Top - 8f - height;
         if (top < 260f) top = cell.Bottom + 8f;
@@ -35,21 +35,21 @@ internal sealed partial class ClockForm : Form
         FillRounded(g, box, PopoverFill, CardRadius);
         StrokeRounded(g, box, PopoverBorder, 1, CardRadius);
 
-        float rowH = InputGlyphSize;
+        float rowH = 20f;
         float textTop = top + 12f + 9f;
         float textWidth = 254f;
         string heading = Dates.DayMonth(d.Date);
-        DrawText(g, heading, MiniRowGap, TimeColor, left + 12f, textTop, Align.Left, "D", textWidth);
+        DrawText(g, heading, 16f, TimeColor, left + 12f, textTop, Align.Left, "D", textWidth);
         textTop += 22f;
         using (SolidBrush dot = new SolidBrush(KindColor(d.Kind)))
             g.FillEllipse(dot, Scale(new RectangleF(left + 12f, textTop - 4f, 8f, 8f)));
-        DrawText(g, DayStatus(d), RowIconLeft, CellText, left + 12f + RowIconLeft, textTop, Align.Left, "D", textWidth - RowIconLeft);
+        DrawText(g, DayStatus(d), 14f, CellText, left + 12f + 14f, textTop, Align.Left, "D", textWidth - 14f);
         textTop += 6;
         foreach (KeyValuePair<string, string> row in rows)
         {
             textTop += rowH;
-            DrawText(g, row.Key, RowIconLeft, TimeColor, left + 12f, textTop, Align.Left, "0");
-            DrawText(g, row.Value, RowIconLeft, Muted, left + 230f - 12f, textTop, Align.Right, "0");
+            DrawText(g, row.Key, 14f, TimeColor, left + 12f, textTop, Align.Left, "0");
+            DrawText(g, row.Value, 14f, Muted, left + 230f - 12f, textTop, Align.Right, "0");
         }
     }
 
@@ -205,13 +205,13 @@ internal sealed partial class ClockForm : Form
 
         punchButton = new PanelButton { Primary = true, Click = PunchAsync };
         detailsButton = new PanelButton { Click = OnToggleDetails, GlyphRight = true };
-        pdfButton = new PanelButton { Text = "PDF", Click = DownloadPdfAsync, Glyph = '\uE415' };
+        pdfButton = new PanelButton { Text = "PDF", Click = DownloadPdfAsync, Glyph = MaterialIcon.PictureAsPdf };
         profileButton = new PanelButton { Text = "", Ghost = true, Click = delegate { TogglePanel(Panel.Profile); } };
-        minimizeButton = new PanelButton { Text = "", Ghost = true, Click = HideClock, Glyph = '\uE15B' };
-        settingsButton = new PanelButton { Text = "", Ghost = true, Click = OnSettings, Glyph = '\uE8B8' };
-        helpButton = new PanelButton { Text = "", Ghost = true, Click = delegate { TogglePanel(Panel.Help); }, Glyph = '\uE8FD' };
+        minimizeButton = new PanelButton { Text = "", Ghost = true, Click = HideClock, Glyph = MaterialIcon.Remove };
+        settingsButton = new PanelButton { Text = "", Ghost = true, Click = OnSettings, Glyph = MaterialIcon.Settings };
+        helpButton = new PanelButton { Text = "", Ghost = true, Click = delegate { TogglePanel(Panel.Help); }, Glyph = MaterialIcon.Help };
         sessionButtons = new List<PanelButton> { punchButton, detailsButton, pdfButton, helpButton, settingsButton, profileButton, minimizeButton };
-        loginButton = new PanelButton { Primary = true, Click = SubmitLoginAsync, Glyph = '\uE5C8', GlyphRight = true };
+        loginButton = new PanelButton { Primary = true, Click = SubmitLoginAsync, Glyph = MaterialIcon.ArrowForward, GlyphRight = true };
         loginButtons = new List<PanelButton> { loginButton, settingsButton, minimizeButton };
 
         InitAd();
@@ -324,22 +324,22 @@ internal sealed partial class ClockForm : Form
 
     bool DetailsOpen { get { return panel == Panel.Details; } }
 
-    float FormWidth { get { return Session.IsLoggedIn ? (DetailsOpen ? CalendarWidth : (SupportOpen ? SupportWidth : 420f)) : 420f; } }
-    float FormHeight { get { return Session.IsLoggedIn ? 300f + (DetailsOpen ? CalendarHeight : PanelHeight) : LoginHeight; } }
-    float TopOffset { get { return (FormWidth - 420f) / 2f; } }
+    float FormWidth { get { return Session.IsLoggedIn ? (DetailsOpen ? CalendarWidth : (SupportOpen ? SupportWidth : BaseWidth)) : BaseWidth; } }
+    float FormHeight { get { return Session.IsLoggedIn ? CompactHeight + (DetailsOpen ? CalendarHeight : PanelHeight) : LoginHeight; } }
+    float LeftOffset { get { return (FormWidth - BaseWidth) / 2f; } }
 
     void LayoutButtons()
     {
-        float punchLeft = 24f + TopOffset;
-        punchButton.Bounds = new RectangleF(punchLeft, ButtonsTop, 146f, 36f);
-        detailsButton.Bounds = new RectangleF(punchLeft + 154f, ButtonsTop, TicketCardH, 36f);
-        pdfButton.Bounds = new RectangleF(punchLeft + 154f + 118f, ButtonsTop, 420f + TopOffset - 24f - punchLeft - 154f - 118f, 36f);
+        float punchLeft = SidePadding + LeftOffset;
+        punchButton.Bounds = new RectangleF(punchLeft, ButtonsTop, 146f, ButtonHeight);
+        detailsButton.Bounds = new RectangleF(punchLeft + 154f, ButtonsTop, 110f, ButtonHeight);
+        pdfButton.Bounds = new RectangleF(punchLeft + 154f + 118f, ButtonsTop, BaseWidth + LeftOffset - SidePadding - punchLeft - 154f - 118f, ButtonHeight);
         minimizeButton.Bounds = new RectangleF(FormWidth - 12f - 30f, 12f, 30f, 30f);
-        profileButton.Bounds = new RectangleF(FormWidth - 12f - SwipeTrigger - 4f, 12f, 30f, 30f);
+        profileButton.Bounds = new RectangleF(FormWidth - 12f - 2 * 30f - 4f, 12f, 30f, 30f);
         int n = Session.IsLoggedIn ? 3 : 2;
         settingsButton.Bounds = new RectangleF(FormWidth - 12f - n * 30f - (n - 1) * 4, 12f, 30f, 30f);
         helpButton.Bounds = new RectangleF(FormWidth - 12f - 120f - 12f, 12f, 30f, 30f);
-        loginButton.Bounds = new RectangleF(24f, 344f, 372f, 36f);
+        loginButton.Bounds = new RectangleF(SidePadding, LoginButtonTop, 372f, ButtonHeight);
         LayoutCalendarButtons();
         LayoutPanelButtons();
     }
@@ -490,8 +490,8 @@ internal sealed partial class ClockForm : Form
     {
         Screen screen = Screen.FromPoint(anchor);
         // Fit within the monitor's working area, accounting for scale changes.
-        float newScale = (float)NativeMethods.DpiForPoint(anchor) / 96f;
-        int margin = (int)Math.Round(12 * newScale);
+        float newScale = NativeMethods.DpiForPoint(anchor) / 96f;
+        int margin = (int)Math.Round(BaseMargin * newScale);
         Rectangle full = screen.Bounds, work = screen.WorkingArea;
         bool taskbarTop = work.Top > full.Top;
         bool taskbarLeft = !taskbarTop && work.Left > full.Left;
@@ -516,12 +516,12 @@ internal sealed partial class ClockForm : Form
         userBox.Visible = passBox.Visible = showLogin && !splashing;
         LayoutSupportInputs();
         if (!showLogin) return;
-        Font f = new Font("Segoe UI", 15f * scale, FontStyle.Regular, GraphicsUnit.Pixel);
+        Font f = new Font("Segoe UI", InputEm * scale, FontStyle.Regular, GraphicsUnit.Pixel);
         userBox.Font = passBox.Font = f;
         if (inputFont != null) inputFont.Dispose();
         inputFont = f;
         PlaceInput(userBox, InputRect(LoginUserTop));
-        PlaceInput(passBox, InputRect(268f));
+        PlaceInput(passBox, InputRect(LoginPassTop));
     }
 }
 }
