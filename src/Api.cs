@@ -37,7 +37,7 @@ namespace RallaVan
             {
                 string v = Environment.GetEnvironmentVariable("RALLAVAN_API");
                 if (string.IsNullOrEmpty(v))
-                    v = AppSettings.Read("ApiBase");
+                    v = AppSettings.Read(AppSettings.ApiBaseValue);
                 if (!string.IsNullOrEmpty(v))
                     return v.TrimEnd('/') + "/";
                 return DefaultBase;
@@ -92,9 +92,9 @@ namespace RallaVan
                     return ms.ToArray();
                 }
             }
-            catch (WebException weex)
+            catch (WebException wex)
             {
-                var response = weex.Response as HttpWebResponse;
+                var response = wex.Response as HttpWebResponse;
                 if (response == null)
                     throw new ApiException(0, L10n.T("net.error"));
                 using (response)

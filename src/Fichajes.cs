@@ -17,8 +17,7 @@ namespace RallaVan
         // refresc de fons que el duia a terme porti la resposta vella;
         // així es recorda si n'hi havien arribat de nous durant la càrrega.
         private static int todayVersion;
-        private static EventHandler fn;
-        public static event EventHandler Changed { add { EventHandler f = fn; EventHandler g; do { g = f; EventHandler h = (EventHandler)Delegate.Combine(g, value); f = System.Threading.Interlocked.CompareExchange(ref fn, h, g); } while (f != g); } remove { EventHandler f = fn; EventHandler g; do { g = f; EventHandler h = (EventHandler)Delegate.Remove(g, value); f = System.Threading.Interlocked.CompareExchange(ref fn, h, g); } while (f != g); } }
+        public static event EventHandler Changed;
 
         private static Dictionary<DateTime, DayInfo> days = new Dictionary<DateTime, DayInfo>();
 
@@ -77,22 +76,22 @@ namespace RallaVan
         public static async System.Threading.Tasks.Task<DateTime> RegisterAsync(string source)
         {
             var token = Session.Token;
-            int o = generation;
+            int gen = generation;
             Busy = true;
             try
             {
                 Dictionary<string, object> res;
                 try { res = await Api.PostAsync("fitxar.php", token); }
                 catch (ApiException ex) { Telemetry.Track("punch", "source", source, "ok", false, "status", ex.Status); if (ex.Status == 401) Session.Expired(token); throw; }
-                DateTime m;
+                DateTime punchedAt;
                 if (!DateTime.TryParseExact(Api.Str(res, "data") + " " + Api.Str(res, "hora"),
-                        "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out m))
+                        "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out punchedAt))
                 {
-                    m = DateTime.Now;
+                    punchedAt = DateTime.Now;
                 }
-                if (o == generation) SetToday(res);
+                if (gen == generation) SetToday(res);
                 Telemetry.Track("punch", "action", Api.Str(res, "accio") == "S" ? "out" : "in", "source", source, "ok", true);
-                return m;
+                return punchedAt;
             }
             finally { Busy = false; }
         }
@@ -119,11 +118,11 @@ namespace RallaVan
         private static async System.Threading.Tasks.Task FetchAsync(int year, int? month)
         {
             var token = Session.Token;
-            int o = generation, v = todayVersion;
+            int gen = generation, version = todayVersion;
             try
             {
                 var res = await Api.GetAsync("fitxatges.php", token, Query(year, month));
-                if (o == generation) Merge(res, v);
+                if (gen == generation) Merge(res, version);
             }
             catch (ApiException ex) { if (ex.Status == 401) Session.Expired(token); throw; }
         }
@@ -164,16 +163,16 @@ namespace RallaVan
         private static List<Punch> ParsePunches(DateTime date, List<Dictionary<string, object>> list)
         {
             var ps = new List<Punch>();
-            foreach (var e in list)
+            foreach (var item in list)
             {
-                TimeSpan a;
-                if (!TimeSpan.TryParse(Api.Str(e, "e"), CultureInfo.InvariantCulture, out a)) continue;
-                TimeSpan b;
-                string s = Api.Str(e, "s");
+                TimeSpan inTime;
+                if (!TimeSpan.TryParse(Api.Str(item, "e"), CultureInfo.InvariantCulture, out inTime)) continue;
+                TimeSpan outTime;
+                string outText = Api.Str(item, "s");
                 ps.Add(new Punch
                 {
-                    In = date + a,
-                    Out = s != null && TimeSpan.TryParse(s, CultureInfo.InvariantCulture, out b) ? (DateTime?)(date + b) : null
+                    In = date + inTime,
+                    Out = outText != null && TimeSpan.TryParse(outText, CultureInfo.InvariantCulture, out outTime) ? (DateTime?)(date + outTime) : null
                 });
             }
             return ps;
@@ -201,8 +200,8 @@ namespace RallaVan
         public static MonthData GetMonth(int year, int month)
         {
             MonthData m = new MonthData { Year = year, Month = month };
-            int days = DateTime.DaysInMonth(year, month);
-            for (int d = 1; d <= days; d++)
+            int daysInMonth = DateTime.DaysInMonth(year, month);
+            for (int d = 1; d <= daysInMonth; d++)
             {
                 DayRecord r = BuildRecord(new DateTime(year, month, d));
                 m.Days.Add(r);
@@ -260,7 +259,7 @@ namespace RallaVan
             return t != key ? t : server;
         }
 
-        private static void RaiseChanged() { if (fn != null) fn(null, EventArgs.Empty); }
+        private static void RaiseChanged() { if (Changed != null) Changed(null, EventArgs.Empty); }
     }
 
     internal static class AppSettings

@@ -280,7 +280,7 @@ namespace RallaVan
         /// <summary>Reads the saved language, or the system one.</summary>
         public static void Load()
         {
-            var i = IndexOf(AppSettings.Read("Language"));
+            var i = IndexOf(AppSettings.Read(AppSettings.LanguageValue));
             if (i < 0) i = Math.Max(0, IndexOf(CultureInfo.CurrentUICulture.TwoLetterISOLanguageName));
             index = i;
         }
@@ -289,7 +289,7 @@ namespace RallaVan
         {
             var i = IndexOf(code);
             if (i < 0) return;
-            AppSettings.Write("Language", Codes[i]);
+            AppSettings.Write(AppSettings.LanguageValue, Codes[i]);
             if (i == index) return;
             Telemetry.Track("setting", "name", "language", "value", Codes[i]);
             index = i;

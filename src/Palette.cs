@@ -19,7 +19,7 @@ namespace RallaVan {
         // Loading skeletons.
         public Color SkeletonBase, SkeletonShine;
 
-        // The schedule popover and the window's drop shadow.
+        // The day popover (and the tooltips), and the popover's shadow.
         public Color PopoverFill, PopoverBorder, Shadow;
 
         public Color AdFill, AdFillWarm;
@@ -85,7 +85,7 @@ namespace RallaVan {
         public static ThemeMode Mode { get { return overrideMode ?? mode; } }
 
         public static void Load() {
-            string v = AppSettings.Read("Theme");
+            string v = AppSettings.Read(AppSettings.ThemeValue);
             mode = v == "light" ? ThemeMode.Light : v == "dark" ? ThemeMode.Dark : ThemeMode.System;
             Refresh();
         }
@@ -94,7 +94,7 @@ namespace RallaVan {
             if (value != mode) Telemetry.Track("setting", "name", "theme",
                 "value", value.ToString().ToLowerInvariant());
             mode = value;
-            AppSettings.Write("Theme", value == ThemeMode.Dark ? "dark" : value == ThemeMode.Light ? "light" : null);
+            AppSettings.Write(AppSettings.ThemeValue, value == ThemeMode.Dark ? "dark" : value == ThemeMode.Light ? "light" : null);
             Refresh();
         }
 

@@ -251,7 +251,7 @@ namespace RallaVan
           int build; int.TryParse(key.GetValue("CurrentBuild") as string, out build);
           c["os"] = build >= 22000 ? "Windows 11" : "Windows 10";
           c["os_version"] = key.GetValue("DisplayVersion") as string ?? key.GetValue("ReleaseId") as string;
-          c["os_build"] = build + "." + Convert.ToString(key.GetValue("UBR") ?? (object)0);
+          c["os_build"] = build + "." + Convert.ToString(key.GetValue("UBR") ?? 0);
           c["os_edition"] = key.GetValue("EditionID") as string;
         }
       });
@@ -266,7 +266,7 @@ namespace RallaVan
       {
         using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full"))
         {
-          int release = Convert.ToInt32(key.GetValue("Release") ?? (object)0);
+          int release = Convert.ToInt32(key.GetValue("Release") ?? 0);
           c["dotnet"] = release >= 533320 ? "4.8.1" : release >= 528040 ? "4.8" : release >= 461808 ? "4.7.2" : "< 4.7.2";
         }
       });
@@ -286,12 +286,12 @@ namespace RallaVan
       Safe(() => { c["tray_promoted"] = TrayPromoted(); });
       Safe(() =>
       {
-        var primaries = new List<object>();
+        var screens = new List<object>();
         foreach (var s in Screen.AllScreens)
         {
           var scr = new Dictionary<string, object>
           { { "w", s.Bounds.Width }, { "h", s.Bounds.Height }, { "scale", ScalePercent(s) }, { "primary", s.Primary } };
-          primaries.Add(scr);
+          screens.Add(scr);
           if (s.Primary)
           {
             c["resolution"] = s.Bounds.Width + "x" + s.Bounds.Height;
@@ -299,15 +299,15 @@ namespace RallaVan
             c["taskbar"] = TaskbarEdge(s);
           }
         }
-        c["monitors"] = primaries.Count;
-        c["screens"] = primaries;
+        c["monitors"] = screens.Count;
+        c["screens"] = screens;
       });
       // Hardware: desktop vs laptop, cores, RAM rounded to whole GB.
       Safe(() =>
       {
         c["form"] = (SystemInformation.PowerStatus.BatteryChargeStatus & BatteryChargeStatus.NoSystemBattery) != 0 ? "desktop" : "laptop";
         c["cpu_cores"] = Environment.ProcessorCount;
-        var mem = new MemoryStatus { Length = (uint)Marshal.SizeOf(typeof(MemoryStatus)) };
+        var mem = new MemoryStatusEx { Length = (uint)Marshal.SizeOf(typeof(MemoryStatusEx)) };
         if (GlobalMemoryStatusEx(ref mem)) c["ram_gb"] = (int)Math.Round(mem.TotalPhys / (1024.0 * 1024.0 * 1024.0));
       });
 
@@ -317,7 +317,7 @@ namespace RallaVan
     private static void Safe(Action a) { try { a(); } catch (Exception) { } }
 
     [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool GlobalMemoryStatusEx(ref MemoryStatus status);
+    private static extern bool GlobalMemoryStatusEx(ref MemoryStatusEx status);
 
     // Effective DPI of the monitor, as a scale percentage.
     private const int MDT_EFFECTIVE_DPI = 0; // MONITOR_DPI_TYPE.MDT_EFFECTIVE_DPI
@@ -330,8 +330,7 @@ namespace RallaVan
     {
       try
       {
-        Rectangle b = s.Bounds;
-        IntPtr mon = MonitorFromPoint(new Point(b.Left + s.Bounds.Width / 2, s.Bounds.Top + s.Bounds.Height / 2), 2 /* MONITOR_DEFAULTTONEAREST */);
+        IntPtr mon = MonitorFromPoint(new Point(s.Bounds.Left + s.Bounds.Width / 2, s.Bounds.Top + s.Bounds.Height / 2), 2 /* MONITOR_DEFAULTTONEAREST */);
         uint dx, dy;
         if (GetDpiForMonitor(mon, MDT_EFFECTIVE_DPI, out dx, out dy) == 0) return (int)Math.Round(dx * 100.0 / 96.0);
       }
@@ -363,7 +362,7 @@ namespace RallaVan
           {
             string path = sub == null ? null : sub.GetValue("ExecutablePath") as string;
             if (path != null && path.EndsWith(ours, StringComparison.OrdinalIgnoreCase))
-              return Convert.ToInt32(sub.GetValue("IsPromoted") ?? (object)0) != 0;
+              return Convert.ToInt32(sub.GetValue("IsPromoted") ?? 0) != 0;
           }
         }
       }
@@ -371,7 +370,7 @@ namespace RallaVan
     }
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct MemoryStatus
+    private struct MemoryStatusEx
     {
       public uint Length, MemoryLoad;
       public ulong TotalPhys, AvailPhys, TotalPageFile, AvailPageFile, TotalVirtual, AvailVirtual, AvailExtendedVirtual;

@@ -1,7 +1,5 @@
 using System;
 using System.Drawing;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -86,12 +84,12 @@ namespace RallaVan
       tooltipTimer.Start();
 
       // A second launch signals us to show the clock instead of starting a duplicate tray.
-      showEvent = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\RallaVan.Desktop.Show");
+      showEvent = new EventWaitHandle(false, EventResetMode.AutoReset, Program.ShowEventName);
       showWait = ThreadPool.RegisterWaitForSingleObject(showEvent, (state, timedOut) =>
         clock.BeginInvoke((Action)(() => clock.ShowClock("relaunch"))), null, -1, false);
 
       // The installer (silent update or uninstall) signals this so the old binary releases its file locks.
-      exitEvent = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\RallaVan.Desktop.Exit");
+      exitEvent = new EventWaitHandle(false, EventResetMode.AutoReset, Program.ExitEventName);
       exitWait = ThreadPool.RegisterWaitForSingleObject(exitEvent, (state, timedOut) =>
         clock.BeginInvoke((Action)ExitThread), null, -1, true);
 
@@ -185,10 +183,10 @@ namespace RallaVan
         g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
 
         // First clear a slightly larger circle, so a transparent ring separates the badge from the logo.
-        var keyRect = rect;
-        keyRect.Inflate(gap, gap);
+        var ringRect = rect;
+        ringRect.Inflate(gap, gap);
         g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
-        using (var clear = new SolidBrush(Color.Transparent)) g.FillEllipse(clear, keyRect);
+        using (var clear = new SolidBrush(Color.Transparent)) g.FillEllipse(clear, ringRect);
         g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceOver;
 
         using (var brush = new SolidBrush(fill)) g.FillEllipse(brush, rect);

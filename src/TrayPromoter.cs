@@ -52,14 +52,14 @@ namespace RallaVan
     {
       try
       {
-        using (var list = Registry.CurrentUser.OpenSubKey(SettingsKey))
+        using (var root = Registry.CurrentUser.OpenSubKey(SettingsKey))
         {
-          if (list == null)
+          if (root == null)
             return true;
           string self = "\\" + Path.GetFileName(Application.ExecutablePath);
-          foreach (string name in list.GetSubKeyNames())
+          foreach (string name in root.GetSubKeyNames())
           {
-            using (var entry = list.OpenSubKey(name, true))
+            using (var entry = root.OpenSubKey(name, true))
             {
               string path = entry == null
                ? null : entry.GetValue("ExecutablePath") as string;
@@ -71,8 +71,8 @@ namespace RallaVan
                 continue;
               entry.SetValue("IsPromoted", 1,
                RegistryValueKind.DWord);
-              using (var c = Registry.CurrentUser.CreateSubKey(AppKey))
-                c.SetValue(DoneValue, 1, RegistryValueKind.DWord);
+              using (var key = Registry.CurrentUser.CreateSubKey(AppKey))
+                key.SetValue(DoneValue, 1, RegistryValueKind.DWord);
               return true;
             }
           }
