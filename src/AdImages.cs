@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 namespace RallaVan
 {
     /// <summary>
-    /// Local cache for the side-banner artwork, refreshed from the server
+    /// Local cache for the login card's ad artwork, refreshed from the server
     /// and kept as the last good copy when a refresh fails.
     /// </summary>
     static class AdImages

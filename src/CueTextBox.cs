@@ -16,7 +16,7 @@ namespace RallaVan
             base.WndProc(ref m);
             if (m.Msg == WM_PAINT && TextLength == 0 && !string.IsNullOrEmpty(Cue))
             {
-                using (System.Drawing.Graphics g = System.Drawing.Graphics.FromHwnd(Handle))
+                using (Graphics g = Graphics.FromHwnd(Handle))
                 {
                     TextRenderer.DrawText(g, Cue, Font, ClientRectangle, CueColor,
                         BackColor, TextFormatFlags.TextBoxControl

@@ -41,9 +41,9 @@ namespace RallaVan
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, string lParam);
 
-    public static void SetCueBanner(IntPtr textBox, string text)
+    public static void SetCueBanner(IntPtr hWnd, string text)
     {
-      try { SendMessage(textBox, EM_SETCUEBANNER, (IntPtr)1, text); }
+      try { SendMessage(hWnd, EM_SETCUEBANNER, (IntPtr)1, text); }
       catch (Exception) {} // not supported: treat as default
     }
 

@@ -51,9 +51,9 @@ namespace RallaVan {
                 var rgb = new byte[imageWidth * imageHeight * 3];
                 int i = 0;
                 // Flattened against white, so no SMask stream is needed for the transparency.
-                for (int y2 = 0; y2 < imageHeight; y2++) {
-                    for (int x2 = 0; x2 < imageWidth; x2++) {
-                        var c = bmp.GetPixel(x2, y2);
+                for (int py = 0; py < imageHeight; py++) {
+                    for (int px = 0; px < imageWidth; px++) {
+                        var c = bmp.GetPixel(px, py);
                         rgb[i++] = (byte)(255 - ((255 - c.R) * c.A / 255));
                         rgb[i++] = (byte)(255 - ((255 - c.G) * c.A / 255));
                         rgb[i++] = (byte)(255 - ((255 - c.B) * c.A / 255));
@@ -83,45 +83,44 @@ namespace RallaVan {
 
         public byte[] ToBytes() {
             // Object numbers: 1 catalog, 2 pages, 3-4 fonts, 5 image, then a page/content pair per page.
-            var enc = Encoding.GetEncoding(1252);
-            Func<string, byte[]> ascii = enc.GetBytes;
+            Func<string, byte[]> winAnsi = Encoding.GetEncoding(1252).GetBytes;
             var content = new System.Collections.Generic.List<byte[]>();
             var kids = new StringBuilder();
             for (int i = 0; i < pages.Count; i++) kids.Append(6 + i * 2).Append(" 0 R ");
-            content.Add(ascii("<< /Type /Catalog /Pages 2 0 R >>"));
-            content.Add(ascii("<< /Type /Pages /Kids [" + kids + "] /Count " + pages.Count + " >>"));
-            content.Add(ascii("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>"));
-            content.Add(ascii("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold /Encoding /WinAnsiEncoding >>"));
+            content.Add(winAnsi("<< /Type /Catalog /Pages 2 0 R >>"));
+            content.Add(winAnsi("<< /Type /Pages /Kids [" + kids + "] /Count " + pages.Count + " >>"));
+            content.Add(winAnsi("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>"));
+            content.Add(winAnsi("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold /Encoding /WinAnsiEncoding >>"));
             byte[] imgData = image ?? Zlib(new byte[] { 255, 255, 255 });
             content.Add(Concat(
-                ascii("<< /Type /XObject /Subtype /Image /Width " + (image == null ? 1 : imageWidth) +
+                winAnsi("<< /Type /XObject /Subtype /Image /Width " + (image == null ? 1 : imageWidth) +
                       " /Height " + (image == null ? 1 : imageHeight) +
                       " /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /FlateDecode /Length " +
                       imgData.Length + " >>\nstream\n"),
-                imgData, ascii("\nendstream")));
+                imgData, winAnsi("\nendstream")));
             for (int i = 0; i < pages.Count; i++) {
-                var s = ascii(pages[i].ToString());
-                content.Add(ascii("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] " +
+                var s = winAnsi(pages[i].ToString());
+                content.Add(winAnsi("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] " +
                     "/Resources << /Font << /F1 3 0 R /F2 4 0 R >> /XObject << /Im1 5 0 R >> >> /Contents " +
                     (7 + i * 2) + " 0 R >>"));
-                content.Add(Concat(ascii("<< /Length " + s.Length + " >>\nstream\n"), s, ascii("endstream")));
+                content.Add(Concat(winAnsi("<< /Length " + s.Length + " >>\nstream\n"), s, winAnsi("endstream")));
             }
             using (var ms = new MemoryStream()) {
                 var offsets = new System.Collections.Generic.List<long>();
                 Action<byte[]> w = b => ms.Write(b, 0, b.Length);
-                w(ascii("%PDF-1.4\n"));
+                w(winAnsi("%PDF-1.4\n"));
                 w(new byte[] { 37, 0xE2, 0xE3, 0xCF, 0xD3, 10 });
                 for (int i = 0; i < content.Count; i++) {
                     offsets.Add(ms.Position);
-                    w(Concat(ascii((i + 1) + " 0 obj\n"), content[i], ascii("\nendobj\n")));
+                    w(Concat(winAnsi((i + 1) + " 0 obj\n"), content[i], winAnsi("\nendobj\n")));
                 }
                 long xref = ms.Position;
-                var x = new StringBuilder();
-                x.Append("xref\n0 ").Append(content.Count + 1).Append("\n0000000000 65535 f \n");
-                foreach (var o in offsets) x.Append(o.ToString("0000000000")).Append(" 00000 n \n");
-                x.Append("trailer\n<< /Size ").Append(content.Count + 1).Append(" /Root 1 0 R >>\nstartxref\n")
+                var xrefText = new StringBuilder();
+                xrefText.Append("xref\n0 ").Append(content.Count + 1).Append("\n0000000000 65535 f \n");
+                foreach (var o in offsets) xrefText.Append(o.ToString("0000000000")).Append(" 00000 n \n");
+                xrefText.Append("trailer\n<< /Size ").Append(content.Count + 1).Append(" /Root 1 0 R >>\nstartxref\n")
                     .Append(xref).Append("\n%%EOF\n");
-                w(ascii(x.ToString()));
+                w(winAnsi(xrefText.ToString()));
                 return ms.ToArray();
             }
         }
